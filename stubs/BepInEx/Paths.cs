@@ -1,0 +1,1 @@
+namespace BepInEx { public static class Paths { public static string ConfigPath; } }
