@@ -115,7 +115,7 @@ namespace ControllerPro
 
                     var it = el.m_used ? inv.GetItemAt(el.Position.x, el.Position.y) : null;
 
-                    Levels(el, s, null);
+                    Levels(el, s, it);
 
                     if (hotbar)
                     {
