@@ -84,7 +84,11 @@ public class Humanoid : Character
         }
         item.m_equipped = true;
         m_hiddenRightItem = m_hiddenLeftItem = null;
-        if (triggerEquipEffects) m_equipEffects.Create(transform.position, Quaternion.identity);
+        if (triggerEquipEffects)
+        {
+            m_equipEffects.Create(transform.position, Quaternion.identity);
+            Did("equip " + item.m_shared.m_name);
+        }
         return true;
     }
 
@@ -101,6 +105,7 @@ public class Humanoid : Character
         if (m_hiddenRightItem == item) m_hiddenRightItem = null;
         if (m_hiddenLeftItem == item) m_hiddenLeftItem = null;
         item.m_equipped = false;
+        if (triggerEquipEffects) Did("unequip " + item.m_shared.m_name);
     }
 
     public virtual void RemoveEquipAction(ItemDrop.ItemData item) { }
@@ -138,8 +143,6 @@ public class Player : Humanoid
 
     public class MinorActionData
     {
-        public enum ActionType { Equip, Unequip }
-        public ActionType m_type;
         public ItemDrop.ItemData m_item;
         public string m_progressText = "";
         public float m_time;
@@ -361,7 +364,8 @@ public class Player : Humanoid
         else if (m_hovering != null && GameInput.Held("JoyUse") && Time.time >= m_useHoldNext)
         { Interact(m_hovering, true, alt); m_useHoldNext = Time.time + 0.2f; }
         if (GameInput.Down("JoyHide")) ToggleHandItems();
-        if (GameInput.Down("JoySit")) { m_sitting = !m_sitting; Did(m_sitting ? "sit" : "stand up"); }
+        // Sit goes on the button's release.
+        if (GameInput.Up("JoySit")) { m_sitting = !m_sitting; Did(m_sitting ? "sit" : "stand up"); }
         if (GameInput.Down("JoyGP")) StartGuardianPower();
         if (Hud.instance != null)
         {
@@ -378,17 +382,16 @@ public class Player : Humanoid
         if (a.m_time < a.m_duration) return;
         m_actionQueue.RemoveAt(0);
         base.EquipItem(a.m_item);
-        Did("equip " + a.m_item.m_shared.m_name);
     }
 
-    // The nearest object that shows a hover text, within reach.
+    // The nearest world object that shows a hover text, within reach; the later one on a tie.
     void UpdateHover()
     {
         m_hovering = null;
         float best = 3f;
         foreach (GameObject root in SceneManager.GetActiveScene().GetRootGameObjects())
         {
-            if (root == gameObject || !root.activeInHierarchy) continue;
+            if (root == gameObject || root.transform is RectTransform || !root.activeInHierarchy) continue;
             Component h = root.GetComponentInChildren<Hoverable>() as Component;
             if (h == null) continue;
             float d = Vector3.Distance(h.transform.position, transform.position);

@@ -1,7 +1,6 @@
 // Stand-in for the game: the inventory screen (the player's bag, an open container, crafting and
 // info panels, the split dialog), its gamepad groups, and the effects it plays.
 using System;
-using System.Collections.Generic;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
@@ -86,14 +85,14 @@ public class InventoryGui : MonoBehaviour
         m_inventoryRoot.gameObject.SetActive(false);
     }
 
-    // Runs every frame. Closed, it opens on the inventory button; open, it reads the pad, then
+    // Runs every frame. Closed, it opens on Y, read here by its button name; open, it reads the pad, then
     // shows the bag and the container.
     public void Update()
     {
         Player player = Player.m_localPlayer;
         if (!IsVisible())
         {
-            if (player != null && player.TakeInput() && !player.InPlaceMode() && GameInput.Down("JoyInventory")) Show(null);
+            if (player != null && player.TakeInput() && !player.InPlaceMode() && GameInput.Down("JoyButtonY")) Show(null);
             return;
         }
         if (player == null) { Hide(); return; }

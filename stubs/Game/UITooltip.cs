@@ -8,6 +8,7 @@ public class UITooltip : MonoBehaviour
 {
     private static GameObject m_tooltip;
     private static UITooltip m_current;
+    private static readonly Vector3[] s_corners = new Vector3[4];
 
     public string m_topic = "";
     public string m_text = "";
@@ -41,9 +42,8 @@ public class UITooltip : MonoBehaviour
     // Puts the box's top left corner at the slot's top right corner.
     private void AnchorTooltip()
     {
-        Vector3[] c = new Vector3[4];
-        ((RectTransform)transform).GetWorldCorners(c);
-        m_tooltip.transform.position = c[2];
+        ((RectTransform)transform).GetWorldCorners(s_corners);
+        m_tooltip.transform.position = s_corners[2];
         m_tooltip.transform.SetAsLastSibling();
     }
 

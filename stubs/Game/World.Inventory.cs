@@ -111,14 +111,14 @@ public static partial class World
                 break;
         }
         go.SetActive(true);
-        // The object takes the items as from a hand, without the bag.
+        // A stand or mannequin takes the items as from a hand, not from the bag.
         foreach (var i in items)
         {
-            if (kind == "itemstand") go.GetComponent<ItemStand>().UseItem(p, Item(i.item));
-            if (kind != "mannequin") continue;
             ItemDrop.ItemData it = Item(i.item);
-            foreach (ArmorStand.ArmorStandSlot s in go.GetComponent<ArmorStand>().m_slots)
-                if (s.m_switch.UseItem(p, it)) break;
+            if (kind == "itemstand") go.GetComponent<ItemStand>().UseItem(p, it);
+            else if (kind == "mannequin")
+                foreach (ArmorStand.ArmorStandSlot s in go.GetComponent<ArmorStand>().m_slots)
+                    if (s.m_switch.UseItem(p, it)) break;
         }
         return use;
     }
@@ -163,17 +163,24 @@ public static partial class World
         gui.m_containerName = InvParts.Text(InvParts.Node("Name", container.transform, new Vector2(0f, 1f), new Vector2(1f, 1f),
             new Vector2(-46f, 30f), new Vector2(0f, -8f), new Vector2(0.5f, 1f)), "", 20f);
         gui.m_containerWeight = InvParts.Box(container.transform, "Weight", new Vector2(1f, 0f));
-        gui.m_takeAllButton = InvParts.Btn(container.transform, "TakeAll", new Vector2(1f, 1f), new Vector2(-15f, -90f), "$inventory_takeall");
+        gui.m_takeAllButton = InvParts.Btn(container.transform, "TakeAll", new Vector2(1f, 1f), new Vector2(-15f, -90f), "$inventory_take_all");
         gui.m_takeAllButton.gameObject.AddComponent<UIGamePad>().m_zinputKey = "JoyRStick";
-        gui.m_stackAllButton = InvParts.Btn(container.transform, "StackAll", new Vector2(1f, 1f), new Vector2(-15f, -140f), "$inventory_stackall");
+        gui.m_stackAllButton = InvParts.Btn(container.transform, "StackAll", new Vector2(1f, 1f), new Vector2(-15f, -140f), "$inventory_stack_all");
         gui.m_stackAllButton.gameObject.AddComponent<UIGamePad>().m_zinputKey = "JoyLStick";
         container.gameObject.SetActive(false);
 
         GameObject repair = InvParts.Node("RepairSimple", crafting.transform, new Vector2(0f, 1f), new Vector2(0f, 1f),
             new Vector2(60f, 60f), new Vector2(15f, -15f), new Vector2(0f, 1f));
         InvParts.Img(repair, InvParts.Art("repair"));
-        gui.m_craftButton = InvParts.Btn(crafting.transform, "CraftButton", new Vector2(0.5f, 0f), new Vector2(0f, 20f), "$inventory_craftbutton");
+        gui.m_craftButton = InvParts.Btn(crafting.transform, "CraftButton", new Vector2(0.5f, 0f), new Vector2(0f, 20f), "$inventory_craft");
         crafting.m_defaultElement = gui.m_craftButton.gameObject;
+        // The recipe list: a scroll view holding more than it shows.
+        GameObject recipes = InvParts.Node("RecipeList", crafting.transform, new Vector2(0f, 1f), new Vector2(0f, 1f),
+            new Vector2(220f, 480f), new Vector2(15f, -90f), new Vector2(0f, 1f));
+        ScrollRect list = recipes.AddComponent<ScrollRect>();
+        list.viewport = InvParts.Rt(recipes);
+        list.content = InvParts.Rt(InvParts.Node("Content", recipes.transform, new Vector2(0f, 1f), Vector2.one,
+            new Vector2(0f, 960f), Vector2.zero, new Vector2(0.5f, 1f)));
         info.m_defaultElement = InvParts.Btn(info.transform, "Trophies", new Vector2(0.5f, 1f), new Vector2(0f, -20f), "$inventory_trophies").gameObject;
 
         GameObject[] panels = new GameObject[5];
@@ -338,7 +345,8 @@ public static partial class World
         {
             GameObject go = Node(name, parent, anchor, anchor, new Vector2(110f, 40f), pos);
             Img(go, Art("button"));
-            Text(Node("Text", go.transform, Vector2.zero, Vector2.one, Vector2.zero, Vector2.zero), label, 16f).alignment = TextAlignmentOptions.Center;
+            Text(Node("Text", go.transform, Vector2.zero, Vector2.one, Vector2.zero, Vector2.zero), Localization.instance.Localize(label), 16f)
+                .alignment = TextAlignmentOptions.Center;
             return go.AddComponent<Button>();
         }
 

@@ -306,7 +306,7 @@ public static partial class World
 
     static Button MenuButton(Transform parent, string label, int row, UnityEngine.Events.UnityAction onClick)
     {
-        Button b = GuiButton(label, parent, new Vector2(0.5f, 1f), new Vector2(-150f, -40f - row * 80f), new Vector2(300f, 60f), label);
+        Button b = GuiButton(label, parent, new Vector2(0.5f, 1f), new Vector2(0f, -40f - row * 80f), new Vector2(300f, 60f), label);
         b.onClick.AddListener(onClick);
         return b;
     }

@@ -1,6 +1,7 @@
 // Stand-in for the Unity engine: Object.Instantiate. A deep copy of the game object tree and its
 // components: fields are copied (not [NonSerialized] ones), references into the copied tree point
 // to the copies (plain fields, arrays and List<T>), [Serializable] classes are copied too.
+// Delegates and other .NET collections are not copied: the copy keeps its own, as in Unity.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -13,6 +14,7 @@ namespace UnityEngine
     {
         const BindingFlags Inst = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly;
         static readonly Dictionary<Type, List<FieldInfo>> fields = new Dictionary<Type, List<FieldInfo>>();
+        static readonly object Keep = new object();
 
         internal static Object Make(Object original, Transform parent, bool worldStays, (Vector3 pos, Quaternion rot)? at)
         {
@@ -83,7 +85,8 @@ namespace UnityEngine
             foreach (FieldInfo f in Fields(from.GetType()))
             {
                 if (f.DeclaringType == typeof(Component) || f.DeclaringType == typeof(Transform) && f.Name == "m_parent") continue;
-                f.SetValue(to, Value(f.GetValue(from), map));
+                object v = Value(f.GetValue(from), map);
+                if (v != Keep) f.SetValue(to, v);
             }
         }
 
@@ -97,14 +100,14 @@ namespace UnityEngine
             {
                 var c = Array.CreateInstance(t.GetElementType(), a.Length);
                 map[v] = c;
-                for (int i = 0; i < a.Length; i++) c.SetValue(Value(a.GetValue(i), map), i);
+                for (int i = 0; i < a.Length; i++) c.SetValue(Elem(a.GetValue(i), map), i);
                 return c;
             }
             if (t.IsGenericType && t.GetGenericTypeDefinition() == typeof(List<>))
             {
                 var c = (IList)Activator.CreateInstance(t);
                 map[v] = c;
-                foreach (object e in (IList)v) c.Add(Value(e, map));
+                foreach (object e in (IList)v) c.Add(Elem(e, map));
                 return c;
             }
             if (t.IsValueType)
@@ -113,13 +116,20 @@ namespace UnityEngine
                 CopyFields(v, box = RuntimeHelpers.GetUninitializedObject(t), map);
                 return box;
             }
-            if (!t.IsDefined(typeof(SerializableAttribute), false) || typeof(Delegate).IsAssignableFrom(t)) return v;
+            if (typeof(Delegate).IsAssignableFrom(t) || t.Namespace != null && t.Namespace.StartsWith("System")) return Keep;
+            if (!t.IsDefined(typeof(SerializableAttribute), false)) return v;
             object o;
             try { o = Activator.CreateInstance(t, true); }
             catch (MissingMethodException) { o = RuntimeHelpers.GetUninitializedObject(t); }
             map[v] = o;
             CopyFields(v, o, map);
             return o;
+        }
+
+        static object Elem(object v, Dictionary<object, object> map)
+        {
+            object c = Value(v, map);
+            return c == Keep ? v : c;
         }
 
         // Structs with reference fields (rare) are copied field by field; others as they are.

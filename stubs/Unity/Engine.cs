@@ -17,16 +17,17 @@ namespace UnityEngine
         internal static readonly List<(MonoBehaviour b, string name, float at)> invokes = new List<(MonoBehaviour, string, float)>();
         static readonly Dictionary<(Type, string), MethodInfo> methods = new Dictionary<(Type, string), MethodInfo>();
 
-        // Runs one frame of 1/60 s.
-        public static void Step()
+        // Runs one frame of 1/60 s, or as long as asked (a hitch).
+        public static void Step(float seconds = FrameTime)
         {
             Time.frameCount++;
-            Time.unscaledDeltaTime = FrameTime;
-            Time.unscaledTime += FrameTime;
-            Time.realtimeSinceStartup += FrameTime;
-            Time.deltaTime = FrameTime * Time.timeScale;
+            Time.unscaledDeltaTime = seconds;
+            Time.unscaledTime += seconds;
+            Time.realtimeSinceStartup += seconds;
+            Time.deltaTime = seconds * Time.timeScale;
             Time.time += Time.deltaTime;
             behaviours.RemoveAll(b => b.destroyed);
+            if (Time.frameCount % 600 == 0) Object.all.RemoveAll(o => o.destroyed);
             MonoBehaviour[] list = behaviours.ToArray();
             foreach (MonoBehaviour b in list)
                 if (b.on && !b.started && !b.destroyed) { b.started = true; Call(b, "Start"); }
@@ -66,8 +67,11 @@ namespace UnityEngine
             }
             if (m == null) return;
             try { m.Invoke(target, null); }
-            catch (TargetInvocationException e) { Debug.LogException(e.InnerException); }
+            catch (TargetInvocationException e) { Log(e.InnerException); }
         }
+
+        // An exception out of a callback is printed, as the engine logs it, and the frame goes on.
+        internal static void Log(Exception e) => Console.Error.WriteLine("frame " + Time.frameCount + ": " + e);
     }
 
     public static class Time
@@ -75,27 +79,12 @@ namespace UnityEngine
         public static float time, deltaTime, unscaledTime, unscaledDeltaTime, realtimeSinceStartup;
         public static float timeScale = 1, fixedDeltaTime = 0.02f;
         public static int frameCount;
-        public static float fixedTime => time;
-        public static float smoothDeltaTime => deltaTime;
-        public static double timeAsDouble => time;
-        public static double unscaledTimeAsDouble => unscaledTime;
-        public static double realtimeSinceStartupAsDouble => realtimeSinceStartup;
     }
 
     public static class Screen
     {
         public static int width = 1920, height = 1080;
-        public static float dpi = 96;
-        public static bool fullScreen = true;
         internal static Vector2 size => new Vector2(width, height);
-    }
-
-    public static class Debug
-    {
-        public static void Log(object m) => Console.WriteLine(m);
-        public static void LogWarning(object m) => Console.WriteLine("Warning: " + m);
-        public static void LogError(object m) => Console.Error.WriteLine("Error: " + m);
-        public static void LogException(Exception e) => Console.Error.WriteLine(e);
     }
 }
 
@@ -107,8 +96,6 @@ namespace UnityEngine.SceneManagement
         internal static Scene active => new Scene { handle = 1 };
         internal static Scene ddol => new Scene { handle = 2 };
         public string name => handle == 1 ? "main" : handle == 2 ? "DontDestroyOnLoad" : null;
-        public bool isLoaded => handle != 0;
-        public int buildIndex => handle == 1 ? 0 : -1;
         public bool IsValid() => handle != 0;
         public GameObject[] GetRootGameObjects()
         {
@@ -126,6 +113,5 @@ namespace UnityEngine.SceneManagement
     public static class SceneManager
     {
         public static Scene GetActiveScene() => Scene.active;
-        public static int sceneCount => 1;
     }
 }

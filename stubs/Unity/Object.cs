@@ -87,26 +87,6 @@ namespace UnityEngine
             if (go != null) go.transform.root.gameObject.keep = true;
         }
 
-        public static T FindObjectOfType<T>() where T : Object => (T)FindObjectOfType(typeof(T));
-        public static Object FindObjectOfType(Type t)
-        {
-            foreach (Object o in FindObjectsOfType(t)) return o;
-            return null;
-        }
-        public static T[] FindObjectsOfType<T>() where T : Object => Array.ConvertAll(FindObjectsOfType(typeof(T)), o => (T)o);
-        // Live objects in a scene, active components only.
-        public static Object[] FindObjectsOfType(Type t)
-        {
-            var res = new List<Object>();
-            foreach (Object o in Resources.FindObjectsOfTypeAll(t))
-            {
-                GameObject go = o as GameObject ?? (o as Component)?.gameObject;
-                if (go == null || !go.scene.IsValid() || !go.activeInHierarchy) continue;
-                if (o is Behaviour b && !b.enabled) continue;
-                res.Add(o);
-            }
-            return res.ToArray();
-        }
 
         public static Object Instantiate(Object original) => Clone.Make(original, null, false, null);
         public static Object Instantiate(Object original, Transform parent) => Clone.Make(original, parent, false, null);
@@ -156,7 +136,6 @@ namespace UnityEngine
                 return true;
             }
         }
-        public bool isStatic { get; set; }
         public Scene scene
         {
             get
@@ -165,7 +144,6 @@ namespace UnityEngine
                 return r.prefab ? default : r.keep ? Scene.ddol : SceneManager.GetActiveScene();
             }
         }
-        public bool CompareTag(string t) => tag == t;
 
         public void SetActive(bool value)
         {
@@ -205,12 +183,6 @@ namespace UnityEngine
             foreach (Component c in comps) if (t.IsInstanceOfType(c) && !c.destroyed) return c;
             return null;
         }
-        public Component GetComponent(string type)
-        {
-            foreach (Component c in comps) if (c.GetType().Name == type && !c.destroyed) return c;
-            return null;
-        }
-        public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null; }
         public T[] GetComponents<T>() { var l = new List<T>(); GetComponents(l); return l.ToArray(); }
         public void GetComponents<T>(List<T> results)
         {
@@ -278,14 +250,6 @@ namespace UnityEngine
             }
             return null;
         }
-        public T[] GetComponentsInParent<T>(bool includeInactive = false)
-        {
-            var l = new List<T>();
-            for (Transform p = transform; p != null; p = p.m_parent)
-                if (includeInactive || p.go.activeInHierarchy)
-                    foreach (Component c in p.go.comps) if (c is T t && !c.destroyed) l.Add(t);
-            return l.ToArray();
-        }
 
         public static GameObject Find(string name)
         {
@@ -310,13 +274,9 @@ namespace UnityEngine
         internal GameObject go;
         public GameObject gameObject => go;
         public Transform transform => go.transform;
-        public string tag { get => go.tag; set => go.tag = value; }
-        public bool CompareTag(string t) => go.tag == t;
 
         public T GetComponent<T>() => go.GetComponent<T>();
         public Component GetComponent(Type t) => go.GetComponent(t);
-        public Component GetComponent(string t) => go.GetComponent(t);
-        public bool TryGetComponent<T>(out T component) => go.TryGetComponent(out component);
         public T[] GetComponents<T>() => go.GetComponents<T>();
         public void GetComponents<T>(List<T> results) => go.GetComponents(results);
         public Component[] GetComponents(Type t) => go.GetComponents(t);
@@ -331,17 +291,6 @@ namespace UnityEngine
         public T GetComponentInParent<T>() => go.GetComponentInParent<T>();
         public T GetComponentInParent<T>(bool includeInactive) => go.GetComponentInParent<T>(includeInactive);
         public Component GetComponentInParent(Type t, bool includeInactive = false) => go.GetComponentInParent(t, includeInactive);
-        public T[] GetComponentsInParent<T>(bool includeInactive = false) => go.GetComponentsInParent<T>(includeInactive);
-
-        internal override void Kill()
-        {
-            if (destroyed) return;
-            if (this is Transform) { go.Kill(); return; }
-            if (this is Behaviour b) b.Sync(false);
-            Engine.Call(this, "OnDestroy");
-            go.comps.Remove(this);
-            destroyed = true;
-        }
     }
 
     public class Behaviour : Component
@@ -383,8 +332,6 @@ namespace UnityEngine
         public void Invoke(string methodName, float time) => Engine.invokes.Add((this, methodName, Time.time + time));
         public void CancelInvoke() => Engine.invokes.RemoveAll(i => i.b == this);
         public void CancelInvoke(string methodName) => Engine.invokes.RemoveAll(i => i.b == this && i.name == methodName);
-        public bool IsInvoking(string methodName) => Engine.invokes.Exists(i => i.b == this && i.name == methodName);
-        public bool IsInvoking() => Engine.invokes.Exists(i => i.b == this);
     }
 
     public class ScriptableObject : Object

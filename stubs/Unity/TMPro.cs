@@ -27,7 +27,6 @@ namespace TMPro
         SmallCaps = 32, Strikethrough = 64, Superscript = 128, Subscript = 256, Highlight = 512
     }
 
-    public enum TextOverflowModes { Overflow, Ellipsis, Masking, Truncate, ScrollRect, Page, Linked }
 
     public class TMP_Asset : ScriptableObject { }
 
@@ -56,17 +55,13 @@ namespace TMPro
 
     public struct TMP_CharacterInfo
     {
-        public char character;
-        public int index, lineNumber;
         public bool isVisible;
-        public float xAdvance, pointSize;
-        public Vector3 bottomLeft, topLeft, topRight, bottomRight, origin;
+        public Vector3 bottomLeft, topRight;
     }
 
     public class TMP_TextInfo
     {
-        public TMP_Text textComponent;
-        public int characterCount, lineCount;
+        public int characterCount;
         public TMP_CharacterInfo[] characterInfo = new TMP_CharacterInfo[8];
     }
 
@@ -78,22 +73,16 @@ namespace TMPro
         [SerializeField] string m_text = "";
         public TMP_FontAsset font = TMP_Settings.defaultFontAsset;
         public Material fontSharedMaterial = TMP_Settings.defaultFontAsset.material;
-        public float fontSize = 36, fontSizeMin = 18, fontSizeMax = 72;
-        public bool enableAutoSizing, richText = true, enableWordWrapping = true, isRightToLeftText, extraPadding;
+        public float fontSize = 36, characterSpacing;
+        public bool enableWordWrapping = true, enableAutoSizing;
         public FontStyles fontStyle;
         public TextAlignmentOptions alignment = TextAlignmentOptions.TopLeft;
-        public TextOverflowModes overflowMode;
-        public float characterSpacing, wordSpacing, lineSpacing, paragraphSpacing;
         public Vector4 margin;
-        public int maxVisibleCharacters = 99999;
-        public Color32 faceColor = new Color32(255, 255, 255, 255), outlineColor = new Color32(0, 0, 0, 255);
-        public float outlineWidth;
         [NonSerialized] TMP_TextInfo info;
         [NonSerialized] string infoKey;
 
         public virtual string text { get => m_text; set => m_text = value ?? ""; }
         public void SetText(string t) => text = t;
-        public Material fontMaterial { get => fontSharedMaterial; set => fontSharedMaterial = value; }
         public float alpha
         {
             get => color.a;
@@ -102,26 +91,17 @@ namespace TMPro
 
         public Vector2 GetPreferredValues() => Measure(m_text);
         public Vector2 GetPreferredValues(string t) => Measure(t);
-        public Vector2 GetPreferredValues(float width, float height) => Measure(m_text);
-        public Vector2 GetPreferredValues(string t, float width, float height) => Measure(t);
-        public float preferredWidth => Measure(m_text).x;
-        public float preferredHeight => Measure(m_text).y;
-        public Vector2 GetRenderedValues() => textBounds.size;
-        public Vector2 GetRenderedValues(bool onlyVisibleCharacters) => textBounds.size;
-        public float renderedWidth => textBounds.size.x;
-        public float renderedHeight => textBounds.size.y;
-        public bool isTextOverflowing => false;
         public virtual void ForceMeshUpdate(bool ignoreActiveState = false, bool forceTextReparsing = false) => infoKey = null;
 
         // Width of each line's visible characters, in the text's local units.
         List<float> Lines(string t, List<(char ch, float w, bool visible)> chars)
         {
             var lines = new List<float> { 0 };
-            string s = richText ? t ?? "" : (t ?? "").Replace("<", "\u0001");
+            string s = t ?? "";
             int i = 0;
             while (i < s.Length)
             {
-                if (richText && s[i] == '<')
+                if (s[i] == '<')
                 {
                     Match m = Tag.Match(s, i);
                     if (m.Success && m.Index == i)
@@ -131,7 +111,7 @@ namespace TMPro
                         continue;
                     }
                 }
-                char c = s[i++] == '\u0001' ? '<' : s[i - 1];
+                char c = s[i++];
                 if (c == '\n') { chars?.Add((c, 0, false)); lines.Add(0); continue; }
                 Add(chars, lines, c, 0.5f * fontSize + characterSpacing * fontSize / 100f, !char.IsWhiteSpace(c));
             }
@@ -160,7 +140,7 @@ namespace TMPro
                 string key = $"{m_text}|{fontSize}|{characterSpacing}|{alignment}|{r}|{margin}";
                 if (info != null && key == infoKey) return info;
                 infoKey = key;
-                info = info ?? new TMP_TextInfo { textComponent = this };
+                info = info ?? new TMP_TextInfo();
                 var chars = new List<(char ch, float w, bool visible)>();
                 List<float> lines = Lines(m_text, chars);
                 float lh = 1.2f * fontSize;
@@ -177,16 +157,12 @@ namespace TMPro
                     float yTop = top - line * lh, yBottom = yTop - lh;
                     info.characterInfo[i] = new TMP_CharacterInfo
                     {
-                        character = ch, index = i, lineNumber = line, isVisible = visible, pointSize = fontSize,
-                        xAdvance = x + w, origin = new Vector3(x, yBottom + 0.2f * fontSize),
-                        bottomLeft = new Vector3(x, yBottom), topLeft = new Vector3(x, yTop),
-                        topRight = new Vector3(x + w, yTop), bottomRight = new Vector3(x + w, yBottom)
+                        isVisible = visible, bottomLeft = new Vector3(x, yBottom), topRight = new Vector3(x + w, yTop)
                     };
                     x += w;
                     if (ch == '\n') { line++; x = LineStart(r, lines[line], a); }
                 }
                 info.characterCount = chars.Count;
-                info.lineCount = lines.Count;
                 return info;
             }
         }
@@ -223,14 +199,11 @@ namespace TMPro
 
     public class TMP_Dropdown : Selectable
     {
-        public int value;
-        public TMP_Text captionText;
     }
 
     public class TMP_InputField : Selectable
     {
         public string text = "";
-        public TMP_Text textComponent;
         public bool isFocused => false;
     }
 }

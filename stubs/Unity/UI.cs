@@ -7,19 +7,21 @@ using UnityEngine.EventSystems;
 
 namespace UnityEngine
 {
-    public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
-
     [RequireComponent(typeof(RectTransform))]
     public sealed class Canvas : Behaviour
     {
         public delegate void WillRenderCanvases();
         public static event WillRenderCanvases willRenderCanvases;
-        internal static void RaiseWillRender() => willRenderCanvases?.Invoke();
+        internal static void RaiseWillRender()
+        {
+            if (willRenderCanvases == null) return;
+            foreach (WillRenderCanvases h in willRenderCanvases.GetInvocationList())
+            {
+                try { h(); }
+                catch (Exception e) { Engine.Log(e); }
+            }
+        }
 
-        public RenderMode renderMode;
-        public int sortingOrder;
-        public bool overrideSorting, pixelPerfect;
-        public float scaleFactor = 1, referencePixelsPerUnit = 100;
         public bool isRootCanvas
         {
             get
@@ -28,16 +30,6 @@ namespace UnityEngine
                 return true;
             }
         }
-        public Canvas rootCanvas
-        {
-            get
-            {
-                Canvas c = this;
-                for (Transform t = transform.parent; t != null; t = t.parent) c = t.GetComponent<Canvas>() ?? c;
-                return c;
-            }
-        }
-        public static void ForceUpdateCanvases() { }
     }
 
     public sealed class CanvasGroup : Behaviour
@@ -49,10 +41,8 @@ namespace UnityEngine
     public sealed class CanvasRenderer : Component
     {
         float alpha = 1;
-        public bool cull;
         public void SetAlpha(float a) => alpha = a;
         public float GetAlpha() => alpha;
-        public void SetColor(Color c) { }
     }
 
     public class Shader : Object
@@ -63,22 +53,14 @@ namespace UnityEngine
     public class Material : Object
     {
         public Shader shader;
-        public Color color = Color.white;
         readonly Dictionary<string, object> props = new Dictionary<string, object>();
         public Material(Shader shader) { this.shader = shader; m_name = shader?.name ?? ""; }
         public Material(Material source)
         {
-            shader = source.shader; color = source.color; m_name = source.m_name;
+            shader = source.shader; m_name = source.m_name;
             foreach (var kv in source.props) props[kv.Key] = kv.Value;
         }
         internal override Object CloneSelf() => new Material(this);
-        public bool HasProperty(string n) => props.ContainsKey(n);
-        public void SetFloat(string n, float v) => props[n] = v;
-        public float GetFloat(string n) => props.TryGetValue(n, out object v) && v is float f ? f : 0;
-        public void SetColor(string n, Color v) => props[n] = v;
-        public Color GetColor(string n) => props.TryGetValue(n, out object v) && v is Color c ? c : default;
-        public void EnableKeyword(string k) { }
-        public void DisableKeyword(string k) { }
     }
 
     public class Texture : Object
@@ -98,11 +80,9 @@ namespace UnityEngine
     {
         internal Color32[] pixels;
         int w, h;
-        public TextureFormat format;
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
         {
-            format = textureFormat;
             Reinitialize(width, height);
         }
         public override int width { get => w; set { } }
@@ -114,11 +94,7 @@ namespace UnityEngine
             return true;
         }
         public void SetPixel(int x, int y, Color c) { if (x >= 0 && y >= 0 && x < w && y < h) pixels[y * w + x] = c; }
-        public Color GetPixel(int x, int y) => pixels[Math.Clamp(y, 0, h - 1) * w + Math.Clamp(x, 0, w - 1)];
         public void SetPixels32(Color32[] colors) => Array.Copy(colors, pixels, Math.Min(colors.Length, pixels.Length));
-        public void SetPixels(Color[] colors) { for (int i = 0; i < Math.Min(colors.Length, pixels.Length); i++) pixels[i] = colors[i]; }
-        public Color32[] GetPixels32() => (Color32[])pixels.Clone();
-        public Color[] GetPixels() => Array.ConvertAll(pixels, p => (Color)p);
         public void Apply() { }
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable = false) { }
     }
@@ -143,8 +119,6 @@ namespace UnityEngine
         public Vector2 pivot { get; private set; }
         public Vector4 border { get; private set; }
         public float pixelsPerUnit { get; private set; }
-        public Rect textureRect => rect;
-        public Vector2 bounds => rect.size / pixelsPerUnit;
 
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => Create(texture, rect, pivot, 100f);
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit,
@@ -158,19 +132,8 @@ namespace UnityEngine
         }
     }
 
-    public class Renderer : Component
-    {
-        public bool enabled = true;
-        public Material material, sharedMaterial;
-    }
-
     public class Animator : Behaviour
     {
-        public float speed = 1;
-        public void SetTrigger(string name) { }
-        public void SetBool(string name, bool value) { }
-        public void SetFloat(string name, float value) { }
-        public void Play(string name) { }
         public void Rebind() { }
         public void Update(float deltaTime) { }
     }
@@ -189,43 +152,22 @@ namespace UnityEngine
             localPoint = rect.InverseTransformPoint(screenPoint);
             return true;
         }
-        public static bool ScreenPointToWorldPointInRectangle(RectTransform rect, Vector2 screenPoint, Camera cam, out Vector3 worldPoint)
-        {
-            worldPoint = screenPoint;
-            return true;
-        }
-        public static Vector2 WorldToScreenPoint(Camera cam, Vector3 worldPoint) => worldPoint;
     }
 
-    public class Camera : Behaviour
-    {
-        public static Camera main => null;
-    }
+    public class Camera : Behaviour { }
 }
 
 namespace UnityEngine.Events
 {
     public delegate void UnityAction();
-    public delegate void UnityAction<T0>(T0 arg0);
 
     [Serializable]
     public class UnityEvent
     {
         [NonSerialized] List<UnityAction> calls = new List<UnityAction>();
         public void AddListener(UnityAction call) => calls.Add(call);
-        public void RemoveListener(UnityAction call) => calls.Remove(call);
         public void RemoveAllListeners() => calls.Clear();
         public void Invoke() { foreach (UnityAction a in calls.ToArray()) a(); }
-    }
-
-    [Serializable]
-    public class UnityEvent<T0>
-    {
-        [NonSerialized] List<UnityAction<T0>> calls = new List<UnityAction<T0>>();
-        public void AddListener(UnityAction<T0> call) => calls.Add(call);
-        public void RemoveListener(UnityAction<T0> call) => calls.Remove(call);
-        public void RemoveAllListeners() => calls.Clear();
-        public void Invoke(T0 arg) { foreach (UnityAction<T0> a in calls.ToArray()) a(arg); }
     }
 }
 
@@ -241,8 +183,6 @@ namespace UnityEngine.EventSystems
         public static EventSystem current { get; set; }
         public bool sendNavigationEvents = true;
         public GameObject currentSelectedGameObject { get; private set; }
-        public GameObject firstSelectedGameObject;
-        public bool alreadySelecting => false;
         public void SetSelectedGameObject(GameObject selected) => currentSelectedGameObject = selected;
         void OnEnable() => current = this;
         void OnDisable() { if (current == this) current = null; }
@@ -253,21 +193,13 @@ namespace UnityEngine.EventSystems
         public BaseEventData(EventSystem eventSystem) { }
     }
 
-    public class PointerEventData : BaseEventData
-    {
-        public PointerEventData(EventSystem eventSystem) : base(eventSystem) { }
-        public Vector2 position;
-    }
-
     public interface IEventSystemHandler { }
     public interface ISubmitHandler : IEventSystemHandler { void OnSubmit(BaseEventData eventData); }
-    public interface IPointerClickHandler : IEventSystemHandler { void OnPointerClick(PointerEventData eventData); }
 
     public static class ExecuteEvents
     {
         public delegate void EventFunction<T1>(T1 handler, BaseEventData eventData);
         public static EventFunction<ISubmitHandler> submitHandler { get; } = (h, d) => h.OnSubmit(d);
-        public static EventFunction<IPointerClickHandler> pointerClickHandler { get; } = (h, d) => h.OnPointerClick((PointerEventData)d);
 
         // Calls the handler on each active and enabled component of the target that takes it.
         public static bool Execute<T>(GameObject target, BaseEventData eventData, EventFunction<T> functor) where T : IEventSystemHandler
@@ -293,69 +225,30 @@ namespace UnityEngine.UI
         public virtual Color color { get => m_Color; set => m_Color = value; }
         public bool raycastTarget = true;
         public virtual Material material { get; set; }
-        public Material materialForRendering => material;
         public RectTransform rectTransform => (RectTransform)transform;
-        public Canvas canvas => GetComponentInParent<Canvas>();
         public CanvasRenderer canvasRenderer => GetComponent<CanvasRenderer>();
-        public static Material defaultGraphicMaterial { get; } = new Material((Shader)null) { m_name = "Default UI Material" };
-        public virtual void SetAllDirty() { }
-        public virtual void SetVerticesDirty() { }
-        public virtual void SetMaterialDirty() { }
-        public virtual void SetLayoutDirty() { }
-        public void CrossFadeAlpha(float alpha, float duration, bool ignoreTimeScale) => canvasRenderer.SetAlpha(alpha);
-        public void CrossFadeColor(Color c, float duration, bool ignoreTimeScale, bool useAlpha) { }
-        public virtual void SetNativeSize() { }
     }
 
-    public class MaskableGraphic : Graphic
-    {
-        public bool maskable = true;
-    }
+    public class MaskableGraphic : Graphic { }
 
     public class Image : MaskableGraphic
     {
         public enum Type { Simple, Sliced, Tiled, Filled }
         public enum FillMethod { Horizontal, Vertical, Radial90, Radial180, Radial360 }
-        public enum OriginHorizontal { Left, Right }
-        public enum OriginVertical { Bottom, Top }
-        public enum Origin90 { BottomLeft, TopLeft, TopRight, BottomRight }
-        public enum Origin180 { Bottom, Left, Top, Right }
         public enum Origin360 { Bottom, Right, Top, Left }
 
-        public Sprite sprite, overrideSprite;
+        public Sprite sprite;
         public Type type;
         public FillMethod fillMethod = FillMethod.Radial360;
         public float fillAmount = 1;
         public int fillOrigin;
-        public bool fillClockwise = true, fillCenter = true, preserveAspect, useSpriteMesh;
-        public float pixelsPerUnitMultiplier = 1, alphaHitTestMinimumThreshold;
-        public bool hasBorder => sprite != null && sprite.border.sqrMagnitude > 0;
-        public override void SetNativeSize()
-        {
-            if (sprite != null) rectTransform.sizeDelta = sprite.rect.size;
-        }
+        public bool fillClockwise = true, fillCenter = true, preserveAspect;
+        public float pixelsPerUnitMultiplier = 1;
     }
 
     public class RawImage : MaskableGraphic
     {
         public Texture texture;
-        public Rect uvRect = new Rect(0, 0, 1, 1);
-        public override void SetNativeSize()
-        {
-            if (texture != null) rectTransform.sizeDelta = new Vector2(texture.width, texture.height);
-        }
-    }
-
-    public class Text : MaskableGraphic
-    {
-        public string text = "";
-        public int fontSize = 14;
-    }
-
-    [RequireComponent(typeof(RectTransform))]
-    public class Mask : UIBehaviour
-    {
-        public bool showMaskGraphic = true;
     }
 
     [RequireComponent(typeof(RectTransform))]
@@ -365,31 +258,13 @@ namespace UnityEngine.UI
     {
         public Color effectColor = new Color(0, 0, 0, 0.5f);
         public Vector2 effectDistance = new Vector2(1, -1);
-        public bool useGraphicAlpha = true;
     }
-
-    public class Outline : Shadow { }
 
     public struct Navigation
     {
         [Flags]
         public enum Mode { None = 0, Horizontal = 1, Vertical = 2, Automatic = 3, Explicit = 4 }
         public Mode mode;
-        public bool wrapAround;
-        public Selectable selectOnUp, selectOnDown, selectOnLeft, selectOnRight;
-        public static Navigation defaultNavigation => new Navigation { mode = Mode.Automatic };
-    }
-
-    public struct ColorBlock
-    {
-        public Color normalColor, highlightedColor, pressedColor, selectedColor, disabledColor;
-        public float colorMultiplier, fadeDuration;
-        public static ColorBlock defaultColorBlock => new ColorBlock
-        {
-            normalColor = Color.white, highlightedColor = new Color(0.96f, 0.96f, 0.96f), pressedColor = new Color(0.78f, 0.78f, 0.78f),
-            selectedColor = new Color(0.96f, 0.96f, 0.96f), disabledColor = new Color(0.78f, 0.78f, 0.78f, 0.5f),
-            colorMultiplier = 1, fadeDuration = 0.1f
-        };
     }
 
     [RequireComponent(typeof(RectTransform))]
@@ -397,11 +272,9 @@ namespace UnityEngine.UI
     {
         public enum Transition { None, ColorTint, SpriteSwap, Animation }
         [SerializeField] bool m_Interactable = true;
-        public Navigation navigation = Navigation.defaultNavigation;
+        public Navigation navigation = new Navigation { mode = Navigation.Mode.Automatic };
         public Transition transition = Transition.ColorTint;
-        public ColorBlock colors = ColorBlock.defaultColorBlock;
         public Graphic targetGraphic;
-        public Image image { get => targetGraphic as Image; set => targetGraphic = value; }
         public bool interactable { get => m_Interactable; set => m_Interactable = value; }
         public bool IsInteractable()
         {
@@ -415,173 +288,91 @@ namespace UnityEngine.UI
             return true;
         }
         public virtual void Select() { if (EventSystem.current != null) EventSystem.current.SetSelectedGameObject(gameObject); }
-        public Selectable FindSelectableOnUp() => navigation.selectOnUp;
-        public Selectable FindSelectableOnDown() => navigation.selectOnDown;
-        public Selectable FindSelectableOnLeft() => navigation.selectOnLeft;
-        public Selectable FindSelectableOnRight() => navigation.selectOnRight;
-        public static Selectable[] allSelectablesArray => FindObjectsOfType<Selectable>();
     }
 
-    public class Button : Selectable, ISubmitHandler, IPointerClickHandler
+    public class Button : Selectable, ISubmitHandler
     {
         [Serializable] public class ButtonClickedEvent : UnityEvent { }
         public ButtonClickedEvent onClick = new ButtonClickedEvent();
-        void Press() { if (IsActive() && IsInteractable()) onClick.Invoke(); }
-        public virtual void OnSubmit(BaseEventData eventData) => Press();
-        public virtual void OnPointerClick(PointerEventData eventData) => Press();
+        public virtual void OnSubmit(BaseEventData eventData) { if (IsActive() && IsInteractable()) onClick.Invoke(); }
     }
 
-    public class Toggle : Selectable, ISubmitHandler, IPointerClickHandler
+    public class Toggle : Selectable, ISubmitHandler
     {
+        public bool isOn;
         public virtual void OnSubmit(BaseEventData eventData) { if (IsActive() && IsInteractable()) isOn = !isOn; }
-        public virtual void OnPointerClick(PointerEventData eventData) => OnSubmit(eventData);
-        [Serializable] public class ToggleEvent : UnityEvent<bool> { }
-        [SerializeField] bool m_IsOn;
-        public ToggleEvent onValueChanged = new ToggleEvent();
-        public Graphic graphic;
-        public bool isOn
-        {
-            get => m_IsOn;
-            set { if (m_IsOn == value) return; m_IsOn = value; onValueChanged.Invoke(value); }
-        }
-        public void SetIsOnWithoutNotify(bool value) => m_IsOn = value;
     }
 
     public class Slider : Selectable
     {
-        [Serializable] public class SliderEvent : UnityEvent<float> { }
         [SerializeField] float m_Value;
         public float minValue, maxValue = 1;
         public bool wholeNumbers;
-        public SliderEvent onValueChanged = new SliderEvent();
         public float value
         {
             get => m_Value;
             set
             {
                 float v = Mathf.Clamp(value, minValue, maxValue);
-                if (wholeNumbers) v = Mathf.Round(v);
-                if (v == m_Value) return;
-                m_Value = v;
-                onValueChanged.Invoke(v);
+                m_Value = wholeNumbers ? Mathf.Round(v) : v;
             }
         }
-        public float normalizedValue
-        {
-            get => Mathf.Approximately(minValue, maxValue) ? 0 : Mathf.InverseLerp(minValue, maxValue, value);
-            set => this.value = Mathf.Lerp(minValue, maxValue, value);
-        }
-        public void SetValueWithoutNotify(float v) => m_Value = Mathf.Clamp(v, minValue, maxValue);
     }
 
-    public class Scrollbar : Selectable
-    {
-        [Serializable] public class ScrollEvent : UnityEvent<float> { }
-        public float value, size = 0.2f;
-        public ScrollEvent onValueChanged = new ScrollEvent();
-    }
+    public class Scrollbar : Selectable { }
 
     public class InputField : Selectable
     {
-        public string text = "";
         public bool isFocused => false;
     }
 
     [RequireComponent(typeof(RectTransform))]
     public class ScrollRect : UIBehaviour
     {
-        public enum MovementType { Unrestricted, Elastic, Clamped }
         public RectTransform content, viewport;
-        public bool horizontal = true, vertical = true, inertia = true;
-        public MovementType movementType = MovementType.Elastic;
-        public float scrollSensitivity = 1, decelerationRate = 0.135f, elasticity = 0.1f;
-        public Scrollbar horizontalScrollbar, verticalScrollbar;
+        public bool vertical = true;
         public Vector2 velocity;
-        public RectTransform viewRect => viewport != null ? viewport : (RectTransform)transform;
+        RectTransform ViewRect => viewport != null ? viewport : (RectTransform)transform;
 
-        // 0 is the bottom of the content, 1 the top; moves content.anchoredPosition.
+        // 0 shows the bottom of the content, 1 its top; set, it moves content.anchoredPosition.
         public float verticalNormalizedPosition
         {
             get
             {
-                float hidden = content != null ? content.rect.height - viewRect.rect.height : 0;
-                if (hidden <= 0) return 0;
-                return 1 - content.anchoredPosition.y / hidden;
+                if (content == null) return 0;
+                (float view, float min, float hidden) = Span();
+                return hidden <= 0 ? (view > min ? 1 : 0) : (view - min) / hidden;
             }
             set
             {
                 if (content == null) return;
-                float hidden = Mathf.Max(0, content.rect.height - viewRect.rect.height);
-                Vector2 p = content.anchoredPosition;
-                p.y = (1 - Mathf.Clamp01(value)) * hidden;
-                content.anchoredPosition = p;
+                (float view, float min, float hidden) = Span();
+                float move = view - Mathf.Clamp01(value) * Mathf.Max(hidden, 0) - min;
+                float scale = content.parent != null ? content.parent.lossyScale.y : 1;
+                content.anchoredPosition += new Vector2(0, move / (scale == 0 ? 1 : scale));
             }
         }
-        public float horizontalNormalizedPosition
-        {
-            get
-            {
-                float hidden = content != null ? content.rect.width - viewRect.rect.width : 0;
-                return hidden <= 0 ? 0 : -content.anchoredPosition.x / hidden;
-            }
-            set
-            {
-                if (content == null) return;
-                float hidden = Mathf.Max(0, content.rect.width - viewRect.rect.width);
-                Vector2 p = content.anchoredPosition;
-                p.x = -Mathf.Clamp01(value) * hidden;
-                content.anchoredPosition = p;
-            }
-        }
-        public Vector2 normalizedPosition
-        {
-            get => new Vector2(horizontalNormalizedPosition, verticalNormalizedPosition);
-            set { horizontalNormalizedPosition = value.x; verticalNormalizedPosition = value.y; }
-        }
-        public void StopMovement() => velocity = Vector2.zero;
-    }
 
-    public class RectOffset
-    {
-        public int left, right, top, bottom;
-        public RectOffset() { }
-        public RectOffset(int left, int right, int top, int bottom) { this.left = left; this.right = right; this.top = top; this.bottom = bottom; }
-        public int horizontal => left + right;
-        public int vertical => top + bottom;
+        // The bottom of the view and of the content, and how much of the content's height is hidden (world units).
+        (float, float, float) Span()
+        {
+            var c = new Vector3[4];
+            ViewRect.GetWorldCorners(c);
+            float viewMin = c[0].y, viewH = c[1].y - c[0].y;
+            content.GetWorldCorners(c);
+            return (viewMin, c[0].y, c[1].y - c[0].y - viewH);
+        }
     }
 
     [RequireComponent(typeof(RectTransform))]
-    public abstract class LayoutGroup : UIBehaviour
-    {
-        public RectOffset padding = new RectOffset();
-        public TextAnchor childAlignment;
-    }
+    public abstract class LayoutGroup : UIBehaviour { }
 
     public abstract class HorizontalOrVerticalLayoutGroup : LayoutGroup
     {
         public float spacing;
-        public bool childForceExpandWidth = true, childForceExpandHeight = true;
-        public bool childControlWidth = true, childControlHeight = true;
-        public bool childScaleWidth, childScaleHeight, reverseArrangement;
     }
 
     public class HorizontalLayoutGroup : HorizontalOrVerticalLayoutGroup { }
-    public class VerticalLayoutGroup : HorizontalOrVerticalLayoutGroup { }
-
-    public class GridLayoutGroup : LayoutGroup
-    {
-        public enum Constraint { Flexible, FixedColumnCount, FixedRowCount }
-        public Vector2 cellSize = new Vector2(100, 100), spacing;
-        public Constraint constraint;
-        public int constraintCount = 2;
-    }
-
-    [RequireComponent(typeof(RectTransform))]
-    public class LayoutElement : UIBehaviour
-    {
-        public bool ignoreLayout;
-        public float minWidth = -1, minHeight = -1, preferredWidth = -1, preferredHeight = -1, flexibleWidth = -1, flexibleHeight = -1;
-    }
 
     [RequireComponent(typeof(RectTransform))]
     public class ContentSizeFitter : UIBehaviour
@@ -593,11 +384,5 @@ namespace UnityEngine.UI
     public static class LayoutRebuilder
     {
         public static void MarkLayoutForRebuild(RectTransform rect) { }
-        public static void ForceRebuildLayoutImmediate(RectTransform layoutRoot) { }
     }
-}
-
-namespace UnityEngine
-{
-    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
 }
