@@ -325,6 +325,7 @@ internal static class Patch_Crosshair
     private static Sprite cross;
     private static Vector2 crossSize;
     private static bool saved, dotted;
+    private static Image owner;
     private static GameObject ring;
     private static Image ringTrack, ringFill;
     private static float lastProgress, fullUntil = -1f;
@@ -340,6 +341,8 @@ internal static class Patch_Crosshair
             Image img = __instance.m_crosshair;
             if (img == null) return;
             RectTransform r = img.rectTransform;
+            // A new world's HUD brings its own crosshair, kept and swapped afresh.
+            if (img != owner) { owner = img; saved = false; dotted = false; }
             // The game's own sprite and size are kept once, so switching back restores them.
             if (!saved) { cross = img.sprite; crossSize = r.sizeDelta; saved = true; }
 
