@@ -11,7 +11,7 @@ namespace ControllerPro.Tests
     /// <summary>Starts the plug-in as the example does and plays script lines against it.</summary>
     public static class Play
     {
-        /// <summary>Everything the plug-in logged since the last start.</summary>
+        /// <summary>Everything the plug-in and the engine logged since the last start.</summary>
         public static StringWriter Log = new StringWriter();
 
         /// <summary>A fresh folder, the plug-in through the loader, a new world, then the lines.</summary>
@@ -21,6 +21,7 @@ namespace ControllerPro.Tests
         {
             Log = new StringWriter();
             Console.SetOut(Log);
+            Console.SetError(Log);   // the engine writes a frame's exception there
             Script s = Script.Start(dir);
             s.Out = Log;
             foreach (string l in lines) s.Run(l);
