@@ -85,10 +85,9 @@ public class Inventory
         return room >= stack;
     }
 
-    // Tops up matching stacks first, then takes free cells. False when it does not all fit.
-    public bool AddItem(ItemDrop.ItemData item)
+    // Moves as much of the item as fits onto matching stacks here; gives the stack size.
+    private int TopUp(ItemDrop.ItemData item)
     {
-        if (!CanAddItem(item)) return false;
         int max = Mathf.Max(1, item.m_shared.m_maxStackSize);
         foreach (ItemDrop.ItemData it in m_inventory)
         {
@@ -97,6 +96,14 @@ public class Inventory
             it.m_stack += n;
             item.m_stack -= n;
         }
+        return max;
+    }
+
+    // Tops up matching stacks first, then takes free cells. False when it does not all fit.
+    public bool AddItem(ItemDrop.ItemData item)
+    {
+        if (!CanAddItem(item)) return false;
+        int max = TopUp(item);
         while (item.m_stack > max)
         {
             ItemDrop.ItemData part = item.Clone();
@@ -166,14 +173,7 @@ public class Inventory
     public bool MoveItemToThis(Inventory fromInventory, ItemDrop.ItemData item)
     {
         if (fromInventory == this || !fromInventory.ContainsItem(item)) return false;
-        int max = Mathf.Max(1, item.m_shared.m_maxStackSize);
-        foreach (ItemDrop.ItemData it in m_inventory)
-        {
-            if (item.m_stack <= 0 || !Stacks(it, item) || it.m_stack >= max) continue;
-            int n = Mathf.Min(item.m_stack, max - it.m_stack);
-            it.m_stack += n;
-            item.m_stack -= n;
-        }
+        TopUp(item);
         Vector2i pos = FindEmptySlot(TopFirst(item));
         if (item.m_stack <= 0 || pos.x >= 0) fromInventory.m_inventory.Remove(item);
         if (item.m_stack > 0 && pos.x >= 0)

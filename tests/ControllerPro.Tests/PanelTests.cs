@@ -67,7 +67,8 @@ namespace ControllerPro.Tests
         [Fact]
         public void J33_RightStickScrollsTheCraftingList()
         {
-            Play.Start("pad", "inventory", "press JoyRBumper", "stick right 0 -1", "wait 0.2", "stick right 0 0");
+            // The lists are looked up again every half second; the wait lets the new world's be found.
+            Play.Start("pad", "inventory", "press JoyRBumper", "wait 0.6", "stick right 0 -1", "wait 0.2", "stick right 0 0");
             Assert.InRange(Gui.m_crafting.GetComponentInChildren<ScrollRect>().verticalNormalizedPosition, 0.1f, 0.9f);
         }
 

@@ -115,6 +115,7 @@ namespace ControllerPro.Tests
             Assert.Contains("BodySize = 18", InnerCfg(s));
             Assert.Equal(18f, Text("ControllerPro_Settings", "title").fontSize, 2);
             Assert.Equal(18f * 0.8f, Text("ControllerPro_Settings", "group").fontSize, 2);
+            s.Run("press JoyButtonB");   // closed, so the next test's first frames are not blocked
         }
 
         static void Slow() => Thread.Sleep(20);
