@@ -100,7 +100,7 @@ namespace ControllerPro
             inPlay = pad && p != null && !p.IsDead() && !p.InIntro()
                 && !InventoryGui.IsVisible() && !Menu.IsVisible() && !Minimap.IsOpen()
                 && !TextInput.IsVisible() && !StoreGui.IsVisible() && !(Chat.instance != null && Chat.instance.HasFocus())
-                && !Hud.InRadial() && !Hud.IsPieceSelectionVisible() && !ModSettings.Blocking && !HudPick.Blocking;
+                && !Hud.InRadial() && !Hud.IsPieceSelectionVisible() && !ModSettings.Blocking;
             bool lt = inPlay && Core.RawHeld("JoyLTrigger");
             bool face = SecondaryAvailable();
             Core.FavWorld = inPlay;
@@ -174,7 +174,7 @@ namespace ControllerPro
         private static void Press(Player p, Inventory inv, int i, bool sprint)
         {
             ItemDrop.ItemData it = inv != null ? inv.GetItemAt(i, 0) : null;
-            Slot s = hud != null && i < 8 ? hud.slots[i] : null;
+            Slot s = hud != null ? hud.slots[i] : null;
             if (sprint)
             {
                 if (s != null) { s.flashAt = Time.unscaledTime; s.red = true; }
@@ -308,13 +308,12 @@ namespace ControllerPro
             {
                 Vector2 at = SlotAt(key, i);
                 c.slots[i] = MakeSlot(content.transform, "slot" + i, at, like);
-                string button = i < 4 ? PadButtons[i] : FaceButtons[i - 4];
                 // The row puts a glyph under each slot, the compact cross at each slot's upper
                 // right, the cross only the face glyphs, between the right cross's arms.
                 if (row) c.glyphs[i] = GlyphAt(content.transform, like, at + new Vector2(0f, -46f), 15f);
                 else if (compact) c.glyphs[i] = GlyphAt(content.transform, like, at + new Vector2(21f, 21f), 15f);
                 else if (i >= 4) c.glyphs[i] = GlyphAt(content.transform, like, new Vector2(half, 0f) + FaceAt[i - 4], 14f);
-                if (c.glyphs[i] != null) c.glyphs[i].name = button;
+                if (c.glyphs[i] != null) c.glyphs[i].name = Button(i);
             }
             if (!row && !compact) c.dpad = GlyphAt(content.transform, like, new Vector2(-half, 0f), 24f);
             // LT sits between the two sets, level with the lower arm in the cross styles, or in
@@ -356,7 +355,6 @@ namespace ControllerPro
             s.border.type = Image.Type.Sliced;
             Hints.Place(s.border.gameObject, Vector2.zero, Vector2.one, mid, Vector2.zero, Vector2.zero);
             s.count = Hints.Text(Hints.New("count", go.transform), like, TextStyle.HudNumberSize, Color.white, TextAlignmentOptions.Right);
-            s.count.raycastTarget = false;
             Hints.Place(s.count.gameObject, Vector2.zero, new Vector2(1f, 0f), new Vector2(1f, 0f), new Vector2(-4f, 2f), new Vector2(0f, 16f));
             return s;
         }
@@ -365,16 +363,17 @@ namespace ControllerPro
         {
             Vector2 mid = new Vector2(0.5f, 0.5f);
             TMP_Text t = Hints.Text(Hints.New("glyph", parent), like, size, Color.white, TextAlignmentOptions.Center);
-            t.raycastTarget = false;
             Hints.Place(t.gameObject, mid, mid, mid, at, new Vector2(40f, 40f));
             return t;
         }
+
+        private static string Button(int i) => i < 4 ? PadButtons[i] : FaceButtons[i - 4];
 
         // The glyphs follow the layout's bindings; written only on a change.
         private static void Glyphs(Cluster c)
         {
             for (int i = 0; i < 8; i++)
-                if (c.glyphs[i] != null) SetText(c.glyphs[i], Hints.Glyph(c.glyphs[i].name));
+                if (c.glyphs[i] != null) SetText(c.glyphs[i], Hints.Glyph(Button(i)));
             if (c.dpad != null) SetText(c.dpad, Hints.DpadGlyph());
             if (c.lt != null) SetText(c.lt, Hints.Glyph("JoyLTrigger"));
         }
@@ -520,13 +519,13 @@ namespace ControllerPro
         public static void ShowPicker(InventoryGui gui, ItemDrop.ItemData item)
         {
             string key = Key();
+            Vector2 mid = new Vector2(0.5f, 0.5f);
             if (picker == null || pick == null || pick.key != key)
             {
                 if (picker != null) Object.Destroy(picker);
                 TMP_Text title;
                 picker = Shell(gui, "ControllerPro_FavPicker", Vector2.zero, "Controller Hotbar", out pickPanel, out title);
                 pick = Build(pickPanel, "cluster", key);
-                Vector2 mid = new Vector2(0.5f, 0.5f);
                 // Room for the title above the cluster and a margin around it.
                 Hints.Place(pick.root, mid, mid, mid, new Vector2(0f, -22f), pick.bounds.size);
                 pickPanel.sizeDelta = pick.bounds.size + new Vector2(80f, 110f);
@@ -543,13 +542,12 @@ namespace ControllerPro
             Glyphs(pick);
             // The focus frame sits on the focused slot; a carried item hovers over its corner and
             // its own slot shows it faded.
-            Vector2 mid2 = new Vector2(0.5f, 0.5f);
             Vector2 at = SlotAt(key, focus) - pick.bounds.center;
-            Hints.Place(focusFrame.gameObject, mid2, mid2, mid2, at, new Vector2(SlotSize + 8f, SlotSize + 8f));
+            Hints.Place(focusFrame.gameObject, mid, mid, mid, at, new Vector2(SlotSize + 8f, SlotSize + 8f));
             Sprite icon = carried != null ? carried.GetIcon() : null;
             if (carriedIcon.sprite != icon) carriedIcon.sprite = icon;
             carriedIcon.enabled = icon != null;
-            Hints.Place(carriedIcon.gameObject, mid2, mid2, mid2, at + new Vector2(14f, 14f), new Vector2(IconSize, IconSize));
+            Hints.Place(carriedIcon.gameObject, mid, mid, mid, at + new Vector2(14f, 14f), new Vector2(IconSize, IconSize));
             foreach (Slot s in pick.slots)
                 if (s != null) SetColor(s.icon, new Color(1f, 1f, 1f, carried != null && s.item == carried ? 0.35f : 1f));
         }
@@ -647,7 +645,6 @@ namespace ControllerPro
             Hints.Place(bkg.gameObject, Vector2.zero, Vector2.one, mid, Vector2.zero, Vector2.zero);
             TMP_Text like = gui.m_weight != null ? gui.m_weight : gui.m_containerName;
             titleText = Hints.Text(Hints.New("title", p.transform), like, TextStyle.HeaderSize, Color.white, TextAlignmentOptions.Center);
-            titleText.raycastTarget = false;
             Hints.Place(titleText.gameObject, new Vector2(0f, 1f), Vector2.one, top, new Vector2(0f, -16f), new Vector2(-40f, 30f));
             TextStyle.Apply(titleText, TextStyle.Kind.Header);
             titleText.text = title;

@@ -63,7 +63,7 @@ namespace ControllerPro
             return t;
         }
 
-        private static Sprite ring, disc, plate, solid, box;
+        private static Sprite ring, disc, plate, solid;
 
         // White, so Image.color tints them. Ring and Disc are anti-aliased on a 64 px square.
         public static Sprite Ring()
@@ -96,12 +96,8 @@ namespace ControllerPro
             return solid;
         }
 
-        // A 16 px outline two pixels wide, for sliced drawing.
-        public static Sprite Box()
-        {
-            if (box == null) box = Make(16, 3f, (x, y) => x < 2f || y < 2f || x > 14f || y > 14f ? 1f : 0f);
-            return box;
-        }
+        // The buffs' frame: a 16 px outline two pixels wide, for sliced drawing.
+        public static Sprite Box() => Buffs.DemoFrame();
 
         private static float Dist(float x, float y, float c)
         {
@@ -185,7 +181,7 @@ namespace ControllerPro
         private static int yFrame = -1;
 
         private static GameObject root;
-        private static RectTransform back;
+        private static RectTransform back, art;
         private static readonly Vector3[] corners = new Vector3[4];
 
         // Wanted this frame: a fresh set of cells follows.
@@ -265,10 +261,7 @@ namespace ControllerPro
 
             // Pinned under the panel's art by the gap, at least as wide as the panel and at most
             // ExtraWidth wider, in the strip's own units.
-            Transform art = gui.m_player.Find("Bkg");
-            if (art == null) art = gui.m_player.Find("bkg");
-            RectTransform artRt = art as RectTransform ?? gui.m_player;
-            artRt.GetWorldCorners(corners);
+            art.GetWorldCorners(corners);
             float unit = Mathf.Max(0.0001f, Mathf.Abs(gui.m_player.lossyScale.y));
             float panelW = (corners[3].x - corners[0].x) / unit;
             float most = (panelW + Plugin.StripExtraWidth.Value) / scale;
@@ -354,19 +347,21 @@ namespace ControllerPro
             if (Mathf.Abs(t.alpha - a) > 0.002f) t.alpha = a;
         }
 
-        // Built once under the player's panel; the background settings are read only here.
+        // Built once under the player's panel, whose art (or else the panel) it is pinned under;
+        // the background settings are read only here.
         private static void Build(InventoryGui gui)
         {
             if (root != null) UnityEngine.Object.Destroy(root);
+            Transform bkg = gui.m_player.Find("Bkg");
+            if (bkg == null) bkg = gui.m_player.Find("bkg");
+            art = bkg as RectTransform ?? gui.m_player;
             Vector2 mid = new Vector2(0.5f, 0.5f), left = new Vector2(0f, 0.5f), topLeft = new Vector2(0f, 1f);
             root = New("ControllerPro_ButtonGuide", gui.m_player);
             Place(root, mid, mid, topLeft, Vector2.zero, new Vector2(100f, 30f));
             back = null;
             if (Plugin.StripBackground.Value)
             {
-                Transform art = gui.m_player.Find("Bkg");
-                if (art == null) art = gui.m_player.Find("bkg");
-                Image src = art != null ? art.GetComponent<Image>() : null;
+                Image src = bkg != null ? bkg.GetComponent<Image>() : null;
                 Image bg;
                 if (Plugin.GamePanelStyle.Value && src != null && src.sprite != null)
                 {

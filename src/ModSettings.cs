@@ -55,7 +55,7 @@ namespace ControllerPro
         public static bool Blocking => Open || Time.frameCount == closedFrame || releaseWait || HudPick.Blocking;
 
         // LT held and Select pressed in play, with the setting on: the chord, not the chat or the map.
-        public static bool LtSelectChord => Plugin.LtSelectSettings != null && Plugin.LtSelectSettings.Value && !Open
+        public static bool LtSelectChord => Plugin.LtSelectSettings.Value && !Open
             && InPlay() && Core.RawHeld("JoyLTrigger") && Core.RawHeld("JoyBack");
 
         // The Settings button is up in the pause menu. Select is its shortcut, so the map stays shut.
@@ -220,11 +220,8 @@ namespace ControllerPro
             if (gui == null || hud == null || hud.m_rootObject == null) return;
             TMP_Text title;
             root = Favorites.Shell(gui, "ControllerPro_Settings", new Vector2(Width, 600f), Name() + " Settings", out panel, out title);
-            // Only the window itself: the shell's dim and its root image stay off, so the HUD shows.
-            foreach (Transform child in root.transform)
-                if (child != panel) child.gameObject.SetActive(false);
-            Image back = root.GetComponent<Image>();
-            if (back != null) back.enabled = false;
+            // Only the window itself: the shell's dim, its root image, stays off, so the HUD shows.
+            root.GetComponent<Image>().enabled = false;
             // Beside the HUD root, stretched over its parent, as the HUD pick is.
             root.transform.SetParent(hud.m_rootObject.transform.parent, false);
             Hints.Place(root, Vector2.zero, Vector2.one, new Vector2(0.5f, 0.5f), Vector2.zero, Vector2.zero);

@@ -342,7 +342,7 @@ internal static class Patch_Crosshair
             if (img == null) return;
             RectTransform r = img.rectTransform;
             // A new world's HUD brings its own crosshair, kept and swapped afresh.
-            if (img != owner) { owner = img; saved = false; dotted = false; }
+            if (img != owner) { owner = img; saved = false; dotted = false; dotHidden = false; }
             // The game's own sprite and size are kept once, so switching back restores them.
             if (!saved) { cross = img.sprite; crossSize = r.sizeDelta; saved = true; }
 
