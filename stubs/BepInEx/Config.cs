@@ -23,25 +23,19 @@ namespace BepInEx.Configuration
 
     public class ConfigDescription
     {
-        public ConfigDescription(string description, AcceptableValueBase acceptableValues = null, params object[] tags)
+        public ConfigDescription(string description, AcceptableValueBase acceptableValues = null)
         {
-            Description = description ?? "";
+            Description = description;
             AcceptableValues = acceptableValues;
-            Tags = tags;
         }
 
         public string Description { get; }
         public AcceptableValueBase AcceptableValues { get; }
-        public object[] Tags { get; }
     }
 
     public abstract class AcceptableValueBase
     {
-        protected AcceptableValueBase(Type valueType) { ValueType = valueType; }
-
-        public Type ValueType { get; }
         public abstract object Clamp(object value);
-        public abstract bool IsValid(object value);
         /// <summary>The comment line written above the entry in the file.</summary>
         public abstract string ToDescriptionString();
     }
@@ -49,12 +43,11 @@ namespace BepInEx.Configuration
     /// <summary>A value outside the list becomes the list's first.</summary>
     public class AcceptableValueList<T> : AcceptableValueBase where T : IEquatable<T>
     {
-        public AcceptableValueList(params T[] acceptableValues) : base(typeof(T)) { AcceptableValues = acceptableValues; }
+        public AcceptableValueList(params T[] acceptableValues) { AcceptableValues = acceptableValues; }
 
         public T[] AcceptableValues { get; }
 
-        public override object Clamp(object value) => IsValid(value) ? value : AcceptableValues[0];
-        public override bool IsValid(object value) => value is T v && AcceptableValues.Any(a => a.Equals(v));
+        public override object Clamp(object value) => value is T v && AcceptableValues.Contains(v) ? value : AcceptableValues[0];
         public override string ToDescriptionString() => "# Acceptable values: " + string.Join(", ", AcceptableValues);
     }
 
@@ -75,8 +68,6 @@ namespace BepInEx.Configuration
         public Type SettingType { get; }
         public object DefaultValue { get; }
         public abstract object BoxedValue { get; set; }
-
-        public string GetSerializedValue() => TomlTypeConverter.ConvertToString(BoxedValue, SettingType);
 
         protected object Clamp(object value) => Description.AcceptableValues != null ? Description.AcceptableValues.Clamp(value) : value;
     }
@@ -123,7 +114,7 @@ namespace BepInEx.Configuration
         readonly Dictionary<ConfigDefinition, ConfigEntryBase> entries = new Dictionary<ConfigDefinition, ConfigEntryBase>();
 
         /// <summary>Reads the file if it exists; otherwise saveOnInit writes it at once.</summary>
-        public ConfigFile(string configPath, bool saveOnInit, BepInPlugin ownerMetadata = null)
+        public ConfigFile(string configPath, bool saveOnInit, BepInPlugin ownerMetadata)
         {
             ConfigFilePath = Path.GetFullPath(configPath);
             owner = ownerMetadata;
@@ -142,12 +133,12 @@ namespace BepInEx.Configuration
             => Bind(section, key, defaultValue, new ConfigDescription(description));
 
         /// <summary>A key bound twice gives back the first entry.</summary>
-        public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription = null)
+        public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription)
         {
             var definition = new ConfigDefinition(section, key);
             if (entries.TryGetValue(definition, out ConfigEntryBase found)) return (ConfigEntry<T>)found;
             OrphanedEntries.Remove(definition, out string text);
-            var entry = new ConfigEntry<T>(this, definition, defaultValue, configDescription ?? new ConfigDescription(""), text);
+            var entry = new ConfigEntry<T>(this, definition, defaultValue, configDescription, text);
             entries[definition] = entry;
             return entry;
         }
@@ -173,7 +164,7 @@ namespace BepInEx.Configuration
         public void Save()
         {
             var w = new StringBuilder();
-            if (owner != null) w.AppendLine("## Settings file was created by plugin " + owner.Name + " v" + owner.Version).AppendLine("## Plugin GUID: " + owner.GUID).AppendLine();
+            w.AppendLine("## Settings file was created by plugin " + owner.Name + " v" + owner.Version).AppendLine("## Plugin GUID: " + owner.GUID).AppendLine();
             var sections = entries.Keys.Concat(OrphanedEntries.Keys).Select(d => d.Section).Distinct().OrderBy(s => s, StringComparer.Ordinal);
             foreach (string section in sections)
             {
@@ -185,7 +176,7 @@ namespace BepInEx.Configuration
                     w.AppendLine("# Setting type: " + e.SettingType.Name);
                     w.AppendLine("# Default value: " + TomlTypeConverter.ConvertToString(e.DefaultValue, e.SettingType));
                     if (e.Description.AcceptableValues != null) w.AppendLine(e.Description.AcceptableValues.ToDescriptionString());
-                    w.AppendLine(e.Definition.Key + " = " + e.GetSerializedValue()).AppendLine();
+                    w.AppendLine(e.Definition.Key + " = " + TomlTypeConverter.ConvertToString(e.BoxedValue, e.SettingType)).AppendLine();
                 }
                 foreach (var o in OrphanedEntries.Where(o => o.Key.Section == section).OrderBy(o => o.Key.Key, StringComparer.Ordinal))
                     w.AppendLine(o.Key.Key + " = " + o.Value).AppendLine();

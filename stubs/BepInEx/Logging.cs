@@ -3,21 +3,17 @@ using System;
 
 namespace BepInEx.Logging
 {
-    [Flags]
-    public enum LogLevel { None = 0, Fatal = 1, Error = 2, Warning = 4, Message = 8, Info = 16, Debug = 32, All = 63 }
-
     public class ManualLogSource
     {
-        public ManualLogSource(string sourceName) { SourceName = sourceName; }
+        readonly string sourceName;
 
-        public string SourceName { get; }
+        public ManualLogSource(string sourceName) { this.sourceName = sourceName; }
+
+        public void LogError(object data) => Log("Error", data);
+        public void LogWarning(object data) => Log("Warning", data);
+        public void LogInfo(object data) => Log("Info", data);
 
         // Console.Out is read on every line, so a host that redirects it sees the log.
-        public void Log(LogLevel level, object data) => Console.Out.WriteLine("[" + level.ToString().PadRight(7) + ":" + SourceName + "] " + data);
-        public void LogError(object data) => Log(LogLevel.Error, data);
-        public void LogWarning(object data) => Log(LogLevel.Warning, data);
-        public void LogMessage(object data) => Log(LogLevel.Message, data);
-        public void LogInfo(object data) => Log(LogLevel.Info, data);
-        public void LogDebug(object data) => Log(LogLevel.Debug, data);
+        void Log(string level, object data) => Console.Out.WriteLine("[" + level.PadRight(7) + ":" + sourceName + "] " + data);
     }
 }

@@ -37,7 +37,7 @@ namespace BepInEx
 
         protected BaseUnityPlugin()
         {
-            Info = Next ?? new PluginInfo { Metadata = (BepInPlugin)Attribute.GetCustomAttribute(GetType(), typeof(BepInPlugin)) };
+            Info = Next;
             Next = null;
             Logger = new ManualLogSource(Info.Metadata.Name);
             Config = new ConfigFile(Path.Combine(Paths.ConfigPath, Info.Metadata.GUID + ".cfg"), false, Info.Metadata);

@@ -10,7 +10,7 @@ public class Character : MonoBehaviour
     public Vector3 m_moveDir;
     public Vector3 m_lookDir = Vector3.forward;
     public float m_health = 50f, m_maxHealth = 50f;
-    public bool m_running, m_crouchToggled, m_blocking;
+    public bool m_running, m_crouchToggled;
     protected float m_dodgeTimer, m_attackTimer;
     // What the character did, newest last.
     public readonly List<string> m_done = new List<string>();
@@ -233,7 +233,6 @@ public class Player : Humanoid
     {
         m_moveDir = movedir;
         if (movedir.magnitude > 0.1f) m_lookDir = movedir.normalized;
-        m_blocking = blockHold;
         if (block) Did("block");
         m_running = run && movedir.magnitude > 0.1f && m_stamina > 0f;
         // Crouch is the button held; each new press toggles sneaking.

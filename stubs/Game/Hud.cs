@@ -35,8 +35,6 @@ public class Hud : MonoBehaviour
 
     bool m_userHidden;
     float m_staminaFlashAt = -10f, m_eitrFlashAt = -10f;
-    // Empty-bar flashes so far, for whoever checks.
-    public int m_staminaFlashes, m_eitrFlashes;
 
     private void Awake() => instance = this;
 
@@ -62,13 +60,11 @@ public class Hud : MonoBehaviour
     public void StaminaBarEmptyFlash()
     {
         m_staminaFlashAt = Time.time;
-        m_staminaFlashes++;
     }
 
     public void EitrBarEmptyFlash()
     {
         m_eitrFlashAt = Time.time;
-        m_eitrFlashes++;
     }
 
     private void Update()
@@ -292,7 +288,7 @@ public class Minimap : MonoBehaviour
 {
     public static Minimap instance;
     public GameObject m_smallRoot, m_largeRoot;
-    public RawImage m_mapImageSmall, m_mapImageLarge;
+    public RawImage m_mapImageSmall;
 
     private void Awake() => instance = this;
 

@@ -337,9 +337,5 @@ public class EffectList
 {
     public int m_played;
 
-    public GameObject[] Create(Vector3 basePos, Quaternion baseRot, Transform baseParent = null, float scale = 1f, int variant = -1)
-    {
-        m_played++;
-        return new GameObject[0];
-    }
+    public void Create(Vector3 basePos, Quaternion baseRot) => m_played++;
 }

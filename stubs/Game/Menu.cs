@@ -17,7 +17,7 @@ public class Menu : MonoBehaviour
     // The Settings screen, taken out of the scene as a prefab; m_settingsInstance is the open copy.
     public GameObject m_settingsPrefab, m_settingsInstance;
     public Transform m_quitDialog, m_logoutDialog;
-    public Button m_continueButton, m_settingsButton, m_logoutButton, m_quitButton;
+    public Button m_continueButton;
 
     private void Awake() => instance = this;
 
@@ -111,7 +111,6 @@ public static class PadNav
 public class Chat : MonoBehaviour
 {
     public static Chat instance;
-    public GuiInputField m_input;
     public GameObject m_chatWindow;
     bool m_focus;
 

@@ -26,7 +26,7 @@ public class Piece : MonoBehaviour
 // Ward checks: everyone has access everywhere here.
 public static class PrivateArea
 {
-    public static bool CheckAccess(Vector3 point, float radius = 0f, bool flash = true, bool wardCheck = false) => true;
+    public static bool CheckAccess(Vector3 point, float radius, bool flash, bool wardCheck) => true;
 }
 
 // The places a mannequin shows gear.
@@ -217,8 +217,6 @@ public class OfferingBowl : MonoBehaviour, Hoverable, Interactable
     public ItemDrop m_bossItem;
     public int m_bossItems = 1;
     public bool m_useItemStands;
-    // Offerings made, each of which would call the boss.
-    public int m_offerings;
 
     public bool Interact(Humanoid user, bool hold, bool alt)
     {
@@ -242,7 +240,6 @@ public class OfferingBowl : MonoBehaviour, Hoverable, Interactable
             return false;
         }
         user.GetInventory().RemoveItem(name, m_bossItems);
-        m_offerings++;
         player?.Message(MessageHud.MessageType.Center, "$msg_offerdone");
         return true;
     }
@@ -257,8 +254,6 @@ public class Catapult : MonoBehaviour
     public Switch m_loadPoint;
     public float m_shootDelay = 2f;
     public float m_armReturnTime = 3f;
-    // Items shot so far.
-    public List<ItemDrop.ItemData> m_shot = new List<ItemDrop.ItemData>();
     private ItemDrop.ItemData m_loadedItem;
     private float m_armAnimTime;
 
@@ -284,7 +279,6 @@ public class Catapult : MonoBehaviour
     private void Shoot()
     {
         if (m_loadedItem == null) return;
-        m_shot.Add(m_loadedItem);
         m_loadedItem = null;
         m_armAnimTime = m_armReturnTime;
     }

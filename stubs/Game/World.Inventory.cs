@@ -350,15 +350,10 @@ public static partial class World
             return go.AddComponent<Button>();
         }
 
-        // A plain white sprite with the given name, sliced two pixels in from each edge.
+        // A sprite with the given name, sliced two pixels in from each edge.
         public static Sprite Art(string name)
         {
-            Texture2D tex = new Texture2D(8, 8);
-            Color32[] px = new Color32[64];
-            for (int i = 0; i < px.Length; i++) px[i] = new Color32(255, 255, 255, 255);
-            tex.SetPixels32(px);
-            tex.Apply();
-            Sprite s = Sprite.Create(tex, new Rect(0f, 0f, 8f, 8f), new Vector2(0.5f, 0.5f), 100f, 0, SpriteMeshType.FullRect, new Vector4(2f, 2f, 2f, 2f));
+            Sprite s = Sprite.Create(new Texture2D(8, 8, TextureFormat.RGBA32, false), new Rect(0f, 0f, 8f, 8f), new Vector2(0.5f, 0.5f), 100f, 0, SpriteMeshType.FullRect, new Vector4(2f, 2f, 2f, 2f));
             s.name = name;
             return s;
         }

@@ -53,7 +53,7 @@ public static partial class World
         p.m_guardianSE = ScriptableObject.CreateInstance<StatusEffect>();
         p.m_guardianSE.name = "GP_Eikthyr";
         p.m_guardianSE.m_name = "$se_eikthyr";
-        p.m_guardianSE.m_icon = GuiSprite("gp_eikthyr");
+        p.m_guardianSE.m_icon = InvParts.Art("gp_eikthyr");
         foreach (var (item, n) in new[] { ("AxeBronze", 1), ("ShieldWood", 1), ("Torch", 1), ("Hammer", 1),
             ("CookedMeat", 5), ("Raspberry", 10), ("MeadHealthMinor", 3), ("Wood", 20), ("Stone", 10), ("HelmetLeather", 1) })
             p.GetInventory().AddItem(Item(item, n));
@@ -217,7 +217,6 @@ public static partial class World
         GuiImage("bkg", map.m_smallRoot.transform, Mid, Vector2.zero, new Vector2(240f, 240f), "map_frame", Shade);
         map.m_mapImageSmall = GuiNode("map", map.m_smallRoot.transform, Mid, Vector2.zero, new Vector2(220f, 220f)).AddComponent<RawImage>();
         map.m_largeRoot = Stretch(GuiNode("large", go.transform, Mid, Vector2.zero, Vector2.zero));
-        map.m_mapImageLarge = Stretch(GuiNode("map", map.m_largeRoot.transform, Mid, Vector2.zero, Vector2.zero)).AddComponent<RawImage>();
         map.m_largeRoot.SetActive(false);
     }
 
@@ -240,8 +239,8 @@ public static partial class World
         GameObject go = GuiNode(name, parent, new Vector2(1f, 0f), new Vector2(-40f, 40f), new Vector2(900f, 30f));
         go.SetActive(false);
         GameObject row = GuiNode("Gamepad", go.transform, Mid, Vector2.zero, new Vector2(900f, 30f));
-        row.AddComponent<HorizontalLayoutGroup>().spacing = 16f;
-        row.AddComponent<ContentSizeFitter>().horizontalFit = ContentSizeFitter.FitMode.PreferredSize;
+        row.AddComponent<HorizontalLayoutGroup>();
+        row.AddComponent<ContentSizeFitter>();
         int n = pairs.Length / 2;
         for (int i = 0; i < n; i++)
         {
@@ -277,9 +276,9 @@ public static partial class World
         menu.m_menuDialog = GuiNode("MenuDialog", root, Mid, new Vector2(-300f, 0f), new Vector2(360f, 420f));
         GuiImage("bkg", menu.m_menuDialog.transform, Mid, Vector2.zero, new Vector2(360f, 420f), "panel_bkg", Shade);
         menu.m_continueButton = MenuButton(menu.m_menuDialog.transform, "Continue", 0, menu.Hide);
-        menu.m_settingsButton = MenuButton(menu.m_menuDialog.transform, "Settings", 1, menu.OnSettings);
-        menu.m_logoutButton = MenuButton(menu.m_menuDialog.transform, "Logout", 2, () => menu.OnDialog(menu.m_logoutDialog));
-        menu.m_quitButton = MenuButton(menu.m_menuDialog.transform, "Quit", 3, () => menu.OnDialog(menu.m_quitDialog));
+        MenuButton(menu.m_menuDialog.transform, "Settings", 1, menu.OnSettings);
+        MenuButton(menu.m_menuDialog.transform, "Logout", 2, () => menu.OnDialog(menu.m_logoutDialog));
+        MenuButton(menu.m_menuDialog.transform, "Quit", 3, () => menu.OnDialog(menu.m_quitDialog));
         menu.m_quitDialog = Dialog(root, "QuitDialog", "Quit the game?", menu);
         menu.m_logoutDialog = Dialog(root, "LogoutDialog", "Log out?", menu);
 
@@ -355,7 +354,7 @@ public static partial class World
         Chat chat = go.AddComponent<Chat>();
         chat.m_chatWindow = GuiNode("ChatWindow", go.transform, Vector2.zero, new Vector2(40f, 260f), new Vector2(600f, 300f));
         GuiImage("bkg", chat.m_chatWindow.transform, Mid, Vector2.zero, new Vector2(600f, 300f), "chat_bkg", Shade);
-        chat.m_input = GuiNode("Input", chat.m_chatWindow.transform, new Vector2(0.5f, 0f), new Vector2(0f, 10f), new Vector2(580f, 36f)).AddComponent<GuiInputField>();
+        GuiNode("Input", chat.m_chatWindow.transform, new Vector2(0.5f, 0f), new Vector2(0f, 10f), new Vector2(580f, 36f)).AddComponent<GuiInputField>();
         chat.m_chatWindow.SetActive(false);
     }
 
@@ -386,7 +385,7 @@ public static partial class World
     static Image GuiImage(string name, Transform parent, Vector2 anchor, Vector2 pos, Vector2 size, string sprite, Color color)
     {
         Image img = GuiNode(name, parent, anchor, pos, size).AddComponent<Image>();
-        if (sprite != null) img.sprite = GuiSprite(sprite);
+        if (sprite != null) img.sprite = InvParts.Art(sprite);
         img.color = color;
         return img;
     }
@@ -419,18 +418,8 @@ public static partial class World
         text.alignment = TextAlignmentOptions.Center;
         text.gameObject.AddComponent<Localize>().m_text = label;
         Button b = go.AddComponent<Button>();
-        b.targetGraphic = img;
         go.AddComponent<UIGamePad>().m_hint = GuiImage("gamepad_hint", go.transform, new Vector2(0f, 0.5f), new Vector2(-30f, 0f), new Vector2(24f, 24f), "hint", Color.white).gameObject;
         go.AddComponent<UIInputHint>().m_gamepadHint = go.GetComponent<UIGamePad>().m_hint;
         return b;
-    }
-
-    // A plain white sprite with the given name and a sliced border.
-    static Sprite GuiSprite(string name)
-    {
-        Texture2D tex = new Texture2D(8, 8);
-        Sprite s = Sprite.Create(tex, new Rect(0f, 0f, 8f, 8f), Mid, 100f, 0, SpriteMeshType.FullRect, new Vector4(2f, 2f, 2f, 2f));
-        s.name = name;
-        return s;
     }
 }

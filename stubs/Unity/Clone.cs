@@ -6,7 +6,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Reflection;
-using System.Runtime.CompilerServices;
 
 namespace UnityEngine
 {
@@ -92,7 +91,7 @@ namespace UnityEngine
 
         static object Value(object v, Dictionary<object, object> map)
         {
-            if (v == null || v is string || v.GetType().IsValueType && !IsPlainStruct(v.GetType())) return v;
+            if (v == null || v is string || v.GetType().IsValueType) return v;
             if (map.TryGetValue(v, out object done)) return done;
             Type t = v.GetType();
             if (v is Object) return v;
@@ -110,17 +109,9 @@ namespace UnityEngine
                 foreach (object e in (IList)v) c.Add(Elem(e, map));
                 return c;
             }
-            if (t.IsValueType)
-            {
-                object box = v;
-                CopyFields(v, box = RuntimeHelpers.GetUninitializedObject(t), map);
-                return box;
-            }
             if (typeof(Delegate).IsAssignableFrom(t) || t.Namespace != null && t.Namespace.StartsWith("System")) return Keep;
             if (!t.IsDefined(typeof(SerializableAttribute), false)) return v;
-            object o;
-            try { o = Activator.CreateInstance(t, true); }
-            catch (MissingMethodException) { o = RuntimeHelpers.GetUninitializedObject(t); }
+            object o = Activator.CreateInstance(t, true);
             map[v] = o;
             CopyFields(v, o, map);
             return o;
@@ -130,14 +121,6 @@ namespace UnityEngine
         {
             object c = Value(v, map);
             return c == Keep ? v : c;
-        }
-
-        // Structs with reference fields (rare) are copied field by field; others as they are.
-        static bool IsPlainStruct(Type t)
-        {
-            if (t.IsPrimitive || t.IsEnum) return false;
-            foreach (FieldInfo f in Fields(t)) if (!f.FieldType.IsValueType) return true;
-            return false;
         }
     }
 }

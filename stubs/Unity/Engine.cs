@@ -23,8 +23,7 @@ namespace UnityEngine
             Time.frameCount++;
             Time.unscaledDeltaTime = seconds;
             Time.unscaledTime += seconds;
-            Time.realtimeSinceStartup += seconds;
-            Time.deltaTime = seconds * Time.timeScale;
+            Time.deltaTime = seconds;
             Time.time += Time.deltaTime;
             behaviours.RemoveAll(b => b.destroyed);
             if (Time.frameCount % 600 == 0) Object.all.RemoveAll(o => o.destroyed);
@@ -76,8 +75,7 @@ namespace UnityEngine
 
     public static class Time
     {
-        public static float time, deltaTime, unscaledTime, unscaledDeltaTime, realtimeSinceStartup;
-        public static float timeScale = 1, fixedDeltaTime = 0.02f;
+        public static float time, deltaTime, unscaledTime, unscaledDeltaTime;
         public static int frameCount;
     }
 

@@ -20,7 +20,6 @@ namespace UnityEngine
         public Transform GetChild(int index) => m_children[index];
         public IEnumerator GetEnumerator() => m_children.ToArray().GetEnumerator();
 
-        public void SetParent(Transform p) => SetParent(p, true);
         public void SetParent(Transform p, bool worldPositionStays)
         {
             if (p == m_parent) return;
@@ -126,7 +125,6 @@ namespace UnityEngine
             q = Quaternion.Inverse(m_localRotation) * (q - localPosition);
             return new Vector3(Div(q.x, m_localScale.x), Div(q.y, m_localScale.y), Div(q.z, m_localScale.z));
         }
-        public void Translate(Vector3 d) => position += d;
     }
 
     public sealed class RectTransform : Transform
@@ -140,11 +138,6 @@ namespace UnityEngine
         public Vector2 anchorMax { get => m_AnchorMax; set => m_AnchorMax = value; }
         public Vector2 pivot { get => m_Pivot; set => m_Pivot = value; }
         public Vector2 anchoredPosition { get => m_AnchoredPosition; set => m_AnchoredPosition = value; }
-        public Vector3 anchoredPosition3D
-        {
-            get => new Vector3(m_AnchoredPosition.x, m_AnchoredPosition.y, m_Z);
-            set { m_AnchoredPosition = value; m_Z = value.z; }
-        }
         public Vector2 sizeDelta { get => CanvasRoot ? Screen.size : m_SizeDelta; set => m_SizeDelta = value; }
 
         public Vector2 offsetMin
@@ -200,16 +193,11 @@ namespace UnityEngine
         // Bottom left, top left, top right, bottom right, in world space.
         public void GetWorldCorners(Vector3[] corners)
         {
-            GetLocalCorners(corners);
-            for (int i = 0; i < 4; i++) corners[i] = TransformPoint(corners[i]);
-        }
-        public void GetLocalCorners(Vector3[] corners)
-        {
             Rect r = rect;
-            corners[0] = new Vector3(r.xMin, r.yMin);
-            corners[1] = new Vector3(r.xMin, r.yMax);
-            corners[2] = new Vector3(r.xMax, r.yMax);
-            corners[3] = new Vector3(r.xMax, r.yMin);
+            corners[0] = TransformPoint(new Vector3(r.xMin, r.yMin));
+            corners[1] = TransformPoint(new Vector3(r.xMin, r.yMax));
+            corners[2] = TransformPoint(new Vector3(r.xMax, r.yMax));
+            corners[3] = TransformPoint(new Vector3(r.xMax, r.yMin));
         }
 
     }

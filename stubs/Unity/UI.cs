@@ -35,7 +35,7 @@ namespace UnityEngine
     public sealed class CanvasGroup : Behaviour
     {
         public float alpha = 1;
-        public bool interactable = true, blocksRaycasts = true, ignoreParentGroups;
+        public bool interactable = true, blocksRaycasts = true;
     }
 
     public sealed class CanvasRenderer : Component
@@ -63,72 +63,42 @@ namespace UnityEngine
         internal override Object CloneSelf() => new Material(this);
     }
 
+    // Nothing is drawn, so a texture keeps no pixels and no size: nothing reads them.
     public class Texture : Object
     {
         public FilterMode filterMode = FilterMode.Bilinear;
         public TextureWrapMode wrapMode;
-        public virtual int width { get; set; }
-        public virtual int height { get; set; }
     }
 
-    public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
+    public enum TextureFormat { RGBA32 = 4 }
     public enum FilterMode { Point, Bilinear, Trilinear }
-    public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
+    public enum TextureWrapMode { Repeat, Clamp }
     public enum SpriteMeshType { FullRect, Tight }
 
     public sealed class Texture2D : Texture
     {
-        internal Color32[] pixels;
-        int w, h;
-        public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
-        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
-        {
-            Reinitialize(width, height);
-        }
-        public override int width { get => w; set { } }
-        public override int height { get => h; set { } }
-        public bool Reinitialize(int width, int height)
-        {
-            w = width; h = height;
-            pixels = new Color32[width * height];
-            return true;
-        }
-        public void SetPixel(int x, int y, Color c) { if (x >= 0 && y >= 0 && x < w && y < h) pixels[y * w + x] = c; }
-        public void SetPixels32(Color32[] colors) => Array.Copy(colors, pixels, Math.Min(colors.Length, pixels.Length));
+        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) { }
+        public void SetPixel(int x, int y, Color c) { }
+        public void SetPixels32(Color32[] colors) { }
         public void Apply() { }
-        public void Apply(bool updateMipmaps, bool makeNoLongerReadable = false) { }
+        public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
     }
 
     public static class ImageConversion
     {
-        // Reads only the PNG header: the texture takes the picture's size, pixels stay blank.
-        public static bool LoadImage(Texture2D tex, byte[] data) => LoadImage(tex, data, false);
-        public static bool LoadImage(Texture2D tex, byte[] data, bool markNonReadable)
-        {
-            if (data == null || data.Length < 24 || data[1] != 'P' || data[2] != 'N' || data[3] != 'G') return false;
-            int W(int o) => data[o] << 24 | data[o + 1] << 16 | data[o + 2] << 8 | data[o + 3];
-            tex.Reinitialize(W(16), W(20));
-            return true;
-        }
+        // Checks only that the data is a PNG; the picture is not decoded.
+        public static bool LoadImage(Texture2D tex, byte[] data) =>
+            data != null && data.Length >= 24 && data[1] == 'P' && data[2] == 'N' && data[3] == 'G';
     }
 
     public sealed class Sprite : Object
     {
-        public Texture2D texture { get; private set; }
-        public Rect rect { get; private set; }
-        public Vector2 pivot { get; private set; }
         public Vector4 border { get; private set; }
-        public float pixelsPerUnit { get; private set; }
 
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => Create(texture, rect, pivot, 100f);
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit,
             uint extrude = 0, SpriteMeshType meshType = SpriteMeshType.Tight, Vector4 border = default)
         {
-            return new Sprite
-            {
-                texture = texture, rect = rect, pivot = Vector2.Scale(pivot, rect.size),
-                pixelsPerUnit = pixelsPerUnit, border = border, m_name = ""
-            };
+            return new Sprite { border = border };
         }
     }
 
@@ -166,7 +136,6 @@ namespace UnityEngine.Events
     {
         [NonSerialized] List<UnityAction> calls = new List<UnityAction>();
         public void AddListener(UnityAction call) => calls.Add(call);
-        public void RemoveAllListeners() => calls.Clear();
         public void Invoke() { foreach (UnityAction a in calls.ToArray()) a(); }
     }
 }
@@ -274,17 +243,13 @@ namespace UnityEngine.UI
         [SerializeField] bool m_Interactable = true;
         public Navigation navigation = new Navigation { mode = Navigation.Mode.Automatic };
         public Transition transition = Transition.ColorTint;
-        public Graphic targetGraphic;
         public bool interactable { get => m_Interactable; set => m_Interactable = value; }
         public bool IsInteractable()
         {
             if (!m_Interactable) return false;
             for (Transform t = transform; t != null; t = t.parent)
                 foreach (CanvasGroup g in t.GetComponents<CanvasGroup>())
-                {
                     if (g.enabled && !g.interactable) return false;
-                    if (g.ignoreParentGroups) return true;
-                }
             return true;
         }
         public virtual void Select() { if (EventSystem.current != null) EventSystem.current.SetSelectedGameObject(gameObject); }
@@ -321,10 +286,7 @@ namespace UnityEngine.UI
 
     public class Scrollbar : Selectable { }
 
-    public class InputField : Selectable
-    {
-        public bool isFocused => false;
-    }
+    public class InputField : Selectable { }
 
     [RequireComponent(typeof(RectTransform))]
     public class ScrollRect : UIBehaviour
@@ -367,19 +329,10 @@ namespace UnityEngine.UI
     [RequireComponent(typeof(RectTransform))]
     public abstract class LayoutGroup : UIBehaviour { }
 
-    public abstract class HorizontalOrVerticalLayoutGroup : LayoutGroup
-    {
-        public float spacing;
-    }
-
-    public class HorizontalLayoutGroup : HorizontalOrVerticalLayoutGroup { }
+    public class HorizontalLayoutGroup : LayoutGroup { }
 
     [RequireComponent(typeof(RectTransform))]
-    public class ContentSizeFitter : UIBehaviour
-    {
-        public enum FitMode { Unconstrained, MinSize, PreferredSize }
-        public FitMode horizontalFit, verticalFit;
-    }
+    public class ContentSizeFitter : UIBehaviour { }
 
     public static class LayoutRebuilder
     {
