@@ -1,7 +1,5 @@
 using System;
-using System.IO;
 using System.Linq;
-using System.Reflection;
 using ControllerPro.Example;
 using UnityEngine;
 using Xunit;
@@ -11,17 +9,9 @@ namespace ControllerPro.Tests
     /// <summary>The PRO layout's controls (J18-J23) and the rules that filter the game's button reads.</summary>
     public class ControlsTests
     {
-        static readonly Type Pro = typeof(Plugin).Assembly.GetType("ControllerPro.Pro");
         static readonly Type Core = typeof(Plugin).Assembly.GetType("ControllerPro.Core");
 
-        // A fresh game runs on its Default layout and the plug-in has not looked at it yet.
-        static Script Start(params string[] lines)
-        {
-            ZInput.Initialize();
-            ZInput.instance.ChangeInputLayout(InputLayout.Default);
-            Pro.GetField("checkedAtStart", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
-            return Play.Start(new[] { "pad", "wait 0.2" }.Concat(lines).ToArray());
-        }
+        static Script Start(params string[] lines) => Play.Start(new[] { "pad", "wait 0.2" }.Concat(lines).ToArray());
 
         // What `show` prints, without the echoed command.
         static string Show(Script s, string what)
@@ -29,11 +19,6 @@ namespace ControllerPro.Tests
             string o = s.Show(what);
             return o.Substring(o.IndexOf('\n') + 1);
         }
-
-        // What the player did, oldest first.
-        static string Did(Script s) => s.Show("player").Split('\n').First(l => l.Contains("did:"));
-
-        static string Cfg(Script s) => File.ReadAllText(Path.Combine(s.Dir, "plugins", "internal-settings.cfg"));
 
         static string Label(Script s, string entry) => s.Show(entry).Split('\n').First(l => l.Contains("Label"));
 
@@ -47,7 +32,7 @@ namespace ControllerPro.Tests
             Assert.Equal(InputLayout.Alternative1, ZInput.InputLayout);
             s.Do("press JoyDPadRight");
             Assert.Contains("\"Default\"", s.Show("LayoutValue"));
-            Assert.Contains("UseProLayout = false", Cfg(s));
+            Assert.Contains("UseProLayout = false", Play.InnerCfg(s));
             s.Do("press JoyDPadLeft");
             Assert.Contains("\"PRO controller\"", s.Show("LayoutValue"));
             Assert.Equal(InputLayout.Alternative1, ZInput.InputLayout);
@@ -59,7 +44,7 @@ namespace ControllerPro.Tests
             var s = Start("press JoyButtonB");
             Assert.Contains("dodging: True", s.Show("player"));
             s.Do("wait 1", "hold JoyButtonB 0.6");
-            Assert.EndsWith("did: dodge, crouch", Did(s).TrimEnd());
+            Assert.Equal("dodge, crouch", Play.Player(s, "did"));
         }
 
         [Fact]
@@ -76,7 +61,7 @@ namespace ControllerPro.Tests
         {
             var s = Start("down JoyLBumper JoyRBumper", "up JoyLBumper JoyRBumper");
             Assert.Contains("power used: GP_Eikthyr", s.Show("player"));
-            Assert.EndsWith("did: forsaken power", Did(s).TrimEnd());
+            Assert.Equal("forsaken power", Play.Player(s, "did"));
         }
 
         [Fact]
@@ -88,7 +73,6 @@ namespace ControllerPro.Tests
             Assert.Contains("<sprite name=\"LB\"> + <sprite name=\"RB\">", s.Show("joyAxis9And10"));
             s.Do("press JoyDPadRight");
             Assert.Contains("\"Dodge\"", Label(s, "joyButton1"));
-            s.Do("press JoyDPadLeft");
         }
 
         [Fact]
@@ -100,7 +84,7 @@ namespace ControllerPro.Tests
             s.Do("stick right 0 -1", "wait 0.5", "stick right 0 0");
             Assert.StartsWith("Content [570 360 ", Show(s, "Content"));
             s.Do("press JoyButtonA");
-            Assert.Contains("select piece Workbench", Did(s));
+            Assert.Contains("select piece Workbench", Play.Player(s, "did"));
         }
 
         // ---------------- rules ----------------
@@ -111,15 +95,14 @@ namespace ControllerPro.Tests
             var s = Start("settings", "press JoyDPadLeft");
             Assert.Contains("\"Alternative 2\"", s.Show("LayoutValue"));
             s.Do("press JoyButtonB");
-            Assert.Contains("UseProLayout = true", Cfg(s));
-            ZInput.instance.ChangeInputLayout(InputLayout.Alternative1);
+            Assert.Contains("UseProLayout = true", Play.InnerCfg(s));
         }
 
         [Fact]
         public void PowerChord_RbAloneWaitsThenAttacksAndLateRbIsNoChord()
         {
             var s = Start("press JoyRBumper", "wait 0.2");
-            Assert.EndsWith("did: attack", Did(s).TrimEnd());
+            Assert.Equal("attack", Play.Player(s, "did"));
             s.Do("wait 1", "down JoyLBumper", "wait 0.3", "down JoyRBumper", "up JoyLBumper JoyRBumper");
             Assert.Contains("power used: no", s.Show("player"));
         }
@@ -131,11 +114,12 @@ namespace ControllerPro.Tests
                 "down JoyLTrigger", "down JoyBack", "up JoyBack", "up JoyLTrigger");
             Assert.False(Chat.instance.HasFocus());
             Assert.Contains("a=1", s.Show("ControllerPro_Settings"));
+            Assert.Contains("HUDPreset", s.Show("ControllerPro_Settings"));
             s.Do("down JoyStart");
             Assert.Equal("", Show(s, "input").Trim());
             s.Do("up JoyStart", "press JoyButtonB", "wait 0.2");
             Assert.False(Menu.IsVisible());
-            Assert.DoesNotContain("dodge", Did(s));
+            Assert.DoesNotContain("dodge", Play.Player(s, "did"));
         }
 
         [Fact]
@@ -151,7 +135,6 @@ namespace ControllerPro.Tests
             s.Do("down JoyRBumper");
             Assert.DoesNotContain("JoyTabRight", s.Show("input"));
             s.Do("up JoyRBumper", "press JoyStart", "wait 0.2");
-            ZInput.instance.ChangeInputLayout(InputLayout.Alternative1);
             Assert.False(InventoryGui.IsVisible());
             Assert.False(Menu.IsVisible());
         }
@@ -173,7 +156,7 @@ namespace ControllerPro.Tests
             Assert.False(Hud.InRadial());
             s.Do("press JoyButtonA", "press JoyButtonB", "press JoyButtonY", "press JoyRStick", "wait 0.7");
             Assert.False(InventoryGui.IsVisible());
-            Assert.EndsWith("did: eat $item_raspberries, eat $item_boar_meat_cooked", Did(s).TrimEnd());
+            Assert.Equal("eat $item_raspberries, eat $item_boar_meat_cooked", Play.Player(s, "did"));
         }
 
         [Fact]
@@ -183,22 +166,6 @@ namespace ControllerPro.Tests
             Assert.DoesNotContain("JoyHotbar", s.Show("input"));
             s.Do("up JoyDPadRight", "down JoyDPadUp");
             Assert.DoesNotContain("JoyHotbar", s.Show("input"));
-        }
-
-        [Fact]
-        public void DpadDownOwned_TapNoSitHoldOneSitAndGpOnDefault()
-        {
-            var s = Start("press JoyDPadDown", "wait 0.8");
-            Assert.DoesNotContain("sit", Did(s));
-            s.Do("hold JoyDPadDown 0.8");
-            Assert.EndsWith(", sit", Did(s).TrimEnd());
-            // On Default D-pad down is the power: a tap uses the favorite, a hold the power.
-            ZInput.instance.ChangeInputLayout(InputLayout.Default);
-            s.Do("press JoyDPadDown");
-            Assert.Contains("power used: no", s.Show("player"));
-            s.Do("hold JoyDPadDown 0.8");
-            ZInput.instance.ChangeInputLayout(InputLayout.Alternative1);
-            Assert.Contains("power used: GP_Eikthyr", s.Show("player"));
         }
 
         [Fact]

@@ -4,7 +4,6 @@ using System.Reflection;
 using System.Text.RegularExpressions;
 using ControllerPro.Example;
 using UnityEngine;
-using UnityEngine.UI;
 using Xunit;
 
 namespace ControllerPro.Tests
@@ -26,16 +25,11 @@ namespace ControllerPro.Tests
 
         static float[] At(Script s, string name) => At(s.Show(name), name);
 
-        // One line of `show player`, after its label.
-        static string Player(Script s, string label) => Regex.Match(s.Show("player"), "(?m)^  " + label + ": (.*)$").Groups[1].Value.TrimEnd();
-
-        static Image Part(string root, string path) => GameObject.Find(root).transform.Find(path).GetComponent<Image>();
-
         [Fact]
         public void J05_DpadUsesTopRowItems()
         {
             Script s = Play.Start("pad", "wait 0.1", "press JoyDPadUp", "down JoyLTrigger", "press JoyButtonY", "up JoyLTrigger");
-            Assert.Equal("unequip $item_axe_bronze, eat $item_boar_meat_cooked", Player(s, "did"));
+            Assert.Equal("unequip $item_axe_bronze, eat $item_boar_meat_cooked", Play.Player(s, "did"));
             float[] bar = At(s, "ControllerPro_Hotbar");
             // Bottom right on Vanilla, at the minimap picture's own gaps from the screen edges.
             Assert.Equal((1890f, 30f), (bar[0] + bar[2], bar[1]));
@@ -46,29 +40,27 @@ namespace ControllerPro.Tests
         public void DpadDownTapUsesFavoriteHoldGivesGameItsAction()
         {
             Script s = Play.Start("pad", "wait 0.1", "press JoyDPadDown", "wait 0.7");
-            Assert.Equal("equip $item_shield_wood", Player(s, "did"));
+            Assert.Equal("equip $item_shield_wood", Play.Player(s, "did"));
             // Held past DownHoldSeconds: the game's own down action (sit on this layout), not the favorite.
             s.Do("hold JoyDPadDown 0.6", "wait 0.7");
-            Assert.Equal("equip $item_shield_wood, sit", Player(s, "did"));
-            // Where D-pad down is the Forsaken power, the hold uses the power.
+            Assert.Equal("equip $item_shield_wood, sit", Play.Player(s, "did"));
+            // Where D-pad down is the Forsaken power, a tap uses the favorite, a hold the power.
             ZInput.instance.ChangeInputLayout(InputLayout.Default);
-            try
-            {
-                s.Do("hold JoyDPadDown 0.6");
-                Assert.Equal("GP_Eikthyr", Player(s, "power used"));
-            }
-            finally { ZInput.instance.ChangeInputLayout(InputLayout.Alternative1); }
+            s.Do("press JoyDPadDown");
+            Assert.Equal("no", Play.Player(s, "power used"));
+            s.Do("hold JoyDPadDown 0.6");
+            Assert.Equal("GP_Eikthyr", Play.Player(s, "power used"));
         }
 
         [Fact]
         public void SprintRefusesFavoritesWithRedFlash()
         {
             Script s = Play.Start("pad", "wait 0.1", "sprint on", "press JoyDPadUp");
-            Assert.Equal("AxeBronze", Player(s, "equipped"));
-            Color c = Part("ControllerPro_Hotbar", "content/slot0/flash").color;
+            Assert.Equal("AxeBronze", Play.Player(s, "equipped"));
+            Color c = Play.Part("ControllerPro_Hotbar", "content/slot0/flash").color;
             Assert.True(c.r == 1f && c.g < 0.5f && c.a > 0f, "red flash: " + c);
             s.Do("set Controller Hotbar DimWhileSprinting false", "press JoyDPadUp");
-            Assert.Equal("", Player(s, "equipped"));
+            Assert.Equal("", Play.Player(s, "equipped"));
         }
 
         [Fact]
@@ -76,8 +68,8 @@ namespace ControllerPro.Tests
         {
             // Off, then on again: the axe takes 0.6 s to equip, then its slot flashes.
             Script s = Play.Start("pad", "wait 0.1", "press JoyDPadUp", "press JoyDPadUp", "wait 0.7");
-            Assert.Equal("AxeBronze", Player(s, "equipped"));
-            Color c = Part("ControllerPro_Hotbar", "content/slot0/flash").color;
+            Assert.Equal("AxeBronze", Play.Player(s, "equipped"));
+            Color c = Play.Part("ControllerPro_Hotbar", "content/slot0/flash").color;
             Assert.True(c.r == 1f && c.g == 1f && c.a > 0.2f, "white flash: " + c);
         }
 
@@ -85,9 +77,9 @@ namespace ControllerPro.Tests
         public void SwapPutsItemsOnLtDpad()
         {
             Script s = Play.Start("pad", "set 2. Hotbar SwapDpadItemsAndLTActions true", "press JoyDPadUp");
-            Assert.Equal("AxeBronze", Player(s, "equipped"));
+            Assert.Equal("AxeBronze", Play.Player(s, "equipped"));
             s.Do("down JoyLTrigger", "press JoyDPadUp", "up JoyLTrigger");
-            Assert.Equal("", Player(s, "equipped"));
+            Assert.Equal("", Play.Player(s, "equipped"));
         }
 
         [Fact]
@@ -136,7 +128,7 @@ namespace ControllerPro.Tests
             Assert.Contains("\"Controller Hotbar\"", s.Show("ControllerPro_FavPicker"));
             // A grabs the first favorite, D-pad right moves to the fourth, A places it there.
             s.Do("press JoyButtonA", "press JoyDPadRight", "press JoyButtonA", "press JoyButtonB");
-            Assert.Contains("0,0 Hammer x1 q1\n  1,0 ShieldWood x1 q1\n  2,0 Torch x1 q1\n  3,0 AxeBronze", s.Show("bag").Replace("\r", ""));
+            Assert.Contains("0,0 Hammer x1 q1\n  1,0 ShieldWood x1 q1\n  2,0 Torch x1 q1\n  3,0 AxeBronze", s.Show("bag"));
             Assert.False(InventoryGui.IsVisible());
         }
 
@@ -221,7 +213,7 @@ namespace ControllerPro.Tests
             // RT with no chest drops the selected item; the game's "dropped" line is held back too.
             s.Do("inventory", "press JoyRTrigger");
             Assert.DoesNotContain("AxeBronze", s.Show("bag"));
-            Assert.Equal("none", Player(s, "last message"));
+            Assert.Equal("none", Play.Player(s, "last message"));
         }
 
         [Fact]

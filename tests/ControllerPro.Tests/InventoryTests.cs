@@ -97,8 +97,8 @@ namespace ControllerPro.Tests
             s.Do("hold JoyLStick 0.8");
             string bag = s.Show("bag");
             // Row 1 sorted around the worn helmet; row 0 (the favorites) as it was.
-            Assert.Contains("0,1 Resin x3 q1\n  1,1 HelmetLeather x1 q1 equipped\n  2,1 Stone x10", bag.Replace("\r", ""));
-            Assert.Contains("1,0 ShieldWood x1 q1\n  2,0 Torch", bag.Replace("\r", ""));
+            Assert.Contains("0,1 Resin x3 q1\n  1,1 HelmetLeather x1 q1 equipped\n  2,1 Stone x10", bag);
+            Assert.Contains("1,0 ShieldWood x1 q1\n  2,0 Torch", bag);
             Assert.Equal(sounds + 1, Player.m_localPlayer.m_equipEffects.m_played);
         }
 
@@ -119,7 +119,7 @@ namespace ControllerPro.Tests
         public void HoldTiming_RingDelayShortHoldFullRingBeat()
         {
             var s = Play.Start(OnStone);
-            Image fill = GameObject.Find("ControllerPro_ButtonGuide").transform.Find("cell0/ring/holdFill").GetComponent<Image>();
+            Image fill = Play.Part("ControllerPro_ButtonGuide", "cell0/ring/holdFill");
             s.Do("down JoyButtonA", "wait 0.15");
             Assert.Equal(0f, fill.fillAmount);                // inside the ring delay (0.18 s)
             s.Do("wait 0.15");
@@ -138,10 +138,10 @@ namespace ControllerPro.Tests
         {
             var s = Play.Start("pad", "use chest Stone 45", "wait 0.2", "press JoyRBumper", "press JoyDPadDown",
                 "down JoyLTrigger", "press JoyRTrigger");
-            Assert.Contains("0,0 Stone x50 q1\n  1,0 Stone x4 ", s.Show("chest").Replace("\r", ""));
+            Assert.Contains("0,0 Stone x50 q1\n  1,0 Stone x4 ", s.Show("chest"));
             // A single item has no "all but one": it stays.
             s.Do("press JoyDPadRight", "press JoyRTrigger", "up JoyLTrigger");
-            Assert.Contains("0,1 Stone x1 q1\n  1,1 HelmetLeather", s.Show("bag").Replace("\r", ""));
+            Assert.Contains("0,1 Stone x1 q1\n  1,1 HelmetLeather", s.Show("bag"));
         }
 
         [Fact]
@@ -150,10 +150,10 @@ namespace ControllerPro.Tests
             // Favorites off: the bag's row 0 sorts too (weapons, shield, tool, armour).
             var s = Play.Start("pad", "set Controller Hotbar Enabled false", "inventory", "wait 0.2", "hold JoyLStick 0.8");
             Assert.Contains("0,0 AxeBronze x1 q1 equipped\n  1,0 Torch x1 q1\n  2,0 ShieldWood x1 q1\n  3,0 Hammer x1 q1\n  4,0 HelmetLeather",
-                s.Show("bag").Replace("\r", ""));
+                s.Show("bag"));
             // A chest keeps no row with favorites on.
             s = Play.Start("pad", "use chest Stone 3 Resin 5", "wait 0.2", "hold JoyLStick 0.8");
-            Assert.Contains("0,0 Resin x5 q1\n  1,0 Stone x3", s.Show("chest").Replace("\r", ""));
+            Assert.Contains("0,0 Resin x5 q1\n  1,0 Stone x3", s.Show("chest"));
         }
     }
 }

@@ -16,7 +16,6 @@ namespace ControllerPro.Tests
     public class StartAndSettingsTests
     {
         static string MainCfg(Script s) => File.ReadAllText(Path.Combine(s.Dir, "config", Plugin.Guid + ".cfg"));
-        static string InnerCfg(Script s) => File.ReadAllText(Path.Combine(s.Dir, "plugins", "internal-settings.cfg"));
         static string Note(Script s) => File.ReadAllText(Path.Combine(s.Dir, "config", Plugin.Guid + ".lastpreset"));
 
         // A fresh folder whose main settings file already holds the given text.
@@ -42,7 +41,7 @@ namespace ControllerPro.Tests
             Script s = Play.StartIn(Dir("[Old section]\nGone = 1\n"));
             Assert.Contains("HUDPreset = Vanilla", MainCfg(s));
             Assert.DoesNotContain("Gone", MainCfg(s));
-            Assert.Contains("SecondarySet = true", InnerCfg(s));
+            Assert.Contains("SecondarySet = true", Play.InnerCfg(s));
             Assert.Contains(s.Plugins[0].Info.Metadata.Name + " 1.0.0 loaded", Play.Log.ToString());
             Assert.True(Harmony.HasAnyPatches(Plugin.Guid));
         }
@@ -56,7 +55,7 @@ namespace ControllerPro.Tests
             File.WriteAllText(Path.Combine(s.Dir, "config", Plugin.Guid + ".cfg"), MainCfg(s).Replace("HUDPreset = BottomHUD", "HUDPreset = ActionRPG"));
             s = Play.StartIn(s.Dir);
             Assert.Contains("HotbarLayout = Cross", MainCfg(s));
-            Assert.Contains("BuffsAndDebuffsPosition = TopLeft", InnerCfg(s));
+            Assert.Contains("BuffsAndDebuffsPosition = TopLeft", Play.InnerCfg(s));
             Assert.Equal("ActionRPG", Note(s));
         }
 
@@ -73,8 +72,6 @@ namespace ControllerPro.Tests
             s.Do("up JoyButtonA JoyStart", "press JoyButtonB");
             Assert.Contains("HUDPreset = BottomHUD", MainCfg(s));
             Assert.Contains("inactive", s.Show("ControllerPro_Settings"));
-            s.Do("set 4. Input and compatibility LTSelectOpensSettings true", "down JoyLTrigger", "press JoyBack", "up JoyLTrigger");
-            Assert.Contains("HUDPreset", s.Show("ControllerPro_Settings"));
         }
 
         [Fact]
@@ -87,7 +84,7 @@ namespace ControllerPro.Tests
                 "press JoyDPadRight", "press JoyButtonA");                                                 // Bottom HUD, confirmed
             Assert.Contains("HUDPreset = BottomHUD", MainCfg(s));
             Assert.Contains("HotbarLayout = CompactCross", MainCfg(s));
-            Assert.Contains("HudLayoutPickDone = true", InnerCfg(s));
+            Assert.Contains("HudLayoutPickDone = true", Play.InnerCfg(s));
         }
 
         [Fact]
@@ -111,8 +108,8 @@ namespace ControllerPro.Tests
         {
             // The game's Settings screen, back to the pause menu and its controller picture, then the window.
             Script s = Play.Start("pad", "settings", "press JoyButtonB", "press JoyBack");
-            Assert.Contains("HeaderSize = 18", InnerCfg(s));
-            Assert.Contains("BodySize = 18", InnerCfg(s));
+            Assert.Contains("HeaderSize = 18", Play.InnerCfg(s));
+            Assert.Contains("BodySize = 18", Play.InnerCfg(s));
             Assert.Equal(18f, Text("ControllerPro_Settings", "title").fontSize, 2);
             Assert.Equal(18f * 0.8f, Text("ControllerPro_Settings", "group").fontSize, 2);
             s.Run("press JoyButtonB");   // closed, so the next test's first frames are not blocked
