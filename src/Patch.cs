@@ -495,9 +495,9 @@ internal static class Patch_KeyHints
             }
         }
 
-        bool live = Plugin.Enabled.Value && ZInput.IsGamepadActive() && InventoryGui.IsVisible();
-        // Inventory hints are hidden only while the strip shows or a live gamepad inventory is up,
-        // and only with HideVanillaHints on.
+        bool live = Plugin.Enabled.Value && Plugin.ShowHints.Value && ZInput.IsGamepadActive() && InventoryGui.IsVisible();
+        // Inventory hints are hidden only while the strip shows or a live gamepad inventory with the
+        // strip on is up, and only with HideVanillaHints on.
         if (!Core.StripShowing && !live) return;
         if (!Plugin.HideVanillaHints.Value) return;
 

@@ -23,8 +23,8 @@ namespace ControllerPro.Tests
             foreach (string label in new[] { "\"Move\"", "\"Hold · Split\"", "\"Stack\"", "\"Hold · Take all\"", "\"Transfer\"", "\"Sort\"", "\"Close\"", "\"More\"", "holdFill" })
                 Assert.Contains(label, guide);
             Assert.Contains("InventoryWithContainerHints inactive", s.Show("InventoryWithContainerHints"));
-            // With the plug-in off the strip goes and the game's hints come back.
-            s.Do("set General Enabled false", "wait 0.1");
+            // With the strip off it goes and the game's hints come back.
+            s.Do("set Inventory Button Guide ShowHintStrip false", "wait 0.1");
             Assert.Contains("ControllerPro_ButtonGuide inactive", s.Show("ControllerPro_ButtonGuide"));
             Assert.DoesNotContain("inactive", s.Show("InventoryWithContainerHints"));
         }
