@@ -128,7 +128,7 @@ public static partial class World
         GameObject root = InvParts.Node("InventoryGui", canvas, Vector2.zero, Vector2.one, Vector2.zero, Vector2.zero);
         root.SetActive(false);
         InventoryGui gui = root.AddComponent<InventoryGui>();
-        gui.m_inventoryRoot = InvParts.Rt(InvParts.Node("root", root.transform, Vector2.zero, Vector2.one, Vector2.zero, Vector2.zero));
+        gui.m_inventoryRoot = Rt(InvParts.Node("root", root.transform, Vector2.zero, Vector2.one, Vector2.zero, Vector2.zero));
         Transform inv = gui.m_inventoryRoot;
 
         GameObject drop = InvParts.Node("DropButton", inv, Vector2.zero, Vector2.one, Vector2.zero, Vector2.zero);
@@ -148,10 +148,10 @@ public static partial class World
         UIGroupHandler crafting = InvParts.Panel(inv, "Crafting", new Vector2(1080f, 120f), new Vector2(460f, 660f));
         UIGroupHandler info = InvParts.Panel(inv, "Info", new Vector2(40f, 120f), new Vector2(320f, 660f));
         gui.m_uiGroups = new[] { container, player, crafting, info };
-        gui.m_container = InvParts.Rt(container.gameObject);
-        gui.m_player = InvParts.Rt(player.gameObject);
-        gui.m_crafting = InvParts.Rt(crafting.gameObject);
-        gui.m_info = InvParts.Rt(info.gameObject);
+        gui.m_container = Rt(container.gameObject);
+        gui.m_player = Rt(player.gameObject);
+        gui.m_crafting = Rt(crafting.gameObject);
+        gui.m_info = Rt(info.gameObject);
 
         gui.m_playerGrid = InvParts.Grid(player, element, new Vector2(23f, -23f));
         gui.m_playerGrid.m_showBindings = true;
@@ -178,8 +178,8 @@ public static partial class World
         GameObject recipes = InvParts.Node("RecipeList", crafting.transform, new Vector2(0f, 1f), new Vector2(0f, 1f),
             new Vector2(220f, 480f), new Vector2(15f, -90f), new Vector2(0f, 1f));
         ScrollRect list = recipes.AddComponent<ScrollRect>();
-        list.viewport = InvParts.Rt(recipes);
-        list.content = InvParts.Rt(InvParts.Node("Content", recipes.transform, new Vector2(0f, 1f), Vector2.one,
+        list.viewport = Rt(recipes);
+        list.content = Rt(InvParts.Node("Content", recipes.transform, new Vector2(0f, 1f), Vector2.one,
             new Vector2(0f, 960f), Vector2.zero, new Vector2(0.5f, 1f)));
         info.m_defaultElement = InvParts.Btn(info.transform, "Trophies", new Vector2(0.5f, 1f), new Vector2(0f, -20f), "$inventory_trophies").gameObject;
 
@@ -250,8 +250,6 @@ public static partial class World
             ("Rested", "$se_resting"), ("Shelter", "$se_shelter"), ("Wet", "$se_wet"), ("Cold", "$se_cold"),
             ("Poison", "$se_poison"), ("Burning", "$se_burning"), ("Potion_health_minor", "$se_mead_hp"),
         };
-
-        public static RectTransform Rt(GameObject go) => (RectTransform)go.transform;
 
         // A panel placed in screen pixels from the bottom left, with its art, its selection frame and
         // its gamepad group.

@@ -361,13 +361,8 @@ public static partial class World
     // A UI object anchored and pivoted at one point of its parent.
     static GameObject GuiNode(string name, Transform parent, Vector2 anchor, Vector2 pos, Vector2 size)
     {
-        GameObject go = new GameObject(name, typeof(RectTransform));
+        GameObject go = InvParts.Node(name, parent, anchor, anchor, size, pos, anchor);
         go.layer = 5;
-        go.transform.SetParent(parent, false);
-        RectTransform rt = Rt(go);
-        rt.anchorMin = rt.anchorMax = rt.pivot = anchor;
-        rt.anchoredPosition = pos;
-        rt.sizeDelta = size;
         return go;
     }
 
@@ -384,15 +379,14 @@ public static partial class World
 
     static Image GuiImage(string name, Transform parent, Vector2 anchor, Vector2 pos, Vector2 size, string sprite, Color color)
     {
-        Image img = GuiNode(name, parent, anchor, pos, size).AddComponent<Image>();
-        if (sprite != null) img.sprite = InvParts.Art(sprite);
+        Image img = InvParts.Img(GuiNode(name, parent, anchor, pos, size), sprite != null ? InvParts.Art(sprite) : null);
         img.color = color;
         return img;
     }
 
     static TMP_Text GuiText(string name, Transform parent, Vector2 anchor, Vector2 pos, Vector2 size, string text, float fontSize, Color color)
     {
-        TMP_Text t = GuiNode(name, parent, anchor, pos, size).AddComponent<TextMeshProUGUI>();
+        TMP_Text t = InvParts.Text(GuiNode(name, parent, anchor, pos, size), text, fontSize);
         if (s_font == null)
         {
             s_font = ScriptableObject.CreateInstance<TMP_FontAsset>();
@@ -401,10 +395,7 @@ public static partial class World
         }
         t.font = s_font;
         t.fontSharedMaterial = s_font.material;
-        t.text = text;
-        t.fontSize = fontSize;
         t.color = color;
-        t.enableWordWrapping = false;
         return t;
     }
 
