@@ -87,6 +87,7 @@ namespace ControllerPro.Example
                 case "up": foreach (string b in args) ZInput.SetButton(b, false); Frames(1); break;
                 case "stick": ZInput.SetStick(args[0] == "left", new Vector2(Num(args[1]), Num(args[2]))); Frames(1); break;
                 case "wait": Wait(Num(args[0])); break;
+                case "frame": Frames(1, Num(args[0])); break;
                 case "give":
                     Bag().AddItem(World.Item(args[0], args.Length > 1 ? (int)Num(args[1]) : 1, args.Length > 2 ? (int)Num(args[2]) : 1));
                     Frames(1);
@@ -130,12 +131,12 @@ namespace ControllerPro.Example
             }
         }
 
-        /// <summary>Runs n frames; an exception out of a frame is printed, as the engine logs it, and play goes on.</summary>
-        public void Frames(int n)
+        /// <summary>Runs n frames (of 1/60 s unless told); an exception out of a frame is printed, as the engine logs it, and play goes on.</summary>
+        public void Frames(int n, float seconds = Engine.FrameTime)
         {
             for (int i = 0; i < n; i++)
             {
-                try { Engine.Step(); }
+                try { Engine.Step(seconds); }
                 catch (Exception e) { Out.WriteLine("frame " + Time.frameCount + ": " + e); }
             }
         }

@@ -33,7 +33,7 @@ public class Hud : MonoBehaviour
     public RadialBase m_radialMenu;
     public BuildUi m_buildUi;
 
-    bool m_userHidden;
+    bool m_userHidden, m_hidePieces;
     float m_staminaFlashAt = -10f, m_eitrFlashAt = -10f;
 
     private void Awake() => instance = this;
@@ -49,12 +49,17 @@ public class Hud : MonoBehaviour
 
     public void ShowPieceSelection()
     {
+        m_hidePieces = false;
         if (!m_buildUi.gameObject.activeSelf) m_buildUi.gameObject.SetActive(true);
     }
 
-    public void HidePieceSelection()
+    // The panel closes once the frame's input has been read, so the A that picked is no jump.
+    public void HidePieceSelection() => m_hidePieces = true;
+
+    private void LateUpdate()
     {
-        if (m_buildUi.gameObject.activeSelf) m_buildUi.gameObject.SetActive(false);
+        if (m_hidePieces && m_buildUi.gameObject.activeSelf) m_buildUi.gameObject.SetActive(false);
+        m_hidePieces = false;
     }
 
     public void StaminaBarEmptyFlash()

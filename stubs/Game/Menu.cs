@@ -190,21 +190,24 @@ public class Localize : MonoBehaviour
 namespace Valheim.SettingsGui
 {
     // The Settings screen's controller tab: the layout is stepped with the D-pad and applies at
-    // once; B goes back to the pause menu.
+    // once; A accepts and goes back to the pause menu, B backs out, putting back the layout the
+    // screen opened on.
     public class GamepadSettings : MonoBehaviour
     {
         public TMP_Text m_controllerLayoutText;
         public InputLayout m_currentControllerLayout;
+        InputLayout m_layoutAtOpen;
 
         public void Initialize()
         {
-            m_currentControllerLayout = ZInput.InputLayout;
+            m_currentControllerLayout = m_layoutAtOpen = ZInput.InputLayout;
             OnZInputLayoutChanged();
         }
 
         private void Update()
         {
             if (GameInput.Down("JoyButtonB")) OnBack();
+            else if (GameInput.Down("JoyButtonA")) OnOk();
             else if (GameInput.Down("JoyDPadLeft")) OnControllerLayoutLeft();
             else if (GameInput.Down("JoyDPadRight")) OnControllerLayoutRight();
         }
@@ -234,7 +237,15 @@ namespace Valheim.SettingsGui
             foreach (GamepadMap map in GetComponentsInChildren<GamepadMap>()) map.UpdateMap();
         }
 
+        public void OnOk() => Close();
+
         public void OnBack()
+        {
+            ZInput.instance.ChangeInputLayout(m_layoutAtOpen);
+            Close();
+        }
+
+        void Close()
         {
             Destroy(gameObject);
             if (Menu.instance != null) Menu.instance.OnSettingsClosed();

@@ -32,10 +32,13 @@ namespace ControllerPro.Tests
             Assert.Equal(InputLayout.Alternative1, ZInput.InputLayout);
             s.Do("press JoyDPadRight");
             Assert.Contains("\"Default\"", s.Show("LayoutValue"));
+            // Accepted, the choice stays: the game on Default, PRO off; then PRO again, accepted.
+            s.Do("press JoyButtonA");
+            Assert.Equal(InputLayout.Default, ZInput.InputLayout);
             Assert.Contains("UseProLayout = false", Play.InnerCfg(s));
-            s.Do("press JoyDPadLeft");
-            Assert.Contains("\"PRO controller\"", s.Show("LayoutValue"));
+            s.Do("settings", "press JoyDPadLeft", "press JoyButtonA");
             Assert.Equal(InputLayout.Alternative1, ZInput.InputLayout);
+            Assert.Contains("UseProLayout = true", Play.InnerCfg(s));
         }
 
         [Fact]
@@ -83,8 +86,9 @@ namespace ControllerPro.Tests
             // Scrolled to the end: the list's bottom (y 360) meets its viewport's.
             s.Do("stick right 0 -1", "wait 0.5", "stick right 0 0");
             Assert.StartsWith("Content [570 360 ", Show(s, "Content"));
+            // Picked through the cursor, as with the game's own A, the press is no jump.
             s.Do("press JoyButtonA");
-            Assert.Contains("select piece Workbench", Play.Player(s, "did"));
+            Assert.Equal("select piece Workbench", Play.Player(s, "did"));
         }
 
         // ---------------- rules ----------------
@@ -94,8 +98,10 @@ namespace ControllerPro.Tests
         {
             var s = Start("settings", "press JoyDPadLeft");
             Assert.Contains("\"Alternative 2\"", s.Show("LayoutValue"));
+            // Backed out: PRO and the game's layout as they were at open.
             s.Do("press JoyButtonB");
             Assert.Contains("UseProLayout = true", Play.InnerCfg(s));
+            Assert.Equal(InputLayout.Alternative1, ZInput.InputLayout);
         }
 
         [Fact]

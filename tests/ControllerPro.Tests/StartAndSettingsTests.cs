@@ -120,10 +120,10 @@ namespace ControllerPro.Tests
         [Fact]
         public void J40_LongFrameWithSlowPluginWorkIsLogged()
         {
-            Play.Start("pad", "wait 0.5");
+            Script s = Play.Start("pad", "wait 0.5");
             var h = new Harmony("T1.slow");
             h.Patch(AccessTools.Method("ControllerPro.MapPlace:Tick"), prefix: new HarmonyMethod(typeof(StartAndSettingsTests), nameof(Slow)));
-            try { Engine.Step(); Engine.Step(0.1f); }
+            try { s.Do("frame 0.016", "frame 0.1"); }
             finally { h.UnpatchAll("T1.slow"); }
             Assert.Contains("Performance: hitch, the frame took 100 ms", Play.Log.ToString());
             Assert.Contains("(most in minimap:", Play.Log.ToString());
