@@ -68,9 +68,9 @@ internal static class Buffs {
     private static bool On => Plugin.LayoutOn && Plugin.SlimBuffs
         && Hud.instance != null && Player.m_localPlayer != null;
 
-    // Our box sits under the bars, not beside the minimap.
+    // Our box sits in the resource bars group, not beside the minimap.
     public static bool UnderBars => On
-        && Plugin.BuffPos.Value == "TopLeft" && Plugin.PresetActionRpg;
+        && Plugin.BuffPos.Value == "TopLeft" && Plugin.VitalsGrouped;
 
     // Matched against the lowercased effect name; the first list that hits wins.
     private static readonly string[] neutral = { "resting", "shelter", "fire" };
@@ -209,9 +209,9 @@ internal static class Buffs {
         var small = map != null && map.m_mapImageSmall != null
             ? (RectTransform)map.m_mapImageSmall.rectTransform : null;
 
-        // Under the bars needs the vitals slot and PresetActionRpg, or the top-left corner is used
+        // Under the bars needs the vitals slot and the grouped bars, or the top-left corner is used
         // instead. Beside the minimap needs a visible small map, or the default spot is used.
-        if (loc == "UnderResourceBars" && (pic == null || !Plugin.PresetActionRpg))
+        if (loc == "UnderResourceBars" && (pic == null || !Plugin.VitalsGrouped))
             loc = "TopLeftCorner";
         if (loc == "BesideMinimap"
             && (small == null || !small.gameObject.activeInHierarchy || MapPlace.Hidden))
@@ -356,14 +356,16 @@ internal static class Buffs {
     /// </summary>
     private static readonly Vector3[] d = new Vector3[4];
 
-    // Push the rect up above the favourites box, the vitals and the native
-    // bars it overlaps, a few passes so one lift cannot land on another.
+    // Push the rect up above the favourites box, the game's hotbar moved to the centre, the vitals
+    // and the native bars it overlaps, a few passes so one lift cannot land on another.
     private static float Lift(Rect r, Hud h, float scale)
     {
         var rs = new List<Rect>();
         var gs = new List<float>();
         Rect rr;
         if (Drawn(Favorites.HudBox, out rr)) { rs.Add(rr); gs.Add(Gap); }
+        float x0, x1, top;
+        if (GameHotbar.CentredRect(out x0, out x1, out top)) { rs.Add(Rect.MinMaxRect(x0, 0f, x1, top)); gs.Add(Gap); }
         if (Drawn(Vitals.Box, out rr)) { rs.Add(rr); gs.Add(BarsGap); }
         RectTransform g;
         foreach (var b in new[] { h.m_healthPanel, h.m_foodBarRoot, h.m_staminaBar2Root, h.m_eitrBarRoot }) {

@@ -53,10 +53,10 @@ namespace ControllerPro
             MethodInfo apply = AccessTools.Method(settings.GetType(), "OnLayoutChanged");
             if (where == null || apply == null) return false;
 
-            // Position in the four-step cycle: 0 is PRO, and 1 to 3 are the game's layouts 0 to 2.
-            // For example, with PRO off and game layout 2, start is 3, and a step of +1 gives (3 +
-            // 1 + 4) % 4 = 0, which is PRO.
-            int start = Plugin.ProLayout.Value ? 0 : (int)(InputLayout)where.GetValue(settings) + 1;
+            // Position in the four-step cycle, from the one shown: 0 is PRO, and 1 to 3 are the
+            // game's layouts 0 to 2. For example, with PRO not shown and game layout 2, start is 3,
+            // and a step of +1 gives (3 + 1 + 4) % 4 = 0, which is PRO.
+            int start = On ? 0 : (int)(InputLayout)where.GetValue(settings) + 1;
             // The +4 keeps the sum positive when stepping left from PRO: (0 - 1 + 4) % 4 = 3.
             int at = (start + dir + 4) % 4;
             Plugin.ProLayout.Value = at == 0;

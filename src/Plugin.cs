@@ -202,7 +202,8 @@ namespace ControllerPro
             // call HintsLink.FromMod during Awake. A Carry into ShowMapHints placed below this
             // line would call it.
             ShowMapHints.SettingChanged += (_, __) => HintsLink.FromMod();
-            Carry("2. HUD elements", "BuffsAndDebuffsStyle", BuffStyle);
+            // The in-between build still had the earlier word Compact for Detailed.
+            Carry("2. HUD elements", "BuffsAndDebuffsStyle", BuffStyle, s => s == "Compact" ? "Detailed" : s);
             Carry("2. HUD elements", "PickUpNotificationStyle", FeedPos);
             Carry("2. HUD elements", "EquipProgressBarStyle", EquipProgress);
             Carry("3. Input and compatibility", "LTSelectOpensSettings", LtSelectSettings);

@@ -314,8 +314,8 @@ namespace ControllerPro
                     loggedGp = true;
                     Plugin.Log.LogInfo($"PRO layout map: Forsaken power button read '{wasPower.text}'");
                 }
-                // Null releases the held text when PRO is off.
-                ProLabel.Hold(wasPower, Pro.On ? Hints.Glyph("JoyLBumper") + " + " + Hints.Glyph("JoyRBumper") : null);
+                // Null releases the held text when PRO or the LB + RB chord is off.
+                ProLabel.Hold(wasPower, Pro.On && Plugin.PowerChord.Value ? Hints.Glyph("JoyLBumper") + " + " + Hints.Glyph("JoyRBumper") : null);
             }
             catch (Exception e)
             { Plugin.Log.LogWarning($"PRO layout map: {e.Message}"); }

@@ -76,6 +76,9 @@ namespace ControllerPro.Tests
             Assert.Contains("<sprite name=\"LB\"> + <sprite name=\"RB\">", s.Show("joyAxis9And10"));
             s.Do("press JoyDPadRight");
             Assert.Contains("\"Dodge\"", Label(s, "joyButton1"));
+            // With the LB + RB chord off, the game's own label for the power stays on PRO.
+            s.Do("set Controls ForsakenPowerOnLBAndRB false", "press JoyDPadLeft");
+            Assert.Contains("<sprite name=\"LT\"> + <sprite name=\"DPadDown\">", s.Show("joyAxis9And10"));
         }
 
         [Fact]
@@ -102,6 +105,10 @@ namespace ControllerPro.Tests
             s.Do("press JoyButtonB");
             Assert.Contains("UseProLayout = true", Play.InnerCfg(s));
             Assert.Equal(InputLayout.Alternative1, ZInput.InputLayout);
+            // PRO on with the game on another layout: the step starts from the layout shown.
+            ZInput.instance.ChangeInputLayout(InputLayout.Alternative2);
+            s.Do("settings", "press JoyDPadRight");
+            Assert.Contains("\"PRO controller\"", s.Show("LayoutValue"));
         }
 
         [Fact]

@@ -180,17 +180,23 @@ namespace ControllerPro.Tests
             Assert.Matches(@"icon \[.*Rested[\s\S]*icon \[.*Wet", buffs);
             Assert.True(At(buffs, "ControllerPro_Buffs")[1] > 900f);
             Assert.Equal(0f, At(s, "StatusEffects")[4]);
+            // TopLeft with the grouped bars: in the group's slot at the bottom left.
+            s.Do("set HUD Style - Settings ResourceBarStyle Horizontal", "set HUD Style - Settings BuffsAndDebuffsPosition TopLeft", "wait 0.1");
+            float[] b = At(s, "ControllerPro_Buffs"), v = At(s, "ControllerPro_Vitals");
+            Assert.True(b[1] > v[1] && b[1] + b[3] < v[1] + v[3], "in the group: " + string.Join(" ", b));
         }
 
         [Fact]
         public void J10_GameHotbarMovedOnKeyboard()
         {
-            Script s = Play.Start("keyboard", Preset + "BottomHUD",
+            Script s = Play.Start("keyboard", "effect Rested 60", Preset + "BottomHUD", "set HUD Style - Settings BuffsAndDebuffsPosition BottomCenter",
                 "set 4. Input and compatibility KeepHUDLayoutOnKeyboardAndMouse true", "wait 0.1");
             string bar = s.Show("HotKeyBar");
             float[] first = At(bar, "element0"), last = At(bar, "element7");
             Assert.Equal(33f, first[1]);
             Assert.InRange((first[0] + last[0] + last[2]) / 2, 955f, 965f);
+            // The buffs' row is lifted above the moved bar.
+            Assert.True(At(s, "ControllerPro_Buffs")[1] > first[1] + first[3]);
         }
 
         [Fact]

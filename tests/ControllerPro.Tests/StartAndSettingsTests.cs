@@ -1,7 +1,5 @@
-using System;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Threading;
 using ControllerPro.Example;
 using HarmonyLib;
@@ -138,12 +136,9 @@ namespace ControllerPro.Tests
             Assert.Contains("HotbarLayout = Row", MainCfg(s));
             Assert.Contains("SwapDpadItemsAndLTActions = true", MainCfg(s));
             Assert.DoesNotContain("sometimes", MainCfg(s));
-            // No start passes a map: the old entry, as a file held it, is carried through one.
-            var p = (Plugin)s.Plugins[0];
-            p.Config.Bind("HUD Style", "Preset", "Bottom HUD", "old");
-            typeof(Plugin).GetMethod("Carry", BindingFlags.NonPublic | BindingFlags.Instance).MakeGenericMethod(typeof(string))
-                .Invoke(p, new object[] { "HUD Style", "Preset", Plugin.HudPreset, (Func<string, string>)(t => t.Replace(" ", "")) });
-            Assert.Equal("BottomHUD", Plugin.HudPreset.Value);
+            // The in-between build's word Compact is carried through its map as Detailed.
+            s = Play.StartIn(Dir("[2. HUD elements]\nBuffsAndDebuffsStyle = Compact\n"));
+            Assert.Contains("BuffsAndDebuffsStyle = Detailed", MainCfg(s));
         }
 
         [Fact]
