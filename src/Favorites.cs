@@ -81,7 +81,8 @@ namespace ControllerPro
         /// <summary>The favorites are the bag's top row while the Controller Hotbar is enabled.</summary>
         public static bool TopRow => Plugin.FavEnabled.Value;
 
-        /// <summary>LT + Menu in play: the game must not see the Menu press.</summary>
+        /// <summary>LT + Menu in play: the game must see neither the Menu press nor the HUD toggle
+        /// that a layout binds to the chord.</summary>
         public static bool QuickChord => inPlay && Core.RawHeld("JoyLTrigger");
 
         public static bool PickCarrying => editing && carried != null;
@@ -162,9 +163,10 @@ namespace ControllerPro
                     Core.Inject();
                 }
             }
-            // The game's down action is the Forsaken power when it is bound to D-pad down, else sit.
+            // The game's down action where the favorite sits is the Forsaken power when it is bound
+            // there (to plain D-pad down, or under the swap to LT + D-pad down), else sit.
             string gp = Hints.Glyph("JoyGP");
-            Core.DownIsGP = !string.IsNullOrEmpty(gp) && gp == Hints.Glyph("JoyDPadDown");
+            Core.DownIsGP = gp.Contains(Hints.Glyph("JoyDPadDown")) && (Plugin.SwapDpadActions.Value || !gp.Contains(Hints.Glyph("JoyLTrigger")));
             // Kept through the frame after the release, so the release's own read is answered too.
             Core.DownOwned = Core.FavWorld && (owned || downHeld || Time.frameCount <= downEnd + 1);
         }

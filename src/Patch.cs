@@ -64,7 +64,7 @@ internal static class Patch_GetButtonDown
         // menus.
         if ((name == "JoyChat" || name == "JoyMap") && ModSettings.LtSelectChord) { __result = false; return; }
 
-        if (name == "JoyMenu" && __result && Favorites.QuickChord) { __result = false; return; }
+        if ((name == "JoyMenu" || name == "JoyToggleHUD") && __result && Favorites.QuickChord) { __result = false; return; }
         // The stick rules match names that begin with "JoyLS" and are longer than nine characters.
         if (Cursor.On)
         {

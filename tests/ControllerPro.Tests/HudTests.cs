@@ -78,8 +78,13 @@ namespace ControllerPro.Tests
         {
             Script s = Play.Start("pad", "set 2. Hotbar SwapDpadItemsAndLTActions true", "press JoyDPadUp");
             Assert.Equal("AxeBronze", Play.Player(s, "equipped"));
-            s.Do("down JoyLTrigger", "press JoyDPadUp", "up JoyLTrigger");
+            s.Do("down JoyLTrigger", "press JoyDPadUp");
             Assert.Equal("", Play.Player(s, "equipped"));
+            // LT + D-pad down is the Forsaken power on this layout: a tap uses only the favorite, a hold the power.
+            s.Do("press JoyDPadDown", "wait 0.7");
+            Assert.Equal("no", Play.Player(s, "power used"));
+            s.Do("hold JoyDPadDown 0.6");
+            Assert.Equal("GP_Eikthyr", Play.Player(s, "power used"));
         }
 
         [Fact]
@@ -130,6 +135,8 @@ namespace ControllerPro.Tests
             s.Do("press JoyButtonA", "press JoyDPadRight", "press JoyButtonA", "press JoyButtonB");
             Assert.Contains("0,0 Hammer x1 q1\n  1,0 ShieldWood x1 q1\n  2,0 Torch x1 q1\n  3,0 AxeBronze", s.Show("bag"));
             Assert.False(InventoryGui.IsVisible());
+            // This layout's LT + Menu is also the HUD toggle, which the game did not see.
+            Assert.False(Hud.IsUserHidden());
         }
 
         [Fact]
