@@ -207,7 +207,7 @@ namespace Valheim.SettingsGui
         private void Update()
         {
             if (GameInput.Down("JoyButtonB")) OnBack();
-            else if (GameInput.Down("JoyButtonA")) OnOk();
+            else if (GameInput.Down("JoyButtonA")) Close();
             else if (GameInput.Down("JoyDPadLeft")) OnControllerLayoutLeft();
             else if (GameInput.Down("JoyDPadRight")) OnControllerLayoutRight();
         }
@@ -236,8 +236,6 @@ namespace Valheim.SettingsGui
             m_controllerLayoutText.text = names[(int)m_currentControllerLayout];
             foreach (GamepadMap map in GetComponentsInChildren<GamepadMap>()) map.UpdateMap();
         }
-
-        public void OnOk() => Close();
 
         public void OnBack()
         {
