@@ -71,6 +71,7 @@ internal static class Core
     public static void Fail(Exception e)
     {
         Assigning = false;
+        QuickAssign = false;
         FavFace = false;
         FavLT = false;
         FavWorld = false;

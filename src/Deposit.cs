@@ -247,7 +247,7 @@ namespace ControllerPro
             ArmorStand armor; ItemStand stand; OfferingBowl bowl;
             if (!Resolve(go, out armor, out stand, out bowl)) return false;
             // A fresh open clears any leftover held state from an earlier close.
-            HeldThrough = false;
+            HeldThrough = rtHeld = aHeld = false;
             Catapult cat = found;
             Component anchor = cat != null ? (Component)cat : (armor != null ? (Component)armor : (stand != null ? (Component)stand : bowl));
             // Catapults are open to anyone, the rest to whoever has access here.

@@ -1034,7 +1034,8 @@ namespace ControllerPro
                 SplashGo(splashCur + 1);
                 dur = durations[Mathf.Min(splashCur, durations.Length - 1)];
             }
-            float elapsed = Mathf.Min(Time.unscaledTime - splashCardStart, dur);
+            // The last card's time runs on, so its scenes loop.
+            float elapsed = splashCur < 3 ? Mathf.Min(Time.unscaledTime - splashCardStart, dur) : Time.unscaledTime - splashCardStart;
             for (int i = 0; i < splashAnims.Count; i++)
             {
                 try

@@ -521,9 +521,9 @@ internal static class CursorLook
         k = Mathf.MoveTowards(k, over ? 1f : 0f, Time.unscaledDeltaTime / Ease);
         // Smoothstep of k: 0.5 stays 0.5, 0.25 becomes 0.156.
         float s = k * k * (3f - 2f * k);
-        // At k = 0 the circles are at 1.25 and the dot at 0; at k = 1 the circles are at 1 and the
-        // dot at full size.
-        float scale = 1f + Grow * (1f - s), fade = s;
+        // At k = 0 the circles are at 1 and the dot at full size; at k = 1 the circles are at 1.25
+        // and the dot at 0.
+        float scale = 1f + Grow * s, fade = 1f - s;
         var up = new Vector3(scale, scale, 1f); // round parts swell...
         var down = new Vector3(fade, fade, 1f); // ...while the dot shrinks to nothing
         for (int i = 0; i < Rings.Length; i++)

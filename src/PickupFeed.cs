@@ -238,8 +238,8 @@ namespace ControllerPro
             if (darken != null) bandColor = darken.color;
             // The band is never fainter than 0.8 alpha, whatever the backdrop's own alpha.
             bandColor.a = Mathf.Max(bandColor.a, BandAlpha);
-            // One fade-in ramp shared by bands and flashes.
-            rampOne = Ramp(false);
+            // One fade-in ramp shared by bands and flashes, made once and kept for every rebuild.
+            if (rampOne == null) rampOne = Ramp(false);
             // Highlight takes the HUD's gamepad cooldown colour when present.
             if (h.m_gpCooldown != null) highlight = h.m_gpCooldown.color;
             if (refText != null) plain = refText.color;

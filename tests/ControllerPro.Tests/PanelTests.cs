@@ -53,8 +53,11 @@ namespace ControllerPro.Tests
         [Fact]
         public void J32_LeftStickCursorPointsCarriesAndDrops()
         {
-            var s = Play.Start("pad", "inventory", "stick left 1 0", "wait 0.3", "stick left 0 0", "press JoyButtonA",
-                "stick left 0 1", "wait 0.3", "stick left 0 0");
+            var s = Play.Start("pad", "inventory", "stick left 1 0", "wait 0.3", "stick left 0 0", "wait 0.1");
+            // Over a slot the circles swell and the dot goes.
+            Transform look = GameObject.Find("ControllerPro_Cursor").transform;
+            Assert.Equal((1.25f, 0f), (look.Find("ring").localScale.x, look.Find("dot").localScale.x));
+            s.Do("press JoyButtonA", "stick left 0 1", "wait 0.3", "stick left 0 0");
             Transform ghost = GameObject.Find("DragItem(Clone)").transform.Find("icon");
             // The slot the cursor went to was picked up, and its item follows the cursor out of the bag.
             Assert.Equal("Hammer", ghost.GetComponent<Image>().sprite.name);
@@ -106,6 +109,10 @@ namespace ControllerPro.Tests
             // RT on the mannequin's slot takes it back.
             s.Do("press JoyLBumper", "press JoyDPadRight", "press JoyRTrigger");
             Assert.Contains("HelmetLeather", s.Show("bag"));
+            // An offering closes the bag with RT down; opened again before RT is let go, RT later reaches the game.
+            s = Play.Start("pad", "give TrophyDeer 3", "use altar TrophyDeer 3", "down JoyRTrigger",
+                "use altar TrophyDeer 3", "up JoyRTrigger", "press JoyButtonB", "press JoyRTrigger");
+            Assert.Equal("secondary attack", Play.Player(s, "did"));
         }
 
         [Fact]
