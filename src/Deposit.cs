@@ -67,6 +67,10 @@ namespace ControllerPro
         /// </summary>
         private static readonly List<int> places = new List<int>();
         private static int[] shown = new int[0];
+        /// <summary>
+        /// The copy put in each cell, so a copy moved off its cell (the LS sort) is seen.
+        /// </summary>
+        private static ItemDrop.ItemData[] cells = new ItemDrop.ItemData[0];
         private static int width = 1;
         private static readonly HashSet<InventoryElement> greyed = new HashSet<InventoryElement>();
         private static Vector3 at;
@@ -633,15 +637,17 @@ namespace ControllerPro
             int n = Count();
             int[] now = new int[n];
             // Attachment ids are collected with 0 for an empty cell, and the panel is rebuilt only
-            // when this list changes.
+            // when this list changes or a copy has left its cell.
             for (int i = 0; i < n; i++)
                 now[i] = armor != null ? (armor.HaveAttachment(places[i]) ? armor.GetAttachedItem(places[i]) : 0) :
                     (stand != null && stand.HaveAttachment() ? stand.GetAttachedItem() : 0);
             bool same = now.Length == shown.Length;
-            for (int i = 0; same && i < n; i++) same = now[i] == shown[i];
+            for (int i = 0; same && i < n; i++)
+                same = now[i] == shown[i] && (cells[i] == null || cells[i].m_gridPos == new Vector2i(i % width, i / width));
             if (same) return;
             shown = now;
             Inv.RemoveAll();
+            cells = new ItemDrop.ItemData[n];
             for (int i = 0; i < n; i++)
             {
                 if (now[i] == 0 || ObjectDB.instance == null) continue;
@@ -656,6 +662,7 @@ namespace ControllerPro
                 copy.m_dropPrefab = prefab;
                 // Each item goes in its own cell, so an empty cell keeps its position.
                 Inv.AddItem(copy, new Vector2i(i % width, i / width));
+                cells[i] = copy;
             }
             // What fits may change with what is attached, so reasons from this frame are dropped.
             whyFrame = -1;

@@ -106,8 +106,8 @@ namespace ControllerPro.Tests
             Assert.Equal("HelmetLeather", Slot(Gui.ContainerGrid, 1, 0).Find("icon").GetComponent<Image>().sprite.name);
             Assert.Equal(0.55f, Slot(Gui.m_playerGrid, 7, 0).Find("icon").GetComponent<Image>().color.a, 2);   // wood: greyed
             Assert.Contains("Open", GameObject.Find("pedestal_Chest").GetComponent<Switch>().GetHoverText());
-            // RT on the mannequin's slot takes it back.
-            s.Do("press JoyLBumper", "press JoyDPadRight", "press JoyRTrigger");
+            // A sort held on the slots leaves each where it is; RT on the mannequin's slot takes it back.
+            s.Do("press JoyLBumper", "down JoyLStick", "wait 1.2", "up JoyLStick", "press JoyDPadRight", "press JoyRTrigger");
             Assert.Contains("HelmetLeather", s.Show("bag"));
             // An offering closes the bag with RT down; opened again before RT is let go, RT later reaches the game.
             s = Play.Start("pad", "give TrophyDeer 3", "use altar TrophyDeer 3", "down JoyRTrigger",
