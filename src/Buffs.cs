@@ -207,7 +207,7 @@ internal static class Buffs {
 
         var map = Minimap.instance;
         var small = map != null && map.m_mapImageSmall != null
-            ? (RectTransform)map.m_mapImageSmall.rectTransform : null;
+            ? map.m_mapImageSmall.rectTransform : null;
 
         // Under the bars needs the vitals slot and the grouped bars, or the top-left corner is used
         // instead. Beside the minimap needs a visible small map, or the default spot is used.

@@ -647,7 +647,7 @@ internal static class Core
         if (item != null)
         {
             if (onPlayer && item.IsEquipable())
-                secondary = ((Humanoid)Player.m_localPlayer).IsItemEquiped(item) ? "Unequip" : "Equip";
+                secondary = Player.m_localPlayer.IsItemEquiped(item) ? "Unequip" : "Equip";
             else if (item.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Consumable)
                 secondary = "Use";
         }
@@ -722,7 +722,7 @@ internal static class Core
     // The grid we are not on. Just the player or the open container, whichever is shown.
     private static Inventory Other(InventoryGui gui, Inventory from)
     {
-        Inventory player = ((Humanoid)Player.m_localPlayer).GetInventory();
+        Inventory player = Player.m_localPlayer.GetInventory();
         return from != player ? player : gui.ContainerGrid.GetInventory();
     }
 
@@ -745,10 +745,10 @@ internal static class Core
             // Taking off something you're wearing unequip it the same way the game would, so
             // a weapon never ends up in hand with nothing in the inventory behind it.
             Player p = Player.m_localPlayer;
-            if (p != null && from == ((Humanoid)p).GetInventory() && ((Humanoid)p).IsItemEquiped(it))
+            if (p != null && from == p.GetInventory() && p.IsItemEquiped(it))
             {
-                ((Humanoid)p).RemoveEquipAction(it);
-                ((Humanoid)p).UnequipItem(it, false);
+                p.RemoveEquipAction(it);
+                p.UnequipItem(it, false);
             }
             to.MoveItemToThis(from, it);
             return true;

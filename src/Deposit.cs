@@ -78,7 +78,7 @@ namespace ControllerPro
         private static bool slotsLogged;
 
         /// What is shown and put into, whichever you stand at.
-        private static Component Target() { return cat != null ? (Component)cat : (armor != null ? (Component)armor : (stand != null ? (Component)stand : bowl)); }
+        private static Component Target() { return cat != null ? cat : (armor != null ? armor : (stand != null ? stand : bowl)); }
 
         /// Close the window and remember which buttons are still down, so their release does nothing else.
         private static void CloseHeld()
@@ -253,7 +253,7 @@ namespace ControllerPro
             // A fresh open clears any leftover held state from an earlier close.
             HeldThrough = rtHeld = aHeld = false;
             Catapult cat = found;
-            Component anchor = cat != null ? (Component)cat : (armor != null ? (Component)armor : (stand != null ? (Component)stand : bowl));
+            Component anchor = cat != null ? cat : (armor != null ? armor : (stand != null ? stand : bowl));
             // Catapults are open to anyone, the rest to whoever has access here.
             if (cat == null && !PrivateArea.CheckAccess(anchor.transform.position, 0f, false, false)) return false;
             Deposit.armor = armor;

@@ -107,7 +107,7 @@ namespace ControllerPro
             Core.FavWorld = inPlay;
             Core.FavLT = Core.PadRadialLt = inPlay && face;
             Core.FavFace = Core.FavLT && lt;
-            Inventory inv = p != null ? ((Humanoid)p).GetInventory() : null;
+            Inventory inv = p != null ? p.GetInventory() : null;
 
             // The items sit on the D-pad alone, or on LT + D-pad with the swap; the other layer is
             // the game's own.
@@ -182,7 +182,7 @@ namespace ControllerPro
                 if (s != null) { s.flashAt = Time.unscaledTime; s.red = true; }
                 return;
             }
-            if (it != null) ((Humanoid)p).UseItem(inv, it, false);
+            if (it != null) p.UseItem(inv, it, false);
         }
 
         // The game's own hotbar is hidden by alpha, so it keeps running.
@@ -474,7 +474,7 @@ namespace ControllerPro
         {
             if (!editing) return false;
             Player p = Player.m_localPlayer;
-            return carried != null || (p != null && ((Humanoid)p).GetInventory().GetItemAt(focus, 0) != null);
+            return carried != null || (p != null && p.GetInventory().GetItemAt(focus, 0) != null);
         }
 
         /// <summary>The D-pad or the stick moves the focus; A grabs the focused favorite's item or
@@ -486,7 +486,7 @@ namespace ControllerPro
                 if (Core.RawDown(PadButtons[d]) || Core.RawDown(StickDirs[d])) Step(Dirs[d]);
             Player p = Player.m_localPlayer;
             if (!aPressed || p == null) return;
-            Inventory inv = ((Humanoid)p).GetInventory();
+            Inventory inv = p.GetInventory();
             ItemDrop.ItemData there = inv.GetItemAt(focus, 0);
             if (carried == null) { carried = there; return; }
             if (there != carried)
@@ -540,7 +540,7 @@ namespace ControllerPro
             picker.transform.SetAsLastSibling();
             pickPanel.position = new Vector3(Screen.width * 0.5f, Screen.height * 0.5f, pickPanel.position.z);
             Player p = Player.m_localPlayer;
-            Fill(pick, p != null ? ((Humanoid)p).GetInventory() : null);
+            Fill(pick, p != null ? p.GetInventory() : null);
             Glyphs(pick);
             // The focus frame sits on the focused slot; a carried item hovers over its corner and
             // its own slot shows it faded.
