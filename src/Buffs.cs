@@ -367,10 +367,8 @@ internal static class Buffs {
         float x0, x1, top;
         if (GameHotbar.CentredRect(out x0, out x1, out top)) { rs.Add(Rect.MinMaxRect(x0, 0f, x1, top)); gs.Add(Gap); }
         if (Drawn(Vitals.Box, out rr)) { rs.Add(rr); gs.Add(BarsGap); }
-        RectTransform g;
         foreach (var b in new[] { h.m_healthPanel, h.m_foodBarRoot, h.m_staminaBar2Root, h.m_eitrBarRoot }) {
-            g = b;
-            if (g != null && !Vitals.HidesNow(g.gameObject) && Drawn(g, out rr)) { rs.Add(rr); gs.Add(BarsGap); }
+            if (b != null && !Vitals.HidesNow(b.gameObject) && Drawn(b, out rr)) { rs.Add(rr); gs.Add(BarsGap); }
         }
 
         // There are at most six passes, because a lift can move the rect onto a part already

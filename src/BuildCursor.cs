@@ -194,13 +194,13 @@ namespace ControllerPro
                 Hints.Place(root, mid, mid, mid, Vector2.zero, new Vector2(30f, 30f));
                 // a black ring under a white one, with a white dot in the middle
                 GameObject shade = Hints.New("shade", root.transform);
-                Image s2 = Hints.Img(shade, Hints.Ring(), new Color(0f, 0f, 0f, 0.7f));
+                Hints.Img(shade, Hints.Ring(), new Color(0f, 0f, 0f, 0.7f));
                 Hints.Place(shade, mid, mid, mid, Vector2.zero, new Vector2(30f, 30f));
                 GameObject ring = Hints.New("ring", root.transform);
-                Image s = Hints.Img(ring, Hints.Ring(), Color.white);
+                Hints.Img(ring, Hints.Ring(), Color.white);
                 Hints.Place(ring, mid, mid, mid, Vector2.zero, new Vector2(26f, 26f));
                 GameObject dot = Hints.New("dot", root.transform);
-                Image d2 = Hints.Img(dot, Hints.Disc(), Color.white);
+                Hints.Img(dot, Hints.Disc(), Color.white);
                 Hints.Place(dot, mid, mid, mid, Vector2.zero, new Vector2(5f, 5f));
             }
             root.SetActive(true);

@@ -412,9 +412,8 @@ namespace ControllerPro
                 {
                     continue;
                 }
-                var r = rt.rect;
                 // The smallest area wins, so a button inside a larger one is picked over it.
-                float area = Mathf.Abs(r.width * rt.rect.height);
+                float area = Mathf.Abs(rt.rect.width * rt.rect.height);
                 if (area < best)
                 {
                     nearest = s;

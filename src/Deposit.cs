@@ -199,11 +199,8 @@ namespace ControllerPro
         /// Swaps the object's own use prompts for a single open prompt.
         public static string Hover(GameObject go, string text)
         {
-            ArmorStand armor;
-            ItemStand stand;
-            OfferingBowl bowl;
             // Text from something that does not resolve is returned unchanged.
-            if (string.IsNullOrEmpty(text) || !Resolve(go, out armor, out stand, out bowl)) return text;
+            if (string.IsNullOrEmpty(text) || !Resolve(go, out _, out _, out _)) return text;
             // Both the raw tokens and their translations are matched, since the text may arrive
             // localized or not.
             string use = Localize("$KEY_Use"), hotbar = Localize("$KEY_HotbarUse");
@@ -242,7 +239,7 @@ namespace ControllerPro
         }
 
         /// Whether this is something that opens.
-        public static bool Opens(GameObject go) { ArmorStand a; ItemStand s; OfferingBowl b; return Resolve(go, out a, out s, out b); }
+        public static bool Opens(GameObject go) { return Resolve(go, out _, out _, out _); }
 
         public static bool TryOpen(GameObject go)
         {
@@ -401,8 +398,7 @@ namespace ControllerPro
                 return stand.HaveAttachment() ? "Slot taken" : null;
             }
             if (armor == null) return "";
-            int slot;
-            return ArmorSlot(it, out slot);
+            return ArmorSlot(it, out _);
         }
 
         /// Whether it fits and whether its slot is taken.

@@ -525,8 +525,7 @@ namespace ControllerPro
             if (picker == null || pick == null || pick.key != key)
             {
                 if (picker != null) Object.Destroy(picker);
-                TMP_Text title;
-                picker = Shell(gui, "ControllerPro_FavPicker", Vector2.zero, "Controller Hotbar", out pickPanel, out title);
+                picker = Shell(gui, "ControllerPro_FavPicker", Vector2.zero, "Controller Hotbar", out pickPanel, out _);
                 pick = Build(pickPanel, "cluster", key);
                 // Room for the title above the cluster and a margin around it.
                 Hints.Place(pick.root, mid, mid, mid, new Vector2(0f, -22f), pick.bounds.size);

@@ -53,7 +53,6 @@ namespace ControllerPro
             {
                 Vector2 c = new Vector2(0.5f, 0.5f);
                 slotRing = Hints.New("ControllerPro_SlotHold", sel);
-                RectTransform rt = (RectTransform)slotRing.transform;
                 Image shade = Hints.Img(Hints.New("shade", slotRing.transform), Hints.Ring(), new Color(0f, 0f, 0f, 0.7f));
                 Hints.Place(shade.gameObject, Vector2.zero, Vector2.one, c, Vector2.zero, new Vector2(4f, 4f));
                 Image trk = Hints.Img(Hints.New("track", slotRing.transform), Hints.Ring(), new Color(1f, 1f, 1f, 0.25f));

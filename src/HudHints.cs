@@ -215,7 +215,7 @@ namespace ControllerPro {
         RadialMenuElement pick = null;
         RadialMenuElement[] all = radial.GetComponentsInChildren<RadialMenuElement>(false);
         // Only the first active element is needed; its parent stands for the wheel's centre.
-        for (int i = 0; i < all.Length; i++) { RadialMenuElement m = all[i]; pick = m; break; }
+        for (int i = 0; i < all.Length; i++) { pick = all[i]; break; }
         if (pick == null) return false;
         Transform elems = pick.transform.parent != null ? pick.transform.parent : radial.transform;
         RadialDataSO so = RadialData.SO;

@@ -1559,11 +1559,10 @@ namespace ControllerPro
                 slots[i].border.enabled = false;
             }
             TMP_Text dpad = AnimText(hotbar.transform, like, Hints.DpadGlyph(), new Vector2(-104f, 0f), 24f, false);
-            string[] faces = new string[] { "JoyButtonY", "JoyButtonA", "JoyButtonX", "JoyButtonB" };
             Vector2[] faceAt = new Vector2[] { new Vector2(104f, 15.5f), new Vector2(104f, -15.5f), new Vector2(88.5f, 0f), new Vector2(119.5f, 0f) };
             TMP_Text[] faceGlyphs = new TMP_Text[4];
             for (int l = 0; l < 4; l++)
-                faceGlyphs[l] = AnimText(hotbar.transform, like, Hints.Glyph(faces[l]), faceAt[l], 14f, false);
+                faceGlyphs[l] = AnimText(hotbar.transform, like, Hints.Glyph(FaceButtons[l]), faceAt[l], 14f, false);
             TMP_Text lt = AnimText(hotbar.transform, like, Hints.Glyph("JoyLTrigger"), new Vector2(0f, -64f), 20f, false);
             TMP_Text padCap = AnimText(screen, like, Hints.DpadGlyph() + "  Quick slots", new Vector2(0f, LabelY), 16f, true);
             TMP_Text ltCap = AnimText(screen, like, "Hold " + Hints.Glyph("JoyLTrigger") + "  Quick slots", new Vector2(0f, LabelY), 16f, true);

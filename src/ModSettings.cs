@@ -218,8 +218,7 @@ namespace ControllerPro
             InventoryGui gui = InventoryGui.instance;
             Hud hud = Hud.instance;
             if (gui == null || hud == null || hud.m_rootObject == null) return;
-            TMP_Text title;
-            root = Favorites.Shell(gui, "ControllerPro_Settings", new Vector2(Width, 600f), Name() + " Settings", out panel, out title);
+            root = Favorites.Shell(gui, "ControllerPro_Settings", new Vector2(Width, 600f), Name() + " Settings", out panel, out _);
             // Only the window itself: the shell's dim, its root image, stays off, so the HUD shows.
             root.GetComponent<Image>().enabled = false;
             // Beside the HUD root, stretched over its parent, as the HUD pick is.

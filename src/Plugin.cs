@@ -518,7 +518,7 @@ namespace ControllerPro
             // the right stick scrolls a list only while a cursor is on
             try { if (Cursor.On || BuildCursor.On) Scroll.Hold(); else Scroll.Release(); }
             catch (Exception e) { Scroll.Release(); Core.Fail(e); }
-            t = Perf.Lap("list scrolling", t);
+            Perf.Lap("list scrolling", t);
         }
     }
 }
