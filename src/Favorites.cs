@@ -91,7 +91,7 @@ namespace ControllerPro
         public static RectTransform HudBox => hud != null && hud.root != null && hud.root.activeSelf ? hud.root.transform as RectTransform : null;
 
         /// <summary>The LT set needs the setting and the Alternative 1 layout, where LT is not block.</summary>
-        public static bool SecondaryAvailable() => Plugin.FavSecondary.Value && ZInput.InputLayout == (InputLayout)1;
+        public static bool SecondaryAvailable() => Plugin.FavSecondary.Value && ZInput.InputLayout == InputLayout.Alternative1;
 
         public static void WorldUpdate()
         {

@@ -744,7 +744,7 @@ namespace ControllerPro
         private static void Build(InventoryGui gui)
         {
             TMP_Text shellTitle;
-            root = Favorites.Shell(gui, "ControllerPro_HudPick", new Vector2(924f, 454f), "Choose your HUD layout", out panel, out shellTitle);
+            root = Favorites.Shell(gui, "ControllerPro_HudPick", new Vector2(924f, PickH), "Choose your HUD layout", out panel, out shellTitle);
             title = shellTitle;
             windowArt.Clear();
             windowDim.Clear();
@@ -2309,7 +2309,7 @@ namespace ControllerPro
             float groupW = (across - 1) * pitch + slot;
             float totalW = 2f * groupW + gap;
             float margin = Mathf.Round(6f * k);
-            float screenPx = Mathf.Round(256f * PixelsPerUnit());
+            float screenPx = Mathf.Round(WireW * PixelsPerUnit());
             // Vanilla puts the hotbar at the right edge (256 - 6 - 52 = 198 for the cross), Bottom
             // HUD centres it, and Action RPG puts it at the left margin.
             float left = preset == "Vanilla" ? screenPx - margin - totalW : preset == "BottomHUD" ? Mathf.Round((screenPx - totalW) * 0.5f) : margin;

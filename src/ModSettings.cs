@@ -239,7 +239,7 @@ namespace ControllerPro
                 if (e != null && e.Definition.Section != section)
                 {
                     section = e.Definition.Section;
-                    TMP_Text head = Hints.Text(Hints.New("group", panel), like, 16f, Grey(), TextAlignmentOptions.BottomLeft);
+                    TMP_Text head = Hints.Text(Hints.New("group", panel), like, TextStyle.GroupSize, Grey(), TextAlignmentOptions.BottomLeft);
                     Hints.Place(head.gameObject, top, top, top, new Vector2(0f, y), new Vector2(Width - 2f * Side, GroupH));
                     // "1. HUD layout" is headed HUD LAYOUT.
                     head.text = Regex.Replace(section, @"^\d+\.\s*", "");
@@ -261,11 +261,11 @@ namespace ControllerPro
                 y -= RowH;
             }
             Vector2 bottom = new Vector2(0.5f, 0f);
-            about = Hints.Text(Hints.New("about", panel), like, 12f, Color.white, TextAlignmentOptions.TopLeft);
+            about = Hints.Text(Hints.New("about", panel), like, TextStyle.HintSmallSize, Color.white, TextAlignmentOptions.TopLeft);
             Hints.Place(about.gameObject, bottom, bottom, bottom, new Vector2(0f, Bottom + KeysH), new Vector2(Width - 2f * Side, AboutH));
             TextStyle.Apply(about, TextStyle.Kind.HintSmall);
             about.enableWordWrapping = true;
-            TMP_Text keys = Hints.Text(Hints.New("keys", panel), like, 16f, Color.white, TextAlignmentOptions.Center);
+            TMP_Text keys = Hints.Text(Hints.New("keys", panel), like, TextStyle.HintSize, Color.white, TextAlignmentOptions.Center);
             Hints.Place(keys.gameObject, bottom, bottom, bottom, new Vector2(0f, Bottom), new Vector2(Width - 2f * Side, KeysH));
             TextStyle.Apply(keys, TextStyle.Kind.Hint);
             keys.text = Hints.Glyph("JoyDPadUp") + Hints.Glyph("JoyDPadDown") + "  Choose     " + Hints.Glyph("JoyDPadLeft") + Hints.Glyph("JoyDPadRight")

@@ -303,7 +303,7 @@ namespace ControllerPro
         private static void Room(Hud h, float scale)
         {
             // The clearance for ordinary blocks is 12 px at the root's scale.
-            float clear = 12f * scale;
+            float clear = Clear * scale;
             float sw = Screen.width, sh = Screen.height;
             List<Transform> drawn = new List<Transform>();
             List<Transform> peripheral = new List<Transform>();  // these keep the wider minimap clearance
@@ -342,7 +342,7 @@ namespace ControllerPro
                 // screen.
                 if (r.xMax <= sw * 0.7f) continue;  // entirely left of the feed's column
                 // Peripheral blocks keep 40 px × scale. All others keep the ordinary clearance.
-                float room = peripheral.Contains(t) ? 40f * scale : clear;
+                float room = peripheral.Contains(t) ? MapClear * scale : clear;
                 // Each block clips only its own half of the screen.
                 if (r.center.y < sh * 0.5f) floorY = Mathf.Max(floorY, r.yMax + room);  // bottom lane
                 else ceilY = Mathf.Min(ceilY, r.yMin - room);                           // top lane
@@ -446,7 +446,7 @@ namespace ControllerPro
                 row.rt.pivot = new Vector2(1f, 0f);
                 // The x offset starts 40 px × scale right and eases to the edge. Y steps by row
                 // plus gap, e.g. row 2 sits at the floor + 68 with 30 px rows and 4 px gaps.
-                row.rt.position = new Vector3(edgeX + 40f * scale * (1f - ease), floorY + i * (rowPx + gapPx), row.rt.position.z);
+                row.rt.position = new Vector3(edgeX + SlideDist * scale * (1f - ease), floorY + i * (rowPx + gapPx), row.rt.position.z);
             }
         }
     }

@@ -172,7 +172,7 @@ namespace ControllerPro
         {
             // Which inputs the bumpers feed depends on the layout, so the blocked inputs follow
             // it.
-            bool alt1 = ZInput.InputLayout == (InputLayout)1;
+            bool alt1 = ZInput.InputLayout == InputLayout.Alternative1;
 
             if (Chord)
             {

@@ -244,7 +244,7 @@ namespace ControllerPro {
       float y = 0f;
       // In bottom-left mode the power row sits first and reserves 124 units. Then come the buffs,
       // bars and food, going down.
-      if (lb && gpShow) { gpRow.anchoredPosition = new Vector2(0f, -12f); y = 124f; }
+      if (lb && gpShow) { gpRow.anchoredPosition = new Vector2(0f, -PowerName); y = 124f; }
       int buffCount = Buffs.UnderBars ? Buffs.Count() : 0;
       buffsHere = buffCount > 0;
       if (buffsHere && lb) {
@@ -272,13 +272,13 @@ namespace ControllerPro {
         // Below the last bar this leaves PowerGap plus a name line. The panel height then adds the
         // 64 box and 16 more.
         gpRow.anchoredPosition = new Vector2(35f, -(y - RowGap + PowerGap + PowerName));
-        panelH = y - RowGap + PowerGap + PowerName + GpBox + 16f;
+        panelH = y - RowGap + PowerGap + PowerName + GpBox + PowerTime;
       }
       var box = (RectTransform)root.transform;
       var anchor = lb ? Vector2.zero : new Vector2(0f, 1f);
       if (box.anchorMin != anchor) box.anchorMin = box.anchorMax = box.pivot = anchor;
       box.sizeDelta = new Vector2(480f, panelH);
-      box.anchoredPosition = lb ? new Vector2(edgeX, edgeY) : new Vector2(edgeX * 1f, -edgeY * 1f);
+      box.anchoredPosition = lb ? new Vector2(edgeX, edgeY) : new Vector2(edgeX * TopLeftInset, -edgeY * TopLeftInset);
       if (gpShow) {
         PlacePower(h, (RectTransform)gpIcon.transform.parent);
         // Our name and status texts are hidden once the power row is in use.
