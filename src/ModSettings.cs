@@ -159,7 +159,7 @@ namespace ControllerPro
         private static ConfigEntryBase[] Entries()
         {
             return new ConfigEntryBase[] { Plugin.HudPreset, null, Plugin.HotbarStyle, Plugin.SwapDpadActions,
-                Plugin.ShowMapHints, Plugin.BuffStyle, Plugin.FeedPos, Plugin.EquipProgress, Plugin.LtSelectSettings, Plugin.HudOnKbm,
+                Plugin.ShowButtonHints, Plugin.BuffStyle, Plugin.FeedStyle, Plugin.EquipProgress, Plugin.LtSelectSettings, Plugin.HudOnKbm,
                 Plugin.ResourceStyle, Plugin.BottomBarSide, Plugin.RpgMap, Plugin.HudPickSeen, Plugin.ShowMinimap, Plugin.BuffPos };
         }
 

@@ -9,7 +9,7 @@ internal static class HintsLink
 {
     public static void FromMod()
     {
-        int want = Plugin.ShowMapHints.Value ? 1 : 0;
+        int want = Plugin.ShowButtonHints.Value ? 1 : 0;
         // A missing key reads as 1, hints on. Returning on a match skips the save and the
         // ApplySettings call.
         if (PlatformPrefs.GetInt("KeyHints", 1) == want) return;
@@ -27,8 +27,8 @@ internal static class HintsLink
     {
         bool on = PlatformPrefs.GetInt("KeyHints", 1) == 1;
         // Writes only on a difference, and tolerates the config entry not existing yet.
-        if (Plugin.ShowMapHints != null && Plugin.ShowMapHints.Value != on)
-            Plugin.ShowMapHints.Value = on;
+        if (Plugin.ShowButtonHints != null && Plugin.ShowButtonHints.Value != on)
+            Plugin.ShowButtonHints.Value = on;
     }
 }
 
@@ -467,7 +467,7 @@ internal static class Patch_KeyHints
         // and the inventory hints are put away.
         var line = Perf.Now();
         // Shows the combat hints while the settings panel is open, even with the inventory open.
-        if (ModSettings.Open && Plugin.ShowMapHints.Value)
+        if (ModSettings.Open && Plugin.ShowButtonHints.Value)
         {
             if (__instance.m_combatHints != null && !__instance.m_combatHints.activeSelf) __instance.m_combatHints.SetActive(true);
             if (__instance.m_inventoryHints != null) __instance.m_inventoryHints.SetActive(false);
@@ -486,7 +486,7 @@ internal static class Patch_KeyHints
 
         if (Plugin.Enabled.Value && (ZInput.IsGamepadActive() || Plugin.KbmPreset))
         {
-            if (!Plugin.ShowMapHints.Value)
+            if (!Plugin.ShowButtonHints.Value)
             {
                 // With hints turned off, the gameplay hint panels are put away.
                 if (__instance.m_combatHints != null && __instance.m_combatHints.activeSelf) __instance.m_combatHints.SetActive(false);

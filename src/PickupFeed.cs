@@ -161,10 +161,10 @@ namespace ControllerPro
         private static Color plain = Color.white;
 
         /// <summary>
-        /// The feed is off when the layout is off, when FeedPos is "Vanilla", or when there is no
+        /// The feed is off when the layout is off, when FeedStyle is "Vanilla", or when there is no
         /// HUD.
         /// </summary>
-        public static bool Active { get { return Plugin.LayoutOn && Plugin.FeedPos.Value != "Vanilla" && Hud.instance != null; } }
+        public static bool Active { get { return Plugin.LayoutOn && Plugin.FeedStyle.Value != "Vanilla" && Hud.instance != null; } }
 
         private const float SlideIn = 0.2f;   // new rows arrive from the right
         private const float SlideDist = 40f;

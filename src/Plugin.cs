@@ -24,12 +24,12 @@ namespace ControllerPro
         public static ConfigEntry<string> HotbarStyle;    // Cross / CompactCross / Row
         public static ConfigEntry<string> BottomBarSide;  // Center / Right, BottomHUD only
         public static ConfigEntry<string> RpgMap;         // Top / Bottom, ActionRPG only
-        public static ConfigEntry<string> FeedPos;        // Vanilla / New
+        public static ConfigEntry<string> FeedStyle;      // Vanilla / New
 
         public static ConfigEntry<string> BuffStyle;      // Vanilla / Detailed / Slim
         public static ConfigEntry<string> BuffPos;        // where the slim buffs sit
         public static ConfigEntry<bool> ShowMinimap;      // the small minimap on the controller
-        public static ConfigEntry<bool> ShowMapHints;     // the game's button hints on the controller
+        public static ConfigEntry<bool> ShowButtonHints;  // the game's button hints on the controller
         // Setting sections
         const string SecHotbar = "Controller Hotbar";
         const string SecStyle = "HUD Style";
@@ -156,7 +156,7 @@ namespace ControllerPro
             SwapDpadActions = Config.Bind("2. Hotbar", "SwapDpadItemsAndLTActions", false,
                 "Off: the D-pad uses hotbar items 1-4 and LT + D-pad does the actions (consumables, emotes, hammer, sit). On: the other way round.");
 
-            ShowMapHints = Config.Bind("3. HUD elements", "ShowButtonHints", true,
+            ShowButtonHints = Config.Bind("3. HUD elements", "ShowButtonHints", true,
                 "Show the game's button hints (Attack, Block, Dodge, the build hints, the radial wheel's hints) on the controller.");
             // An earlier build called the Detailed style Compact: the file is read as text before the binding below drops that word.
             bool detailed = false;
@@ -173,7 +173,7 @@ namespace ControllerPro
                     new AcceptableValueList<string>("Vanilla", "Detailed", "Slim")));
             // This runs after the binding, so it overrides whatever value the binding settled on.
             if (detailed) BuffStyle.Value = "Detailed"; // a setting carried from the earlier Compact word
-            FeedPos = Config.Bind("3. HUD elements", "PickUpNotificationStyle", "Vanilla",
+            FeedStyle = Config.Bind("3. HUD elements", "PickUpNotificationStyle", "Vanilla",
                 new ConfigDescription("New (Modern: the mod's pickup list at the right edge) or Vanilla (the game's own message in the top left).",
                     new AcceptableValueList<string>("New", "Vanilla")));
             EquipProgress = Config.Bind("3. HUD elements", "EquipProgressBarStyle", "Vanilla",
@@ -187,9 +187,9 @@ namespace ControllerPro
             // The old settings file's values, by name in each section, moved to where they belong
             Carry("HUD Style", "Preset", HudPreset);
             Carry("Controller Hotbar", "HotbarStyle", HotbarStyle);
-            Carry("HUD Style - Settings", "ShowButtonGuide", ShowMapHints);
+            Carry("HUD Style - Settings", "ShowButtonGuide", ShowButtonHints);
             Carry("HUD Style - Settings", "BuffsAndDebuffs", BuffStyle);
-            Carry("HUD Style - Settings", "PickUpNotificationStyle", FeedPos);
+            Carry("HUD Style - Settings", "PickUpNotificationStyle", FeedStyle);
             Carry("Crosshair", "EquipProgressBar", EquipProgress);
             Carry("HUD Style - Settings", "LTSelectOpensSettings", LtSelectSettings);
             Carry("Controller Hotbar", "SwapDpadActions", SwapDpadActions);
@@ -197,14 +197,14 @@ namespace ControllerPro
             // Settings begun on an in-between build fit the sections as well
             Carry("2. HUD elements", "HotbarLayout", HotbarStyle);
             Carry("3. Input and compatibility", "SwapDpadItemsAndLTActions", SwapDpadActions);
-            Carry("2. HUD elements", "ButtonHints", ShowMapHints);
-            // This is subscribed after the last Carry into ShowMapHints, so carried values do not
-            // call HintsLink.FromMod during Awake. A Carry into ShowMapHints placed below this
+            Carry("2. HUD elements", "ButtonHints", ShowButtonHints);
+            // This is subscribed after the last Carry into ShowButtonHints, so carried values do not
+            // call HintsLink.FromMod during Awake. A Carry into ShowButtonHints placed below this
             // line would call it.
-            ShowMapHints.SettingChanged += (_, __) => HintsLink.FromMod();
+            ShowButtonHints.SettingChanged += (_, __) => HintsLink.FromMod();
             // The in-between build still had the earlier word Compact for Detailed.
             Carry("2. HUD elements", "BuffsAndDebuffsStyle", BuffStyle, s => s == "Compact" ? "Detailed" : s);
-            Carry("2. HUD elements", "PickUpNotificationStyle", FeedPos);
+            Carry("2. HUD elements", "PickUpNotificationStyle", FeedStyle);
             Carry("2. HUD elements", "EquipProgressBarStyle", EquipProgress);
             Carry("3. Input and compatibility", "LTSelectOpensSettings", LtSelectSettings);
             Carry("3. Input and compatibility", "KeepHUDLayoutOnKeyboardAndMouse", HudOnKbm);
@@ -415,9 +415,9 @@ namespace ControllerPro
                 if (BuffPos != null) BuffPos.Value = "TopLeft";
             }
             if (PresetBottom && BuffStyle != null) BuffStyle.Value = "Detailed";
-            // FeedPos and EquipProgress are not in the reset list above. They are set outright
+            // FeedStyle and EquipProgress are not in the reset list above. They are set outright
             // here: the game's own look on Vanilla, and the mod's look on either other preset.
-            if (FeedPos != null) FeedPos.Value = HudPreset.Value == "Vanilla" ? "Vanilla" : "New";
+            if (FeedStyle != null) FeedStyle.Value = HudPreset.Value == "Vanilla" ? "Vanilla" : "New";
             if (EquipProgress != null) EquipProgress.Value = HudPreset.Value == "Vanilla" ? "Vanilla" : "Ring";
             Log.LogInfo("HUD styles reset to their defaults: " + why);
         }

@@ -30,7 +30,7 @@ namespace ControllerPro.Tests
             Resources.FindObjectsOfTypeAll(typeof(GameObject)).Cast<GameObject>().First(g => g.name == root && g.activeInHierarchy)
                 .GetComponentsInChildren<TMP_Text>().First(t => t.gameObject.name == name);
 
-        static string Looks() => string.Join(" | ", Plugin.HotbarStyle.Value, Plugin.BuffStyle.Value, Plugin.BuffPos.Value, Plugin.FeedPos.Value,
+        static string Looks() => string.Join(" | ", Plugin.HotbarStyle.Value, Plugin.BuffStyle.Value, Plugin.BuffPos.Value, Plugin.FeedStyle.Value,
             Plugin.EquipProgress.Value, Plugin.ResourceStyle.Value, Plugin.BottomBarSide.Value, Plugin.ShowMinimap.Value);
 
         [Fact]
