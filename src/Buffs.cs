@@ -83,7 +83,7 @@ internal static class Buffs {
     private static FieldInfo effectsField;
 
     // The native list's entries, in the same order as its children.
-    private static List<RectTransform> Game(Hud h)
+    private static List<RectTransform> GameEntries(Hud h)
     {
         if (listField == null)
             listField = AccessTools.Field(typeof(Hud), "m_statusEffects");
@@ -94,7 +94,7 @@ internal static class Buffs {
     public static int Count()
     {
         var h = Hud.instance;
-        var list = h != null ? Game(h) : null;
+        var list = h != null ? GameEntries(h) : null;
         var n = 0;
 
         if (list != null) {
@@ -143,14 +143,14 @@ internal static class Buffs {
     // write and it stays at 0.
     private static void HideGame(Hud h)
     {
-        var root = h.m_statusEffectListRoot;
-        if (root == null) return;
+        var listRoot = h.m_statusEffectListRoot;
+        if (listRoot == null) return;
 
-        var cg = root.GetComponent<CanvasGroup>();
+        var cg = listRoot.GetComponent<CanvasGroup>();
         if (cg == null) {
             // blocksRaycasts is only cleared on a group added here, so the invisible list does not
             // block pointer raycasts. An existing group keeps its setting.
-            cg = root.gameObject.AddComponent<CanvasGroup>();
+            cg = listRoot.gameObject.AddComponent<CanvasGroup>();
             cg.blocksRaycasts = false;
         }
         if (cg.alpha != 0f) cg.alpha = 0f;
@@ -174,7 +174,7 @@ internal static class Buffs {
         if (root == null || root.transform.parent == null) Build(h);
         if (root == null) return;
 
-        var list = Game(h);
+        var list = GameEntries(h);
         var n = 0;
         if (list != null)
             foreach (var e in list) if (e != null && e.gameObject.activeSelf) ++n;
@@ -185,12 +185,12 @@ internal static class Buffs {
 
         // Our box lives on the native HUD root; match the scale of the
         // game's own bars.
-        var huda = root.transform.parent;
-        if (h.m_healthPanel != null && huda != null) {
+        var hudRoot = root.transform.parent;
+        if (h.m_healthPanel != null && hudRoot != null) {
             // Bars at lossy scale 1.5 under a root at 1.0 give a correction of 1.5. Ratios outside
             // 0.2 to 5 are skipped, and the 0.001 tolerance stops a write every frame.
             var correction = h.m_healthPanel.lossyScale.x
-                / Mathf.Max(0.0001f, huda.lossyScale.x);
+                / Mathf.Max(0.0001f, hudRoot.lossyScale.x);
             if (correction > 0.2f && correction < 5f
                 && Mathf.Abs(root.transform.localScale.x - correction) > 0.001f)
                 root.transform.localScale = new Vector3(correction, correction, 1f);
@@ -203,7 +203,7 @@ internal static class Buffs {
             : Plugin.BuffPos.Value == "BottomRight" ? "BesideMinimap"
             : Plugin.BuffPos.Value.StartsWith("TopRight") ? "Default"
             : Plugin.BuffPos.Value;
-        var pic = Vitals.BuffSlot;
+        var slot = Vitals.BuffSlot;
 
         var map = Minimap.instance;
         var small = map != null && map.m_mapImageSmall != null
@@ -211,7 +211,7 @@ internal static class Buffs {
 
         // Under the bars needs the vitals slot and the grouped bars, or the top-left corner is used
         // instead. Beside the minimap needs a visible small map, or the default spot is used.
-        if (loc == "UnderResourceBars" && (pic == null || !Plugin.VitalsGrouped))
+        if (loc == "UnderResourceBars" && (slot == null || !Plugin.VitalsGrouped))
             loc = "TopLeftCorner";
         if (loc == "BesideMinimap"
             && (small == null || !small.gameObject.activeInHierarchy || MapPlace.Hidden))
@@ -237,7 +237,7 @@ internal static class Buffs {
         float g, e2;
 
         if (loc == "UnderResourceBars") {
-            pic.GetWorldCorners(c);
+            slot.GetWorldCorners(c);
             pivot = new Vector2(0f, 1f);
             origin = c[1];
         } else if (loc == "BesideMinimap") {
@@ -259,10 +259,10 @@ internal static class Buffs {
             g = bottom ? origin.x : origin.x - w * 0.5f;
             origin.y = Lift(Rect.MinMaxRect(g, origin.y, g + w, origin.y + hh), h, s);
         } else {
-            Transform icon = null;
-            foreach (var e in list) if (e != null && e.gameObject.activeSelf) { icon = e; break; }
-            var artTr = icon != null ? icon.Find("Icon") : null;
-            ((RectTransform)(artTr != null ? artTr : icon)).GetWorldCorners(c);
+            Transform entry = null;
+            foreach (var e in list) if (e != null && e.gameObject.activeSelf) { entry = e; break; }
+            var artTr = entry != null ? entry.Find("Icon") : null;
+            ((RectTransform)(artTr != null ? artTr : entry)).GetWorldCorners(c);
             pivot = new Vector2(1f, 1f);
             // The box uses pivot (1, 1) at the top-right of the first visible native icon, so it
             // covers the start of the hidden native list. n > 0 here, so list and icon are both
@@ -309,10 +309,10 @@ internal static class Buffs {
                 // Default and beside-minimap fill right to left from a right-hand corner. Only
                 // beside-minimap stacks rows upward.
                 var rtl = loc != "UnderResourceBars" && loc != "TopLeftCorner";
-                var ttb = loc == "BesideMinimap";
-                originPivot = new Vector2(rtl ? 1f : 0f, ttb ? 0f : 1f);
+                var upward = loc == "BesideMinimap";
+                originPivot = new Vector2(rtl ? 1f : 0f, upward ? 0f : 1f);
                 origin2 = new Vector2(rtl ? -col * Pitch : col * Pitch,
-                    ttb ? rowIndex * Pitch : -rowIndex * Pitch);
+                    upward ? rowIndex * Pitch : -rowIndex * Pitch);
             }
 
             // Only touch the fields that actually move between frames.
@@ -595,15 +595,15 @@ internal static class Buffs {
         Hints.Place(c.time.gameObject, pivot, pivot, pivot,
             new Vector2(-2f, 2f), new Vector2(30f, 25f));
         // Debuffs only, in slim style: a red arrow in the top right corner.
-        var apex = new Vector2(1f, 1f);
+        var topRight = new Vector2(1f, 1f);
         c.arrow = Hints.Img(Hints.New("debuff", c.go.transform), Arrow(), Red());
         c.arrow.preserveAspect = true;
-        Hints.Place(c.arrow.gameObject, apex, apex, apex, Vector2.zero,
+        Hints.Place(c.arrow.gameObject, topRight, topRight, topRight, Vector2.zero,
             new Vector2(11f, 11f));
         // Dark shadow under the arrow, one pixel down, so it reads on any icon.
-        var hole = c.arrow.gameObject.AddComponent<Shadow>();
-        hole.effectColor = new Color(0f, 0f, 0f, 0.9f);
-        hole.effectDistance = new Vector2(0f, -1f);
+        var shadow = c.arrow.gameObject.AddComponent<Shadow>();
+        shadow.effectColor = new Color(0f, 0f, 0f, 0.9f);
+        shadow.effectDistance = new Vector2(0f, -1f);
         c.arrow.enabled = false;
 
         // Children draw in creation order, so frame and mark draw over the time text.

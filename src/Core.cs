@@ -386,7 +386,7 @@ internal static class Core
                 float held = now - yStart;
                 float shortS = Mathf.Max(0.05f, Plugin.HoldShort.Value);
 
-                // Auto fire happens only once the big tube is fully extended.
+                // Auto fire happens only once the ring is full.
                 if (!yFired && held >= shortS && (!pressedY
                     || held >= shortS + Plugin.RingFullBeat.Value))
                 {
@@ -489,17 +489,17 @@ internal static class Core
         if (dragging)
         {
             holdBtn = None;
-            bool drawAssigning = SuppressAX && onSource;
+            bool takeOne = SuppressAX && onSource;
             // LT and A on the source slot raise the carried amount by one, never past the stack.
             int alreadyDrawn = (int)F_dragAmount.GetValue(gui);
-            if (drawAssigning && clickRaw && alreadyDrawn < stack)
+            if (takeOne && clickRaw && alreadyDrawn < stack)
             {
                 F_dragAmount.SetValue(gui, alreadyDrawn + 1);
                 Fx(gui);
             }
             Hints.Show(gui, yIsOpen);
-            Hints.Cell(0, !drawAssigning || alreadyDrawn < stack,
-                drawAssigning ? "Take 1" : "Place");
+            Hints.Cell(0, !takeOne || alreadyDrawn < stack,
+                takeOne ? "Take 1" : "Place");
             Hints.Cell(1, false); Hints.Cell(2, false);
             Hints.Cell(3, true, "Cancel");
             Hints.Extra("LT");
@@ -525,21 +525,21 @@ internal static class Core
         else if (RawDown("JoyRTrigger") && item != null && yIsOpen && lt && !Deposit.Active)
         {
             holdBtn = None;
-            InventoryGrid ag2 = onPlayer ? gui.ContainerGrid : gui.m_playerGrid;
-            var before2 = Landed.Snapshot(ag2);
+            InventoryGrid toGrid = onPlayer ? gui.ContainerGrid : gui.m_playerGrid;
+            var before = Landed.Snapshot(toGrid);
             // Moves stack minus one, so one is left behind. Stack 10 sends 9; a single item sends
             // none.
-            int n = stack > 1 ? AllButOne.Move(inv, ag2.GetInventory(), item, stack - 1) : 0;
-            if (n > 0) Landed.Mark(ag2, before2);
+            int n = stack > 1 ? AllButOne.Move(inv, toGrid.GetInventory(), item, stack - 1) : 0;
+            if (n > 0) Landed.Mark(toGrid, before);
         }
         else if (RawDown("JoyRTrigger") && item != null) { holdBtn = None;
             // Toward the other grid when a chest is open, else a plain drop.
             bool across = yIsOpen && !lt;
-            InventoryGrid ag = across ? (onPlayer ? gui.ContainerGrid : gui.m_playerGrid) : null;
+            InventoryGrid toGrid = across ? (onPlayer ? gui.ContainerGrid : gui.m_playerGrid) : null;
             // Taken before the move so Landed can mark what arrived.
-            var before = across ? Landed.Snapshot(ag) : null;
+            var before = across ? Landed.Snapshot(toGrid) : null;
             Select(gui, grid, item, across ? InventoryGrid.Modifier.Move : InventoryGrid.Modifier.Drop);
-            if (across) Landed.Mark(ag, before);
+            if (across) Landed.Mark(toGrid, before);
         }
         // Hold LS to sort the grid under the cursor.
         else if (RawDown("JoyLStick"))

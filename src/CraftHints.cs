@@ -37,16 +37,16 @@ namespace ControllerPro
             {
                 Vector2 z = new Vector2(0f, 0f);
                 // Take the look of an existing label on the inventory screen.
-                TMP_Text skill = gui.m_weight != null ? gui.m_weight : gui.m_armor != null ? gui.m_armor : gui.m_containerName;
-                TMP_Text abR = null;                                   // a key-hint label in the HUD's AveriaSans font
+                TMP_Text like = gui.m_weight != null ? gui.m_weight : gui.m_armor != null ? gui.m_armor : gui.m_containerName;
+                TMP_Text averia = null;                                   // a key-hint label in the HUD's AveriaSans font
                 // A failed lookup keeps the font copied from the label.
                 try
                 {
                     if (KeyHints.instance != null)
                         foreach (TMP_Text t in KeyHints.instance.GetComponentsInChildren<TMP_Text>(true))
-                            if (t.font != null && t.font.name.Contains("AveriaSans")) { abR = t; break; }
+                            if (t.font != null && t.font.name.Contains("AveriaSans")) { averia = t; break; }
                 }
-                catch (Exception) { abR = null; }
+                catch (Exception) { averia = null; }
                 root = Hints.New("ControllerPro_CraftHints", gui.m_crafting);
                 // Pinned bottom-left with a right-edge pivot, 31 left of it. The height of 52 +
                 // gap fits two 26-high rows; with a gap of 4 it is 56. This height is set once, at
@@ -54,10 +54,10 @@ namespace ControllerPro
                 Hints.Place(root, z, z, new Vector2(1f, 0f), new Vector2(-31f, 0f), new Vector2(10f, 52f + RowGap));
                 for (int i = 0; i < 3; i++)
                 {
-                    rows[i] = Hints.Text(Hints.New("row" + i, root.transform), skill, 16f,
+                    rows[i] = Hints.Text(Hints.New("row" + i, root.transform), like, 16f,
                                          Color.white, TextAlignmentOptions.Right);
                     rows[i].fontStyle = FontStyles.Bold;
-                    if (abR != null) { rows[i].font = abR.font; rows[i].fontSharedMaterial = abR.fontSharedMaterial; }
+                    if (averia != null) { rows[i].font = averia.font; rows[i].fontSharedMaterial = averia.fontSharedMaterial; }
                     Hints.Place(rows[i].gameObject, new Vector2(1f, 1f), new Vector2(1f, 1f), new Vector2(1f, 1f),
                                 new Vector2(0f, -i * (RowH + RowGap)), new Vector2(420f, RowH));
                 }

@@ -220,11 +220,11 @@ namespace ControllerPro
                 // Over a target or panel the easing restarts; elsewhere it reaches full travel
                 // speed after 0.18 s of motion.
                 travel = overTarget || inPanel ? 0f : Mathf.Min(1f, travel + dt / 0.18f);
-                float crawl = overTarget ? Plugin.CursorSlotSpeed.Value : inPanel ? Plugin.CursorPanelSpeed.Value
+                float baseSpeed = overTarget ? Plugin.CursorSlotSpeed.Value : inPanel ? Plugin.CursorPanelSpeed.Value
                     : Mathf.Lerp(Plugin.CursorPanelSpeed.Value, Plugin.CursorTravelSpeed.Value, travel);
 
                 // Speeds are in pixels per second at a 1080 pixel high screen.
-                float speed = crawl * (Screen.height / 1080f) * Mathf.Pow(Mathf.Min(1f, n), 1.6f);
+                float speed = baseSpeed * (Screen.height / 1080f) * Mathf.Pow(Mathf.Min(1f, n), 1.6f);
                 // The magnitude enters only through the power curve. Example: speed 600 on a 1440
                 // high screen with the stick half out gives 600 × 1.333 × 0.5^1.6 ≈ 264 pixels per
                 // second.
@@ -377,7 +377,7 @@ namespace ControllerPro
             overTarget = grid != null || hover != null;
 
             // Lit where a click would do something: on a button, or on a slot with something for it to take or put down.
-            bool dragging = F_dragGo.GetValue(gui) is GameObject drag0 && drag0 != null;
+            bool dragging = F_dragGo.GetValue(gui) is GameObject drag && drag != null;
             onSomething = hover != null || (grid != null && (dragging || (grid.GetInventory() != null && grid.GetInventory().GetItemAt(slot.x, slot.y) != null)));
 
             Draw(gui);
@@ -394,7 +394,7 @@ namespace ControllerPro
                 buttons = gui.GetComponentsInChildren<Selectable>(false);
                 buttonsAt = Time.unscaledTime + 0.5f;
             }
-            Selectable nearest = null;
+            Selectable smallest = null;
             float best = float.MaxValue;
             foreach (var s in buttons)
             {
@@ -416,11 +416,11 @@ namespace ControllerPro
                 float area = Mathf.Abs(rt.rect.width * rt.rect.height);
                 if (area < best)
                 {
-                    nearest = s;
+                    smallest = s;
                     best = area;
                 }
             }
-            return nearest;
+            return smallest;
         }
 
         // Whether the cursor is over this button.
@@ -447,9 +447,9 @@ namespace ControllerPro
                 // No transition and no navigation: selecting it changes nothing on screen and
                 // navigation input does not move off it.
                 s.transition = Selectable.Transition.None;
-                var cont = new Navigation();
-                cont.mode = Navigation.Mode.None;
-                s.navigation = cont;
+                var nav = new Navigation();
+                nav.mode = Navigation.Mode.None;
+                s.navigation = nav;
                 ((RectTransform)parked.transform).sizeDelta = Vector2.zero;
             }
 
@@ -541,14 +541,14 @@ namespace ControllerPro
         }
 
         // How far a button's hold has gone, shown in place of the ring. Zero is not held at all.
-        public static void ShowHold(float r)
+        public static void ShowHold(float progress)
         {
             // Does nothing until Draw has built the cursor.
             if (root == null || curFill == null)
             {
                 return;
             }
-            bool held = r > 0f;
+            bool held = progress > 0f;
             // Images are switched only when the held state changes; the ring and dot show exactly
             // while nothing is held.
             if (curRing.enabled == held)
@@ -557,7 +557,7 @@ namespace ControllerPro
                 curTrack.enabled = curFill.enabled = held;
             }
             // From 0 to 1, the share of the circle filled from the top, clockwise.
-            curFill.fillAmount = r;
+            curFill.fillAmount = progress;
         }
 
         private static void Draw(InventoryGui gui)

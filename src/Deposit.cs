@@ -135,11 +135,11 @@ namespace ControllerPro
         /// Whether a press belongs to a button that was still down when the window closed.
         public static bool Swallow(string name)
         {
-            bool buy = name == "JoyRTrigger" || name == "JoyAttack" || name == "JoySecondaryAttack";
-            bool close = name == "JoyButtonA" || name == "JoyJump";
+            bool onTrigger = name == "JoyRTrigger" || name == "JoyAttack" || name == "JoySecondaryAttack";
+            bool onA = name == "JoyButtonA" || name == "JoyJump";
             // The trigger and attack inputs belong to the trigger, and A and jump to the A button.
             // Any other name is never swallowed.
-            return buy ? (rtHeld || Time.frameCount == rtFreeFrame) : (close && (aHeld || Time.frameCount == aFreeFrame));
+            return onTrigger ? (rtHeld || Time.frameCount == rtFreeFrame) : (onA && (aHeld || Time.frameCount == aFreeFrame));
         }
 
         private static bool CatBusy()
@@ -209,17 +209,17 @@ namespace ControllerPro
             string[] lines = text.Split('\n');
             System.Text.StringBuilder kept = new System.Text.StringBuilder();
             bool prompted = false;
-            foreach (string line0 in lines)
+            foreach (string line in lines)
             {
                 // Lines with a "+" are key combinations and are kept. An empty translation is
                 // never used, because Contains("") is true for every line. Translations still
                 // starting with "$" are skipped too.
-                bool take0 = !line0.Contains("+") && (line0.Contains("$KEY_HotbarUse") || line0.Contains("$KEY_Use") ||
-                    line0.Contains("$ui_hold") || (hotbar.Length > 0 && line0.Contains(hotbar)) || (use.Length > 0 && line0.Contains(use)) ||
-                    (hold.Length > 1 && line0.Contains(hold)) ||
-                    (take.Length > 1 && !take.StartsWith("$") && line0.Contains(take)) ||
-                    (attach.Length > 1 && !attach.StartsWith("$") && line0.Contains(attach)));
-                if (take0)
+                bool prompt = !line.Contains("+") && (line.Contains("$KEY_HotbarUse") || line.Contains("$KEY_Use") ||
+                    line.Contains("$ui_hold") || (hotbar.Length > 0 && line.Contains(hotbar)) || (use.Length > 0 && line.Contains(use)) ||
+                    (hold.Length > 1 && line.Contains(hold)) ||
+                    (take.Length > 1 && !take.StartsWith("$") && line.Contains(take)) ||
+                    (attach.Length > 1 && !attach.StartsWith("$") && line.Contains(attach)));
+                if (prompt)
                 {
                     // The first matching line becomes the open prompt and later matching lines are
                     // dropped, so the prompt shows once.
@@ -232,7 +232,7 @@ namespace ControllerPro
                     continue;
                 }
                 if (kept.Length > 0) kept.Append('\n');
-                kept.Append(line0);
+                kept.Append(line);
             }
             // When no line matched, the text is returned exactly as it came in.
             return prompted ? kept.ToString() : text;

@@ -174,7 +174,7 @@ namespace ControllerPro
 
         private static readonly Part[] parts = new Part[8];
         private static InventoryGui owner;
-        private static bool wanted, container;
+        private static bool wanted, containerOpen;
         private static int shownFrame = -1;
         private static bool yOn;
         private static float yProgress;
@@ -189,7 +189,7 @@ namespace ControllerPro
         {
             owner = gui;
             wanted = true;
-            container = containerOpen;
+            Hints.containerOpen = containerOpen;
             shownFrame = Time.frameCount;
             for (int i = 0; i < parts.Length; i++) if (parts[i] != null) parts[i].used = false;
             Core.StripShowing = Plugin.ShowHints.Value;
@@ -210,9 +210,9 @@ namespace ControllerPro
         }
 
         // The modifier cell, named by a short token: "LT" or "LS".
-        public static void Extra(string stick, bool on = false, string label = null)
+        public static void Extra(string token, bool on = false, string label = null)
         {
-            string button = "Joy" + stick.Substring(0, 1) + (stick.EndsWith("T") ? "Trigger" : "Stick");
+            string button = "Joy" + token.Substring(0, 1) + (token.EndsWith("T") ? "Trigger" : "Stick");
             Set(ExtraAt, button, on, label, null, false, 0f);
         }
 
@@ -251,7 +251,7 @@ namespace ControllerPro
             if (!root.activeSelf) root.SetActive(true);
 
             // Y's chest job stands in for cell 2 on the frames SetY asked for it.
-            if (yOn && container && yFrame == shownFrame)
+            if (yOn && containerOpen && yFrame == shownFrame)
                 Set(2, Buttons[2], true, "Stack", "Hold · Take all", true, yProgress);
 
             float scale = Mathf.Max(0.1f, Plugin.HintScale.Value);

@@ -250,16 +250,16 @@ namespace ControllerPro {
       if (wheelCentre != null && wheelK > 0f) {
         // The greatest offset to the right of the centre. It starts at zero, so items left of the
         // centre add nothing.
-        float left = 0f;
+        float farRight = 0f;
         foreach (RadialMenuElement e in radial.GetComponentsInChildren<RadialMenuElement>(false)) {
           CanvasGroup cg = e.GetComponent<CanvasGroup>();
           if (cg != null && cg.alpha < 0.05f) continue;   // faded out - its rect is stale; skip
           ((RectTransform)e.transform).GetWorldCorners(corners);
           for (int i = 0; i < 4; i++)
-            left = Mathf.Max(left, corners[i].x - wheelCentre.position.x);
+            farRight = Mathf.Max(farRight, corners[i].x - wheelCentre.position.x);
         }
         // Divided by the scale so it's in the same units as the reach and the stored record.
-        float newReach = left / wheelK;
+        float newReach = farRight / wheelK;
         // Widths within 4 units of the record count as jitter and aren't stored. A new record only
         // moves the hints at the next measurement, since wheelRight is kept until the wheel
         // closes.
@@ -305,7 +305,7 @@ namespace ControllerPro {
       if (!WheelEdge(out right, out mid)) return;
 
       // The box's world scale turns its local pixels into world units for the position.
-      float relature = b.box.lossyScale.y;
+      float scale = b.box.lossyScale.y;
       float row = StackRow;
       float space = Mathf.Max(0f, Plugin.HudHintsSpacing.Value);
       float total = 0f;
@@ -344,7 +344,7 @@ namespace ControllerPro {
       // The box's top-left corner sits WheelGap right of the wheel's edge, and two rows plus
       // spacing above its centre. With spacing 4 that's 2 * (26 + 4) = 60 local pixels, times the
       // box's world scale.
-      b.box.position = new Vector3(right + WheelGap * relature, mid + 2f * (StackRow + space) * relature, b.box.position.z);
+      b.box.position = new Vector3(right + WheelGap * scale, mid + 2f * (StackRow + space) * scale, b.box.position.z);
 
       float y = 0f;
       foreach (Transform child in b.box) {
@@ -493,23 +493,23 @@ namespace ControllerPro {
 
       map.GetWorldCorners(corners);   // 0 = BL, 1 = TL, 2 = TR, 3 = BR
       // A map moved to the lower half gets the hints above it rather than below.
-      bool below = Plugin.MinimapBottom && MapPlace.Moved && corners[0].y < Screen.height * 0.5f;
+      bool mapLow = Plugin.MinimapBottom && MapPlace.Moved && corners[0].y < Screen.height * 0.5f;
       // Anchors and pivots go to the right edge: bottom when rows grow upward, top when they grow
       // down.
-      Vector2 cell = below ? new Vector2(1f, 0f) : new Vector2(1f, 1f);
+      Vector2 cell = mapLow ? new Vector2(1f, 0f) : new Vector2(1f, 1f);
 
-      float relature = b.box.lossyScale.y;
+      float scale = b.box.lossyScale.y;
       b.box.pivot = cell;
       // Just outside the map's corner, with a gap; while the map is hidden the gap is dropped.
-      float gap = Plugin.HudHintsGap.Value * relature;
+      float gap = Plugin.HudHintsGap.Value * scale;
       // With the map hidden, the hints start on the map's far edge instead: bottom-right when
       // they'd sit above it, top-right when below. They take its place and grow across it.
       if (MapPlace.Hidden) {
-        b.box.position = below
+        b.box.position = mapLow
           ? new Vector3(corners[3].x, corners[3].y, b.box.position.z)
           : new Vector3(corners[2].x, corners[2].y, b.box.position.z);
       } else {
-        b.box.position = below
+        b.box.position = mapLow
           ? new Vector3(corners[2].x, corners[2].y + gap, b.box.position.z)
           : new Vector3(corners[3].x, corners[3].y - gap, b.box.position.z);
       }
@@ -549,7 +549,7 @@ namespace ControllerPro {
         }
 
         // Rows grow upward when the hints sit above the map, and downward otherwise.
-        rt.anchoredPosition = new Vector2(offset, below ? y : -y);
+        rt.anchoredPosition = new Vector2(offset, mapLow ? y : -y);
         y += h + space;
       }
     }

@@ -77,7 +77,7 @@ namespace ControllerPro
         private static bool bodyMeasured, bodyMissLogged;
         private static TMP_Text plaqueName;
         private static TMP_Text plaquePrompt;
-        private static float plaqueText0;
+        private static float plaqueTextX;
         private static RectTransform plaquePanel;
         private static Texture2D icon;
         private static bool iconTried;
@@ -281,13 +281,13 @@ namespace ControllerPro
         private static void MeasureBody()
         {
             Menu m = Menu.instance;
-            GameObject root = m != null ? m.m_gamepadRoot : null;
+            GameObject gamepadRoot = m != null ? m.m_gamepadRoot : null;
             // Measuring happens only while the pause menu shows the controller picture. Hiding it
             // clears bodyMeasured, so the next showing measures again.
-            if (root == null || !Menu.IsVisible() || !root.activeInHierarchy) { bodyMeasured = false; return; }
+            if (gamepadRoot == null || !Menu.IsVisible() || !gamepadRoot.activeInHierarchy) { bodyMeasured = false; return; }
             if (bodyMeasured) return;
             System.Type gamepadMap = AccessTools.TypeByName("Valheim.SettingsGui.GamepadMap") ?? AccessTools.TypeByName("GamepadMap");
-            TMP_Text body = gamepadMap != null ? MapLabel(root.GetComponentInChildren(gamepadMap, false), gamepadMap) : null;
+            TMP_Text body = gamepadMap != null ? MapLabel(gamepadRoot.GetComponentInChildren(gamepadMap, false), gamepadMap) : null;
             if (body == null || !body.gameObject.activeInHierarchy) return;
             float px = body.fontSize * Mathf.Abs(body.transform.lossyScale.y);
             // Under 4 px the label is taken as not yet laid out, and the next frame tries again.
@@ -302,12 +302,12 @@ namespace ControllerPro
             }
             // On-screen pixels over the HUD scale give HUD units: an 18 px label at scale 0.75 is
             // 24 units.
-            float lossy = TextStyle.HudScale(), spec = lossy > 0.0001f ? px / lossy : 0f;
+            float hudScale = TextStyle.HudScale(), units = hudScale > 0.0001f ? px / hudScale : 0f;
             // The saved size is rewritten only when it moves by more than 0.05.
-            if (spec > 0f && Mathf.Abs(Plugin.BodySeen.Value - spec) > 0.05f)
+            if (units > 0f && Mathf.Abs(Plugin.BodySeen.Value - units) > 0.05f)
             {
-                Plugin.BodySeen.Value = spec;
-                Plugin.Log.LogInfo("Text styles: the controller picture's labels are " + spec.ToString("0.00") + " HUD units, " + px.ToString("0.0") + " px on screen ('" + body.text + "', " + body.fontSize + "); Body drawn at that size");
+                Plugin.BodySeen.Value = units;
+                Plugin.Log.LogInfo("Text styles: the controller picture's labels are " + units.ToString("0.00") + " HUD units, " + px.ToString("0.0") + " px on screen ('" + body.text + "', " + body.fontSize + "); Body drawn at that size");
             }
         }
 
@@ -346,10 +346,10 @@ namespace ControllerPro
             // any loaded picture.
             System.Type map = AccessTools.TypeByName("Valheim.SettingsGui.GamepadMap") ?? AccessTools.TypeByName("GamepadMap");
             Menu m = Menu.instance;
-            GameObject root = m != null ? m.m_gamepadRoot : null;
-            if (map != null && root != null)
+            GameObject gamepadRoot = m != null ? m.m_gamepadRoot : null;
+            if (map != null && gamepadRoot != null)
             {
-                bodyLike = MapLabel(root.GetComponentInChildren(map, true), map);
+                bodyLike = MapLabel(gamepadRoot.GetComponentInChildren(map, true), map);
                 where = "the pause menu";
             }
             if (bodyLike == null && map != null && m != null && m.m_settingsPrefab != null)
@@ -374,9 +374,9 @@ namespace ControllerPro
             // A prefab label has no scene of its own, so the HUD scale stands in and bodyUnits
             // becomes its font size.
             if (k < 0.0001f || !bodyLike.gameObject.scene.IsValid()) k = TextStyle.HudScale();
-            float lossy2 = TextStyle.HudScale();
+            float hudScale = TextStyle.HudScale();
             // For example, font size 24 at scale 0.6 under a HUD scale of 0.8 gives 18 units.
-            bodyUnits = lossy2 > 0.0001f ? bodyLike.fontSize * k / lossy2 : bodyLike.fontSize;
+            bodyUnits = hudScale > 0.0001f ? bodyLike.fontSize * k / hudScale : bodyLike.fontSize;
             Plugin.Log.LogInfo("Body text: from " + where + ", '" + bodyLike.text + "' " + (bodyLike.font != null ? bodyLike.font.name : "-") + " " + bodyLike.fontSize + " (" + bodyUnits.ToString("0.00") + " HUD units) " + bodyLike.color + " " + bodyLike.fontStyle + "; " + bodyWaiting.Count + " waiting texts styled");
             foreach (TMP_Text x in bodyWaiting) if (x != null) BodyOn(x);
             bodyWaiting.Clear();
@@ -445,7 +445,7 @@ namespace ControllerPro
             prompt.text = HintGlyph("JoyButtonY") + "  Begin Setup";
             plaqueName = name;
             plaquePrompt = prompt;
-            plaqueText0 = textX;
+            plaqueTextX = textX;
             plaquePanel = inner;
             float width = PlaqueWidth();
             inner.sizeDelta = new Vector2(width, PlaqueH);
@@ -460,7 +460,7 @@ namespace ControllerPro
             if (plaqueName == null || plaquePrompt == null) return 0f;
             // Text start, plus the wider of the two lines, plus 14. With the picture and a
             // 200-wide prompt that is 80 + 200 + 14 = 294. It is 0 before the texts exist.
-            return plaqueText0 + Mathf.Max(plaqueName.GetPreferredValues(plaqueName.text).x, plaquePrompt.GetPreferredValues(plaquePrompt.text).x) + 14f;
+            return plaqueTextX + Mathf.Max(plaqueName.GetPreferredValues(plaqueName.text).x, plaquePrompt.GetPreferredValues(plaquePrompt.text).x) + 14f;
         }
 
         /// <summary>
@@ -468,12 +468,12 @@ namespace ControllerPro
         /// its size, and opaque, where a sliced image counts only with its centre filled. Later
         /// siblings draw above earlier ones.
         /// </summary>
-        private static void HideCovered(RectTransform pp, TMP_Text t)
+        private static void HideCovered(RectTransform parent, TMP_Text skip)
         {
             List<Image> layers = new List<Image>();
-            foreach (Transform child in pp)
+            foreach (Transform child in parent)
             {
-                if (t != null && child == t.transform) continue;
+                if (skip != null && child == skip.transform) continue;
                 Image img = child.GetComponent<Image>();
                 if (img != null && child.gameObject.activeSelf) layers.Add(img);
             }
@@ -588,7 +588,7 @@ namespace ControllerPro
         {
             // The order is fixed. Snapshot and Revert pair entries with the saved values by index,
             // and Preview reads the saved preset at index 0 and the hotbar style at index 1.
-            return new ConfigEntryBase[] { Plugin.HudPreset, Plugin.HotbarStyle, Plugin.ResourceStyle, Plugin.BottomBarSide, Plugin.RpgMap, Plugin.ShowMinimap, Plugin.BuffStyle, Plugin.BuffPos, Plugin.FeedPos, Plugin.EquipProgress };
+            return new ConfigEntryBase[] { Plugin.HudPreset, Plugin.HotbarStyle, Plugin.ResourceStyle, Plugin.BottomBarSide, Plugin.RpgMap, Plugin.ShowMinimap, Plugin.BuffStyle, Plugin.BuffPos, Plugin.FeedStyle, Plugin.EquipProgress };
         }
 
         private static void Snapshot()
@@ -1671,7 +1671,7 @@ namespace ControllerPro
             // row } for the item of the same index.
             int[,] moves = new int[,] { { 0, 0, 5, 2, 2, 0 }, { 2, 0, 2, 0, 4, 0 }, { 5, 0, 5, 0, 5, 0 }, { 1, 1, 1, 1, 0, 1 }, { 3, 1, 3, 1, 3, 0 }, { 0, 2, 0, 2, 1, 1 }, { 4, 2, 4, 2, 2, 1 }, { 2, 2, 2, 2, 0, 0 }, { 5, 1, 5, 1, 1, 0 } };
             Vector2 mid = new Vector2(0.5f, 0.5f);
-            List<RectTransform> its = new List<RectTransform>();
+            List<RectTransform> itemRts = new List<RectTransform>();
             List<float[,]> keys = new List<float[,]>();
             List<Image> imgs = new List<Image>();
             for (int i = 0; i < itemNames.Length; i++)
@@ -1709,7 +1709,7 @@ namespace ControllerPro
                 for (int u = 0; u < rows.Count; u++)
                     for (int v = 0; v < 5; v++)
                         track[u, v] = rows[u][v];
-                its.Add(itemRt);
+                itemRts.Add(itemRt);
                 keys.Add(track);
                 imgs.Add(img);
             }
@@ -1754,11 +1754,11 @@ namespace ControllerPro
             splashAnims.Add(t =>
             {
                 float p = Loop(t, HudSecs);
-                for (int n = 0; n < its.Count; n++)
+                for (int n = 0; n < itemRts.Count; n++)
                 {
                     Vector4 key = Keys(keys[n], p);
-                    its[n].anchoredPosition = new Vector2(key.x, key.y);
-                    its[n].localScale = new Vector3(key.z, key.z, 1f);
+                    itemRts[n].anchoredPosition = new Vector2(key.x, key.y);
+                    itemRts[n].localScale = new Vector3(key.z, key.z, 1f);
                     Alpha(imgs[n], key.w);
                 }
                 Vector4 cur = Keys(cursorKeys, p);

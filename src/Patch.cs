@@ -354,9 +354,9 @@ internal static class Patch_Crosshair
                 img.sprite = want ? Hints.Disc() : cross;
                 r.sizeDelta = want ? new Vector2(Dot, Dot) : crossSize;
             }
-            var line = Perf.Now();
+            var start = Perf.Now();
             Progress(__instance, r);
-            Perf.Lap("crosshair ring", line);
+            Perf.Lap("crosshair ring", start);
         }
         catch (System.Exception e) { Plugin.Log.LogWarning("Crosshair: " + e.Message); }
     }
@@ -465,7 +465,7 @@ internal static class Patch_KeyHints
     {
         // While the mod's settings panel is open with hints on, the combat hints show
         // and the inventory hints are put away.
-        var line = Perf.Now();
+        var start = Perf.Now();
         // Shows the combat hints while the settings panel is open, even with the inventory open.
         if (ModSettings.Open && Plugin.ShowButtonHints.Value)
         {
@@ -482,7 +482,7 @@ internal static class Patch_KeyHints
             HudHints.ApplyAll(__instance.m_radialHints, false, true);
         }
         catch (System.Exception ex) { Plugin.Log.LogWarning("HUD hints: " + ex.Message); }
-        Perf.Lap("gameplay hints", line);
+        Perf.Lap("gameplay hints", start);
 
         if (Plugin.Enabled.Value && (ZInput.IsGamepadActive() || Plugin.KbmPreset))
         {

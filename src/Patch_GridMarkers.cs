@@ -18,7 +18,7 @@ namespace ControllerPro
         private const float DiamondPitch = 8f;
 
         private static readonly System.Reflection.FieldInfo F_elements = AccessTools.Field(typeof(InventoryGrid), "m_elements");
-        private static readonly Vector3[] ic = new Vector3[4];
+        private static readonly Vector3[] corners = new Vector3[4];
 
         /// <summary>
         /// State per slot, kept across refreshes so each object is built only once.
@@ -51,15 +51,15 @@ namespace ControllerPro
             var b = el.m_amount.textBounds;
             if (b.size.x <= 0f)
             {
-                el.m_amount.rectTransform.GetWorldCorners(ic);
+                el.m_amount.rectTransform.GetWorldCorners(corners);
             }
             else
             {
-                ic[2] = el.m_amount.transform.TransformPoint(b.max);    // where the ink ends
-                ic[0] = el.m_amount.transform.TransformPoint(b.min);    // its bottom
+                corners[2] = el.m_amount.transform.TransformPoint(b.max);    // where the ink ends
+                corners[0] = el.m_amount.transform.TransformPoint(b.min);    // its bottom
             }
             // The ink's right end and bottom, in the slot's own space.
-            var at = rt.InverseTransformPoint(new Vector3(ic[2].x, ic[0].y, 0f));
+            var at = rt.InverseTransformPoint(new Vector3(corners[2].x, corners[0].y, 0f));
 
             // The larger of the gaps to the slot's right and bottom edges.
             var edge = Mathf.Max(rt.rect.xMax - at.x, at.y - rt.rect.yMin);
@@ -81,7 +81,7 @@ namespace ControllerPro
                     return;
                 }
 
-                bool hotbar = __instance == gui.m_playerGrid;
+                bool bag = __instance == gui.m_playerGrid;
                 var elements = F_elements.GetValue(__instance) as List<InventoryElement>;
                 var inv = __instance.GetInventory();
                 if (elements == null || inv == null)
@@ -92,7 +92,7 @@ namespace ControllerPro
                 bool pad = Plugin.Enabled.Value && ZInput.IsGamepadActive();
 
                 // Favourite marks serve the pad only, and only on the player's own grid; the mouse keeps its numbers.
-                bool faves = hotbar && pad && Plugin.FavEnabled.Value;
+                bool faves = bag && pad && Plugin.FavEnabled.Value;
                 bool marks = faves && Plugin.FavMarkers.Value;
 
                 foreach (var el in elements)
@@ -117,7 +117,7 @@ namespace ControllerPro
 
                     Levels(el, s, it);
 
-                    if (hotbar)
+                    if (bag)
                     {
                         Deposit.Grey(el, it);
 
@@ -193,14 +193,14 @@ namespace ControllerPro
         // diamond. Built as the item needs it and hidden when it has none.
         private static void Levels(InventoryElement el, Slot s, ItemDrop.ItemData it)
         {
-            var qel = el.m_quality;
+            var qualityText = el.m_quality;
             // At most 10 pips; none without an item or when the game's quality text is off.
-            int n = it != null && qel != null && qel.enabled ? Mathf.Clamp(it.m_quality, 0, 10) : 0;
+            int n = it != null && qualityText != null && qualityText.enabled ? Mathf.Clamp(it.m_quality, 0, 10) : 0;
 
             if (n > 0)
             {
                 // The game's quality text gives way to the pips.
-                qel.enabled = false;
+                qualityText.enabled = false;
                 if (s.levels == null)
                 {
                     var at = new Vector2(1f, 1f);
@@ -241,11 +241,11 @@ namespace ControllerPro
                     s.diamonds[i].gameObject.SetActive(on);
                 }
                 // The pips show in the colour the game paints quality with.
-                if (on && qel != null)
+                if (on && qualityText != null)
                 {
                     // Copied on every refresh, so the pips follow any colour the game gives its
                     // quality text.
-                    s.diamonds[i].color = qel.color;
+                    s.diamonds[i].color = qualityText.color;
                 }
             }
         }

@@ -49,18 +49,18 @@ namespace ControllerPro
         {
             if (!Plugin.Enabled.Value || settings == null) return false;
 
-            FieldInfo where = AccessTools.Field(settings.GetType(), "m_currentControllerLayout");
+            FieldInfo layoutField = AccessTools.Field(settings.GetType(), "m_currentControllerLayout");
             MethodInfo apply = AccessTools.Method(settings.GetType(), "OnLayoutChanged");
-            if (where == null || apply == null) return false;
+            if (layoutField == null || apply == null) return false;
 
             // Position in the four-step cycle, from the one shown: 0 is PRO, and 1 to 3 are the
             // game's layouts 0 to 2. For example, with PRO not shown and game layout 2, start is 3,
             // and a step of +1 gives (3 + 1 + 4) % 4 = 0, which is PRO.
-            int start = On ? 0 : (int)(InputLayout)where.GetValue(settings) + 1;
+            int start = On ? 0 : (int)(InputLayout)layoutField.GetValue(settings) + 1;
             // The +4 keeps the sum positive when stepping left from PRO: (0 - 1 + 4) % 4 = 3.
             int at = (start + dir + 4) % 4;
             Plugin.ProLayout.Value = at == 0;
-            where.SetValue(settings, (InputLayout)(at == 0 ? Alt1 : at - 1));
+            layoutField.SetValue(settings, (InputLayout)(at == 0 ? Alt1 : at - 1));
             apply.Invoke(settings, null);
             return true;
         }
@@ -149,9 +149,9 @@ namespace ControllerPro
             {
                 // With PRO off, the game's own layout name stays.
                 if (!Pro.On) return;
-                FieldInfo where = AccessTools.Field(__instance.GetType(), "m_controllerLayoutText");
-                TMP_Text wasText = where != null ? where.GetValue(__instance) as TMP_Text : null;
-                if (wasText != null) wasText.text = Pro.Name;
+                FieldInfo textField = AccessTools.Field(__instance.GetType(), "m_controllerLayoutText");
+                TMP_Text label = textField != null ? textField.GetValue(__instance) as TMP_Text : null;
+                if (label != null) label.text = Pro.Name;
             }
             catch (Exception e) { Plugin.Log.LogWarning($"PRO layout name: {e.Message}"); }
         }

@@ -82,7 +82,7 @@ namespace ControllerPro
 
             bool held = Core.RawHeld("JoyDodge");
             // True only on the frame B goes down.
-            bool fell = held && !bWas;
+            bool bDown = held && !bWas;
             bWas = held;
 
             // Dropping tracking means a press that began while inactive never turns into a dodge
@@ -90,7 +90,7 @@ namespace ControllerPro
             if (!Active) { bTracking = false; }
             else
             {
-                if (fell) { bTracking = true; bFired = false; bStart = now; }
+                if (bDown) { bTracking = true; bFired = false; bStart = now; }
                 if (bTracking)
                 {
                     // Sneak fires once per press, at least 0.1 s in. With SneakHold 0.3, releasing
@@ -107,11 +107,11 @@ namespace ControllerPro
                 SheatheLayout() && !p.InPlaceMode();
             NoCrouch = noCrouch;
             bool rs = Core.RawHeld("JoyCrouch");
-            bool rsFell = rs && !rsWas;
+            bool rsDown = rs && !rsWas;
             rsWas = rs;
 
             // With JoyAltKeys held, the click is left to the game.
-            if (noCrouch && usable && rsFell && !ZInput.GetButton("JoyAltKeys")) Sheathe(p);
+            if (noCrouch && usable && rsDown && !ZInput.GetButton("JoyAltKeys")) Sheathe(p);
 
             // Press times are recorded every frame, even when unusable, so the chord window is
             // measured from the real presses.
@@ -255,20 +255,20 @@ namespace ControllerPro
         // Each map entry holds a 'Label' and a 'Button' text.
         static TMP_Text MapLabel(object map, string field)
         {
-            FieldInfo where = AccessTools.Field(map.GetType(), field);
-            object wasButton = where != null ? where.GetValue(map) : null;
-            PropertyInfo which = wasButton != null
-                ? AccessTools.Property(wasButton.GetType(), "Label") : null;
-            return which == null ? null : which.GetValue(wasButton, null) as TMP_Text;
+            FieldInfo entryField = AccessTools.Field(map.GetType(), field);
+            object entry = entryField != null ? entryField.GetValue(map) : null;
+            PropertyInfo prop = entry != null
+                ? AccessTools.Property(entry.GetType(), "Label") : null;
+            return prop == null ? null : prop.GetValue(entry, null) as TMP_Text;
         }
 
         static TMP_Text MapButton(object map, string field)
         {
-            FieldInfo where = AccessTools.Field(map.GetType(), field);
-            object wasButton = where != null ? where.GetValue(map) : null;
-            PropertyInfo which = wasButton != null
-                ? AccessTools.Property(wasButton.GetType(), "Button") : null;
-            return which == null ? null : which.GetValue(wasButton, null) as TMP_Text;
+            FieldInfo entryField = AccessTools.Field(map.GetType(), field);
+            object entry = entryField != null ? entryField.GetValue(map) : null;
+            PropertyInfo prop = entry != null
+                ? AccessTools.Property(entry.GetType(), "Button") : null;
+            return prop == null ? null : prop.GetValue(entry, null) as TMP_Text;
         }
 
         static MethodBase TargetMethod()
@@ -292,30 +292,30 @@ namespace ControllerPro
             try
             {
                 bool on = Pro.On && Plugin.RemapDodge.Value;
-                TMP_Text wasA = MapLabel(__instance, "joyButton1");
-                TMP_Text wasRs = MapLabel(__instance, "joyButton9");
+                TMP_Text bLabel = MapLabel(__instance, "joyButton1");
+                TMP_Text rsLabel = MapLabel(__instance, "joyButton9");
                 // The labels are logged only the first time the picture is shown.
                 if (!loggedRs)
                 {
                     loggedRs = true;
                     Plugin.Log.LogInfo("PRO layout map: shown (PRO " +
-                        $"{(on ? "on" : "off")}), B read '{(wasA != null ? wasA.text : "-")}', right stick " +
-                        $"click read '{(wasRs != null ? wasRs.text : "-")}'");
+                        $"{(on ? "on" : "off")}), B read '{(bLabel != null ? bLabel.text : "-")}', right stick " +
+                        $"click read '{(rsLabel != null ? rsLabel.text : "-")}'");
                 }
-                ProLabel.Hold(wasA, on ? "Dodge / Hold: Sneak" : null);
+                ProLabel.Hold(bLabel, on ? "Dodge / Hold: Sneak" : null);
                 // Relabelled only where the game shows a label; an empty label stays empty.
-                ProLabel.Hold(wasRs, on && Remap.SheatheLayout() && wasRs != null && !string.IsNullOrEmpty(wasRs.text)
+                ProLabel.Hold(rsLabel, on && Remap.SheatheLayout() && rsLabel != null && !string.IsNullOrEmpty(rsLabel.text)
                     ? "Sheathe" : null);
                 Radial(__instance, Pro.On && Plugin.FavEnabled.Value && Favorites.SecondaryAvailable());
 
-                TMP_Text wasPower = MapButton(__instance, "joyAxis9And10");
-                if (!loggedGp && wasPower != null)
+                TMP_Text powerButton = MapButton(__instance, "joyAxis9And10");
+                if (!loggedGp && powerButton != null)
                 {
                     loggedGp = true;
-                    Plugin.Log.LogInfo($"PRO layout map: Forsaken power button read '{wasPower.text}'");
+                    Plugin.Log.LogInfo($"PRO layout map: Forsaken power button read '{powerButton.text}'");
                 }
                 // Null releases the held text when PRO or the LB + RB chord is off.
-                ProLabel.Hold(wasPower, Pro.On && Plugin.PowerChord.Value ? Hints.Glyph("JoyLBumper") + " + " + Hints.Glyph("JoyRBumper") : null);
+                ProLabel.Hold(powerButton, Pro.On && Plugin.PowerChord.Value ? Hints.Glyph("JoyLBumper") + " + " + Hints.Glyph("JoyRBumper") : null);
             }
             catch (Exception e)
             { Plugin.Log.LogWarning($"PRO layout map: {e.Message}"); }
@@ -324,41 +324,41 @@ namespace ControllerPro
 
         static void Radial(object map, bool on)
         {
-            System.Text.StringBuilder wasRs = loggedAll ? null : new System.Text.StringBuilder();
+            System.Text.StringBuilder log = loggedAll ? null : new System.Text.StringBuilder();
             foreach (string field in Fields)
             {
-                TMP_Text wasText = MapLabel(map, field);
-                if (wasText == null) continue;
-                ProLabel wasLock = wasText.GetComponent<ProLabel>();
-                if (wasRs != null) wasRs.Append(" | " + field + ": " + wasText.text);
+                TMP_Text label = MapLabel(map, field);
+                if (label == null) continue;
+                ProLabel held = label.GetComponent<ProLabel>();
+                if (log != null) log.Append(" | " + field + ": " + label.text);
 
                 // B and the right stick click are labelled in the postfix.
                 if (field == "joyButton1" || field == "joyButton9") continue;
 
-                string wasIs = null;
+                string text = null;
                 if (on && field == "joyAxis9")
-                    wasIs = "Hold: Quick slots";
-                else if (on && wasText.text.IndexOf("adial", StringComparison.OrdinalIgnoreCase) >= 0)
+                    text = "Hold: Quick slots";
+                else if (on && label.text.IndexOf("adial", StringComparison.OrdinalIgnoreCase) >= 0)
                 {
                     // The radial part is dropped; a blank stays when nothing is left.
-                    System.Collections.Generic.List<string> wasKept =
+                    System.Collections.Generic.List<string> kept =
                         new System.Collections.Generic.List<string>();
-                    foreach (string wasTag in wasText.text.Split('/'))
-                        if (wasTag.IndexOf("adial", StringComparison.OrdinalIgnoreCase) < 0 &&
-                            wasTag.Trim().Length > 0)
-                            wasKept.Add(wasTag.Trim());
+                    foreach (string part in label.text.Split('/'))
+                        if (part.IndexOf("adial", StringComparison.OrdinalIgnoreCase) < 0 &&
+                            part.Trim().Length > 0)
+                            kept.Add(part.Trim());
                     // For example, "A / Radial menu / B" becomes "A / B".
-                    wasIs = wasKept.Count > 0 ? string.Join(" / ", wasKept.ToArray()) : " ";
+                    text = kept.Count > 0 ? string.Join(" / ", kept.ToArray()) : " ";
                 }
 
                 // A label already held is always updated, so a null releases it when PRO is turned
                 // off.
-                if (wasIs != null || wasLock != null) ProLabel.Hold(wasText, wasIs);
+                if (text != null || held != null) ProLabel.Hold(label, text);
             }
-            if (wasRs != null)
+            if (log != null)
             {
                 loggedAll = true;
-                Plugin.Log.LogInfo($"Controller picture labels:{wasRs}");
+                Plugin.Log.LogInfo($"Controller picture labels:{log}");
             }
         }
     }
@@ -369,20 +369,20 @@ namespace ControllerPro
         TMP_Text label;
         string want;
 
-        public static void Hold(TMP_Text wasText, string wasLabel)
+        public static void Hold(TMP_Text text, string want)
         {
-            if (wasText == null) return;
-            ProLabel wasKept = wasText.GetComponent<ProLabel>();
-            if (wasKept == null)
+            if (text == null) return;
+            ProLabel holder = text.GetComponent<ProLabel>();
+            if (holder == null)
             {
                 // No component is added just to hold nothing.
-                if (wasLabel == null) return;
-                wasKept = wasText.gameObject.AddComponent<ProLabel>();
-                wasKept.label = wasText;
+                if (want == null) return;
+                holder = text.gameObject.AddComponent<ProLabel>();
+                holder.label = text;
             }
             // A null stops LateUpdate from rewriting, so the game's next write stands.
-            wasKept.want = wasLabel;
-            if (wasLabel != null && wasText.text != wasLabel) wasText.text = wasLabel;
+            holder.want = want;
+            if (want != null && text.text != want) text.text = want;
         }
 
         void LateUpdate()

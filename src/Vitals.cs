@@ -218,7 +218,7 @@ namespace ControllerPro {
     public static void Tick() {
       if (!Wanted()) { Off(); return; }
       var h = Hud.instance;
-      var gp = Player.m_localPlayer;
+      var player = Player.m_localPlayer;
       // The panel is rebuilt when it has lost its parent, as well as on first use.
       if (root == null || root.transform.parent == null) Build(h);
       if (root == null) return;
@@ -258,11 +258,11 @@ namespace ControllerPro {
         if (buffsHere) buffSlot.anchoredPosition = new Vector2(195f, 0f);
         y += 48f;
       }
-      y = Row(health, gp.GetHealth(), gp.GetMaxHealth(), y, true, Len(h.m_healthBarFast), h.m_healthBarFast, h.m_healthBarSlow);
-      y = Row(stamina, gp.GetStamina(), gp.GetMaxStamina(), y, !mixed, Len(h.m_staminaBar2Fast), h.m_staminaBar2Fast, h.m_staminaBar2Slow);
-      float maxEitr = gp.GetMaxEitr();
+      y = Row(health, player.GetHealth(), player.GetMaxHealth(), y, true, Len(h.m_healthBarFast), h.m_healthBarFast, h.m_healthBarSlow);
+      y = Row(stamina, player.GetStamina(), player.GetMaxStamina(), y, !mixed, Len(h.m_staminaBar2Fast), h.m_staminaBar2Fast, h.m_staminaBar2Slow);
+      float maxEitr = player.GetMaxEitr();
       // Eitr is shown only when the player has more than 0.5 max eitr.
-      y = Row(eitr, gp.GetEitr(), maxEitr, y, !mixed && maxEitr > 0.5f, Len(h.m_eitrBarFast), h.m_eitrBarFast, h.m_eitrBarSlow);
+      y = Row(eitr, player.GetEitr(), maxEitr, y, !mixed && maxEitr > 0.5f, Len(h.m_eitrBarFast), h.m_eitrBarFast, h.m_eitrBarSlow);
       if (lb) { foodRow.anchoredPosition = new Vector2(0f, -y); y += 48f; }
       if (gpRow.gameObject.activeSelf != gpShow) gpRow.gameObject.SetActive(gpShow);
       if (!gpShow) GiveBackPower(h);
