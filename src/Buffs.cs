@@ -11,7 +11,7 @@ namespace ControllerPro;
 // Activity HUD: our own box of food/status icons.
 //   Default: the native plate behind each icon, a thin coloured frame and a mark.
 //   Slim   : larger bare icon, a red arrow on harmful effects.
-// The game's own buffs stay drawn, but hidden behind the box.
+// The game's own list keeps running, but at alpha 0.
 internal static class Buffs {
     private const float BoxSide = 34f;
     private const float BoxPitch = 39f;
@@ -52,7 +52,7 @@ internal static class Buffs {
     private static Sprite bgSprite;
     private static TMP_Text timeLike;
 
-    // True while the native list is alpha-0. Our clone reads it.
+    // True while the native list is alpha-0. HudBehind reads it and leaves that list alone.
     public static bool Hiding => hiding;
 
     // Frame colours for helpful and neutral effects.
@@ -764,7 +764,7 @@ internal static class Buffs {
         return sp;
     }
 
-    // A white down arrow: tip at the bottom, a shaft 7px wide above it.
+    // A white down arrow: tip at the bottom, a shaft 6px wide above it.
     private static Sprite Arrow()
     {
         if (arrowSprite != null) return arrowSprite;

@@ -152,7 +152,7 @@ namespace ControllerPro
         /// </summary>
         private static readonly string[] PadButtons = new string[] { "JoyDPadUp", "JoyDPadDown", "JoyDPadLeft", "JoyDPadRight" };
         private static readonly string[] FaceButtons = new string[] { "JoyButtonY", "JoyButtonA", "JoyButtonX", "JoyButtonB" };
-        // The hotbar's boxes, told apart by colour: red is the health, yellow the stamina, brown the food,
+        // The HUD sketches' boxes, told apart by colour: red is the health, yellow the stamina, brown the food,
         // grey the map's frame with its dark fill, pale grey the slots.
         private static readonly Color Red = new Color(0.75f, 0.22f, 0.17f);
         private static readonly Color Stam = new Color(0.95f, 0.76f, 0.2f);
@@ -1398,8 +1398,9 @@ namespace ControllerPro
 
         /// <summary>
         /// Returns 0 before inStart and after outEnd, eases up to 1 by inEnd, holds 1 through
-        /// outStart, then eases back to 0 by outEnd. Equal points give an instant step: Window(p,
-        /// 5, 7, 7, 10) is 0.5 at p = 6 and 0.5 again at 8.5.
+        /// outStart, then eases back to 0 by outEnd. An equal start and end give an instant step;
+        /// inEnd equal to outStart gives no hold: Window(p, 5, 7, 7, 10) is 0.5 at p = 6 and 0.5
+        /// again at 8.5.
         /// </summary>
         private static float Window(float p, float inStart, float inEnd, float outStart, float outEnd)
         {

@@ -4,8 +4,8 @@ using UnityEngine.UI;
 
 namespace ControllerPro
 {
-    // Moves the small minimap down to the bottom right or hides it, and keeps
-    // the status effects clear of it.
+    // Moves the small minimap down to the bottom right or hides it, and moves
+    // the status effects into the space it leaves.
     static class MapPlace
     {
         public static bool Moved;

@@ -240,7 +240,7 @@ namespace ControllerPro
             bandColor.a = Mathf.Max(bandColor.a, BandAlpha);
             // One fade-in ramp shared by bands and flashes, made once and kept for every rebuild.
             if (rampOne == null) rampOne = Ramp(false);
-            // Highlight takes the HUD's gamepad cooldown colour when present.
+            // Highlight takes the colour of the Forsaken power's cooldown text when present.
             if (h.m_gpCooldown != null) highlight = h.m_gpCooldown.color;
             if (refText != null) plain = refText.color;
             root = Hints.New("ControllerPro_PickupFeed", h.m_rootObject.transform);

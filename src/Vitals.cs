@@ -9,7 +9,7 @@ using UnityEngine.UI;
 
 namespace ControllerPro {
   // The vitals group: health/stamina/eitr bars, the food slots and the power
-  // box gather into one panel beside the minimap (or at the bottom-left).
+  // box gather into one panel at the top-left (or at the bottom-left).
   // The game's own bars are hidden while the panel shows; they only donate
   // their look (colour, art, per-bar smoothing and change delay).
   internal static class Vitals {
@@ -98,7 +98,7 @@ namespace ControllerPro {
       var b = which == 0 ? stamina : eitr;
       if (b != null) b.flashAt = Time.unscaledTime;
     }
-    // Match the donor text's felt (font+style); size stays ours.
+    // Copy the donor text's material and style; size and colour stay ours.
     static void Styled(TMP_Text t, TMP_Text like) {
       if (t == null || like == null) return;
       // Only the material and style are copied. Size and colour stay as the caller set them.
