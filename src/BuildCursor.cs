@@ -166,7 +166,7 @@ namespace ControllerPro
             float rv = ZInput.GetJoyRightStick().y;
             if (Mathf.Abs(rv) >= 0.2f && lists != null && Plugin.ScrollSpeed.Value > 0f)
             {
-                ScrollRect best2 = null;
+                ScrollRect bestList = null;
                 float bestSize = float.MaxValue;
                 foreach (ScrollRect sr in lists)
                 {
@@ -177,9 +177,9 @@ namespace ControllerPro
                     if (sr.content.rect.height - vp.rect.height <= 1f) continue;
                     if (!Over(vp)) continue;
                     float a = Mathf.Abs(vp.rect.width * vp.rect.height);
-                    if (a < bestSize) { best2 = sr; bestSize = a; }
+                    if (a < bestSize) { bestList = sr; bestSize = a; }
                 }
-                if (best2 != null) Scroll.Move(best2, rv * Plugin.ScrollSpeed.Value * dt);
+                if (bestList != null) Scroll.Move(bestList, rv * Plugin.ScrollSpeed.Value * dt);
             }
             // Runs after Move, so the value just written is the one that gets held.
             Scroll.Hold();

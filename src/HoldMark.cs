@@ -55,8 +55,8 @@ namespace ControllerPro
                 slotRing = Hints.New("ControllerPro_SlotHold", sel);
                 Image shade = Hints.Img(Hints.New("shade", slotRing.transform), Hints.Ring(), new Color(0f, 0f, 0f, 0.7f));
                 Hints.Place(shade.gameObject, Vector2.zero, Vector2.one, c, Vector2.zero, new Vector2(4f, 4f));
-                Image trk = Hints.Img(Hints.New("track", slotRing.transform), Hints.Ring(), new Color(1f, 1f, 1f, 0.25f));
-                Hints.Place(trk.gameObject, Vector2.zero, Vector2.one, c, Vector2.zero, Vector2.zero);
+                Image track = Hints.Img(Hints.New("track", slotRing.transform), Hints.Ring(), new Color(1f, 1f, 1f, 0.25f));
+                Hints.Place(track.gameObject, Vector2.zero, Vector2.one, c, Vector2.zero, Vector2.zero);
                 fill = Hints.Img(Hints.New("fill", slotRing.transform), Hints.Ring(), Color.white);
                 Hints.Place(fill.gameObject, Vector2.zero, Vector2.one, c, Vector2.zero, Vector2.zero);
                 fill.type = Image.Type.Filled;
@@ -67,13 +67,13 @@ namespace ControllerPro
             // One ring is reused and moved under whichever slot is selected, rather than built per
             // slot.
             if (slotRing.transform.parent != sel) slotRing.transform.SetParent(sel, false);
-            RectTransform r2 = (RectTransform)slotRing.transform;
-            r2.anchorMin = r2.anchorMax = r2.pivot = new Vector2(0.5f, 0.5f);
+            RectTransform rt = (RectTransform)slotRing.transform;
+            rt.anchorMin = rt.anchorMax = rt.pivot = new Vector2(0.5f, 0.5f);
             // The diameter is 60% of the slot's shorter side. For example, a 70x64 slot gives
             // 38.4.
             float d = Mathf.Min(sel.rect.width, sel.rect.height) * 0.6f;
-            r2.sizeDelta = new Vector2(d, d);
-            r2.anchoredPosition = Vector2.zero;
+            rt.sizeDelta = new Vector2(d, d);
+            rt.anchoredPosition = Vector2.zero;
             // The ring is made the last child so it draws over the slot's own content.
             slotRing.transform.SetAsLastSibling();
             if (!slotRing.activeSelf) slotRing.SetActive(true);
