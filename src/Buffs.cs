@@ -234,7 +234,7 @@ internal static class Buffs {
         var hh = along * s;
         Vector2 pivot;
         Vector3 origin;
-        float g, e2;
+        float g, edge;
 
         if (loc == "UnderResourceBars") {
             slot.GetWorldCorners(c);
@@ -253,9 +253,9 @@ internal static class Buffs {
             pivot = new Vector2(0f, 1f);
             origin = new Vector3(g, Screen.height - g, 0f);
         } else if (loc == "BottomLeft" || loc == "BottomCenter") {
-            e2 = Edge(small, s);
+            edge = Edge(small, s);
             pivot = bottom ? new Vector2(0f, 0f) : new Vector2(0.5f, 0f);
-            origin = bottom ? new Vector3(e2, e2, 0f) : new Vector3(Screen.width * 0.5f, e2, 0f);
+            origin = bottom ? new Vector3(edge, edge, 0f) : new Vector3(Screen.width * 0.5f, edge, 0f);
             g = bottom ? origin.x : origin.x - w * 0.5f;
             origin.y = Lift(Rect.MinMaxRect(g, origin.y, g + w, origin.y + hh), h, s);
         } else {
@@ -293,17 +293,17 @@ internal static class Buffs {
 
             var col = shown % PerRow;
             var rowIndex = shown / PerRow;
-            Vector2 originPivot, origin2;
+            Vector2 originPivot, cellPos;
             if (bottom) {
                 originPivot = Vector2.zero;
-                origin2 = new Vector2(rowIndex * Pitch, col * Pitch);
+                cellPos = new Vector2(rowIndex * Pitch, col * Pitch);
             } else if (loc == "BottomCenter") {
                 // Each row is laid out about its own centre.
                 var cellN = Mathf.Min(PerRow, n - rowIndex * PerRow);
                 originPivot = new Vector2(0.5f, 0f);
                 // With 10 effects at 8 per row, the second row holds 2 cells, at -19.5 and +19.5
                 // about the centre.
-                origin2 = new Vector2((col - (cellN - 1) * 0.5f) * Pitch,
+                cellPos = new Vector2((col - (cellN - 1) * 0.5f) * Pitch,
                     rowIndex * Pitch);
             } else {
                 // Default and beside-minimap fill right to left from a right-hand corner. Only
@@ -311,7 +311,7 @@ internal static class Buffs {
                 var rtl = loc != "UnderResourceBars" && loc != "TopLeftCorner";
                 var upward = loc == "BesideMinimap";
                 originPivot = new Vector2(rtl ? 1f : 0f, upward ? 0f : 1f);
-                origin2 = new Vector2(rtl ? -col * Pitch : col * Pitch,
+                cellPos = new Vector2(rtl ? -col * Pitch : col * Pitch,
                     upward ? rowIndex * Pitch : -rowIndex * Pitch);
             }
 
@@ -321,7 +321,7 @@ internal static class Buffs {
             if (cr.anchorMin != originPivot || cr.pivot != originPivot) {
                 cr.anchorMin = cr.anchorMax = cr.pivot = originPivot;
             }
-            cr.anchoredPosition = origin2;
+            cr.anchoredPosition = cellPos;
 
             Look(cell, Kind(se));
             if (!cell.go.activeSelf) cell.go.SetActive(true);

@@ -38,7 +38,7 @@ namespace ControllerPro
                 Vector2 z = new Vector2(0f, 0f);
                 // Take the look of an existing label on the inventory screen.
                 TMP_Text like = gui.m_weight != null ? gui.m_weight : gui.m_armor != null ? gui.m_armor : gui.m_containerName;
-                TMP_Text averia = null;                                   // a key-hint label in the HUD's AveriaSans font
+                TMP_Text averia = null;                                // a key-hint label in the HUD's AveriaSans font
                 // A failed lookup keeps the font copied from the label.
                 try
                 {
